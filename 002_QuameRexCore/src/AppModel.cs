@@ -10,7 +10,7 @@
 using System.IO;
 using System.Text;
 using System.Text.Json.Nodes;
-using QuameRex.Core.Media;
+using static QuameRex.Core.Media;
 
 namespace QuameRex.Core;
 
@@ -194,7 +194,7 @@ public sealed class AppModel
         // The queue holds every surah of the moshaf, starting at the requested one; an IndexOf of
         // −1 falls back to the first entry through Math.Max.
         var ids = moshaf.Surahs.Select(n => new Media.Recitation(reciter.Id, moshaf.Id, n).Id).ToList();
-        Player.Play(ids, Math.Max(moshaf.Surahs.IndexOf(surah), 0), speed: Store.SurahSpeed);
+        Player.Play(ids, Math.Max(moshaf.Surahs.IndexOf(surah), 0), withSpeed: Store.SurahSpeed);
         // The chosen reciter becomes the library default that PlaySurahWithDefault prefers.
         Store.UpdateLibrary(l => l with { Reciter = reciterId });
     }
@@ -214,7 +214,7 @@ public sealed class AppModel
     {
         // OfType drops tracks that MediaOf cannot map to a Media.
         var media = tracks.Select(MediaCatalog.MediaOf).ToList();
-        var ids = media.OfType<Media.Media>().Select(m => m.Id).ToList();
+        var ids = media.OfType<Media>().Select(m => m.Id).ToList();
         if (ids.Count == 0) return;
         // The index points into the unfiltered list, so the wanted item is then looked up among
         // the filtered ids. With tracks [A, X, B], where X is unmapped, index 2 gives ids [A, B]
@@ -238,7 +238,7 @@ public sealed class AppModel
         var ids = Content.Radios.Select(r => new Media.Station(r.Id).Id).ToList();
         // Queues every radio at speed 1, ignoring the surah speed; an unknown id starts at the
         // first station.
-        Player.Play(ids, Math.Max(Content.Radios.ToList().FindIndex(r => r.Id == id), 0), speed: 1f);
+        Player.Play(ids, Math.Max(Content.Radios.ToList().FindIndex(r => r.Id == id), 0), withSpeed: 1f);
     }
 
     public void SetSurahSpeed(float speed)
@@ -332,7 +332,7 @@ public sealed class AppModel
     }
 
     /// The local file for this recitation, if it was saved for offline use.
-    public string? LocalFile(Media.Media media) =>
+    public string? LocalFile(Media media) =>
         media is Recitation r && MediaCatalog.Track(r, Locale) is { } t ? Downloads.LocalFile(t) : (string?)null;
 
     // ── Study ──────────────────────────────────────────────────────────────────
@@ -356,7 +356,7 @@ public sealed class AppModel
     /// </summary>
     public void Grade(string id, int grade) => Store.UpdateStudy(st => st with
     {
-        Revisions = st.Revisions.Select(r => r.Id != id ? r : r.Reviewed(grade)).ToList()
+        Revisions = st.Revisions.Select(r => r.Id != id ? r : StudyRules.Reviewed(r, grade)).ToList()
     });
 
     public void RemoveRevision(string id) =>

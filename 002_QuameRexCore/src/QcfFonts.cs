@@ -118,6 +118,34 @@ public static partial class QcfFonts
         return made;
     }
 
+    /// <summary>The page's font as published, from the font folder or downloaded once from the
+    /// first host that answers.</summary>
+    private static async Task<byte[]> Original(int page, CancellationToken token)
+    {
+        string folder = dir ?? throw new InvalidOperationException("QcfFonts.Init was not called");
+        string file = System.IO.Path.Combine(folder, $"p{page}.ttf");
+        await DownloadGate.WaitAsync(token);
+        try
+        {
+            if (File.Exists(file)) return await File.ReadAllBytesAsync(file, token);
+            Exception? last = null;
+            foreach (var host in Hosts)
+            {
+                try
+                {
+                    byte[] bytes = await http.GetByteArrayAsync($"{host}{FontPath}{page}.ttf", token);
+                    Palettes(bytes);
+                    await Save(file, bytes, token);
+                    return bytes;
+                }
+                catch (Exception e) when (e is HttpRequestException or InvalidDataException
+                                          || e is TaskCanceledException && !token.IsCancellationRequested) { last = e; }
+            }
+            throw last!;
+        }
+        finally { DownloadGate.Release(); }
+    }
+
     // ─────────────────────────────── TrueType, just enough
 
     private static int U16(byte[] b, int o) => (b[o] << 8) | b[o + 1];

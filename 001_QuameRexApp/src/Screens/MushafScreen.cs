@@ -9,7 +9,7 @@
  */
 using QuameRex.App.Ui;
 using QuameRex.Core;
-using QuameRex.Core.Media;
+using static QuameRex.Core.Media;
 using Windows.Foundation;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;

@@ -14,7 +14,7 @@ using Microsoft.UI.Xaml.Media;
 
 using QuameRex.App.Ui;
 using QuameRex.Core;
-using QuameRex.Core.Media;
+using static QuameRex.Core.Media;
 
 using static QuameRex.App.Ui.Theme;
 

@@ -8,7 +8,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using QuameRex.App.Ui;
 using QuameRex.Core;
-using QuameRex.Core.Media;
+using static QuameRex.Core.Media;
 using C = QuameRex.Core.Content;
 
 namespace QuameRex.App.Screens;
