@@ -1,0 +1,60 @@
+using QuameRex.Core;
+
+namespace QuameRex.Core.Tests;
+
+public class ReadingTests
+{
+    public ReadingTests() => Fixture.NewFolder();
+
+    [Fact]
+    public void SurahListTextAndFallbacks()
+    {
+        Assert.Equal(114, Content.Surahs("en").Count);
+        Assert.Equal(6236, Content.Counts.Sum());
+        Assert.Equal(7, Content.Surah(1).Ayahs.Count);
+        Assert.NotEmpty(Content.Translation("fr", 112, 1)!);
+        Assert.NotEmpty(Content.Transliteration(1, 1));
+        Assert.Equal("Pause", Strings.Of("fr")["ui.pause"]);
+        Assert.Equal(Strings.Of("en")["ui.bookmarks"], Strings.Of("fr")["ui.bookmarks"]);
+    }
+
+    [Fact]
+    public void SearchByNameNumberAndVerse()
+    {
+        Assert.Contains(SearchIndex.Find("Ikhlas", "en"), h => h.Route == "surah/112");
+        Assert.Contains(SearchIndex.Find("36", "en"), h => h.Route == "surah/36");
+        Assert.NotEmpty(SearchIndex.Find("2:255", "en"));
+        Assert.Empty(SearchIndex.Find("", "en"));
+    }
+
+    [Fact]
+    public void PlaySurahNextAndRememberLastPlayback()
+    {
+        var rig = new Rig();
+        rig.Model.PlaySurah(54, 102, 1);
+        Assert.EndsWith("/001.mp3", rig.Output.Source);
+        rig.Model.Player.Next();
+        Assert.EndsWith("/002.mp3", rig.Output.Source);
+        rig.Model.Player.SavePosition();
+        Assert.Equal(2, Fixture.Store(rig.Dir).LastPlayback!.Track.SurahNumber);
+    }
+
+    [Fact]
+    public void RadioPlaysFromItsUrl()
+    {
+        var rig = new Rig();
+        rig.Model.PlayRadio(2);
+        Assert.Equal(Content.Radios[1].Url, rig.Output.Source);
+    }
+
+    [Fact]
+    public void ListeningRecordsProgressAndCelebrates()
+    {
+        var rig = new Rig();
+        var seen = new List<Celebration>();
+        rig.Store.Celebrated += seen.Add;
+        rig.Store.RecordListen();
+        Assert.True(rig.Store.Progress.Xp > 0);
+        Assert.Contains(seen, c => c is Celebration.BadgeUnlocked { Badge: "first-listen" });
+    }
+}
