@@ -139,7 +139,8 @@ public sealed class App : Application, IXamlMetadataProvider
         var accountHttp = new HttpClient(new SocketsHttpHandler { AllowAutoRedirect = false })
         { Timeout = TimeSpan.FromSeconds(20) };
         var mobile = new MobileSync(Path.Combine(DataFolder, "account.json"),
-            new DpapiProtector(), accountHttp, "https://service.example/api/mobile/");
+            new DpapiProtector(), accountHttp,
+            Environment.GetEnvironmentVariable("QUAMEREX_SYNC_URL") ?? "https://sync-service.example/api/mobile/");
         // Declared before the engine because the engine's file lookup callback closes over it;
         // that callback returns null until the model is assigned below.
         AppModel? model = null;

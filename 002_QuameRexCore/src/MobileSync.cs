@@ -120,7 +120,7 @@ public sealed class MobileSync {
         state.Pair = response["id"]!.GetValue<string>();
         Save();
         var url = response["url"]!.GetValue<string>();
-        if (!url.StartsWith("https://sync-service.example/", StringComparison.Ordinal))
+        if (!url.StartsWith(new Uri(baseUrl).GetLeftPart(UriPartial.Authority) + "/", StringComparison.Ordinal))
             throw new SyncException("app.syncUnavailable");
         return (response["code"]!.GetValue<string>(), url);
     }
