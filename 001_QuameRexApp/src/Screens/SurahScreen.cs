@@ -1015,8 +1015,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
             var playingVerse = s.Running && current?.Verse == a;
             var saved = library.IsSaved(n, a);
             var learned = s.Learned.Contains(a);
-            // Reading mode acts as Mask.All, so nothing is hidden, selection is on and the
-            // tap-to-reveal wrapper is still added.
+            // Reading mode acts as Mask.All, so nothing is hidden and selection is on.
             var mask = s.reading ? Mask.All : s.mask;
             // Uncovered verses draw in full even while a test mask is on.
             var masked = mask != Mask.None && !s.revealed.Contains(a);
@@ -1153,3 +1152,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
         return row;
     }
 }
+
+/// <summary>The memorisation test: All shows every word (the same as no mask), First only each
+/// verse's first word, Hidden none.</summary>
+public enum Mask { All, First, Hidden, None = All }

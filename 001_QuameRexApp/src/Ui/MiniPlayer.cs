@@ -39,7 +39,7 @@ public sealed class MiniPlayer
 				{
 					Media.Recitation r => Kit.Text($"{r.Number}", Ty.TitleS, Theme.P.Ink500),
 					Media.Ayah a => Kit.Text($"{a.Verse}", Ty.TitleS, Theme.P.Ink500),
-					Media.Station => Kit.Icon(Icons.Radio, 24, Theme.P.Ink500),
+					Media.Station => Kit.Icon(Ic.Radio, 24, Theme.P.Ink500),
 					_ => new Border(),
 				},
 		};
@@ -55,10 +55,10 @@ public sealed class MiniPlayer
 
 		var row = Kit.Row(0,
 			Kit.W(nowPlaying),
-			Kit.IconButton(Icons.Previous, s["ui.previous"], App.Player.Previous, hit: 44),
+			Kit.IconButton(Ic.SkipPrevious, s["ui.previous"], App.Player.Previous, hit: 44),
 			Kit.PlayButton(state.Running, state.Phase == Phase.Buffering, hit: 44, App.Player.Toggle, s[state.Running ? "ui.pause" : "ui.play"]),
-			Kit.IconButton(Icons.Next, s["ui.next"], App.Player.Next, hit: 44),
-			Kit.Margin(Kit.IconButton(Icons.Close, s["a11y.close"], App.Player.Stop, Theme.P.Muted, hit: 44), right: 4));
+			Kit.IconButton(Ic.SkipNext, s["ui.next"], App.Player.Next, hit: 44),
+			Kit.Margin(Kit.IconButton(Ic.Close, s["a11y.close"], App.Player.Stop, Theme.P.Muted, hit: 44), right: 4));
 
 		var bar = new StackPanel
 		{

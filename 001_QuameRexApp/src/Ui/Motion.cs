@@ -15,7 +15,6 @@ using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Shapes;
 using Windows.Foundation;
 using Windows.UI;
-using QuameRex.App.Readalong;
 
 namespace QuameRex.App.Ui;
 

@@ -5,7 +5,6 @@
  * screen. The helper properties all reach through the shell passed to the constructor.
  */
 using Microsoft.UI.Xaml;
-using QuameRex.App.Ui.Icons;
 using QuameRex.Core;
 
 namespace QuameRex.App.Ui;

@@ -127,6 +127,7 @@ public static class Tones
         [Tone.Sky]     = (0xFFF0F9FFu, 0xFF0284C7u, 0xFF38BDF8u),
         [Tone.Violet]  = (0xFFF5F3FFu, 0xFF7C3AEDu, 0xFFA78BFAu),
         [Tone.Slate]   = (0xFFF1F5F9u, 0xFF64748Bu, 0xFF94A3B8u),
+        [Tone.Neutral] = (0xFFF5F5F5u, 0xFF737373u, 0xFFA3A3A3u),
     };
 
     /// The tone's dark-theme shade, fully opaque.
