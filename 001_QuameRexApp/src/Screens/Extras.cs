@@ -152,7 +152,7 @@ public sealed class RadioScreen : Screen
                     () => App.PlayRadio(r.Id),
                     active ? Theme.P.ActiveVerse : Theme.P.Card, active ? Theme.P.Ink300 : Theme.P.Line, new Thickness(12), r.Name);
                 return tile;
-            }, minWidth: 380, gap: 8, rowGap: 10);
+            }, minWidth: 380, columnSpacing: 8, rowSpacing: 10);
     }
 }
 
@@ -184,7 +184,7 @@ public sealed class LearnScreen : Screen
         var list = Content.Articles(L).Where(a => q.Length == 0 || TextMatch.Normalize(a.Value.Title + " " + a.Value.Intro).Contains(q)).ToList();
         results.Child = list.Count == 0
             ? Kit.EmptyState(T("ui.noResults"), "\uE54B")
-            : Kit.Cards(list.Select((x, i) => HomeScreen.ArticleCard(i, x.Value, L, () => Nav.Go("article/" + x.Key))), minWidth: 340, maxColumns: 3, gap: 10);
+            : Kit.Cards(list.Select((x, i) => HomeScreen.ArticleCard(i, x.Value, L, () => Nav.Go("article/" + x.Key))), minWidth: 340, maxColumns: 3, spacing: 10);
     }
 }
 
@@ -217,7 +217,7 @@ public sealed class ArticleScreen : Screen
         {
             var evidence = Kit.Col(0, Kit.Eyebrow(T("ui.sources")));
             foreach (var link in a.Evidence) evidence.Children.Add(Kit.LinkRow(link.Text, () => Follow(link.Url)));
-            content.Children.Add(Kit.Card(evidence, background: Theme.P.Paper2));
+            content.Children.Add(Kit.Card(evidence, color: Theme.P.Paper2));
         }
         var url = Content.ArticleUrl(L, slug);
         content.Children.Add(Kit.Row(8,

@@ -73,14 +73,14 @@ public sealed class HomeScreen : Screen
                 Child = Icon("\uE037", 24, White),
             };
             var row = Row(0, ci,
-                Kit.W(Col(0, Text(Content.SurahName(L, last.Track.SurahNumber), Ty.TitleS),
-                    Muted(reciter + " · " + Time(last.PositionMs), Ty.BodyS, 1)).Margin(12, 0, 12, 0), 1),
+                Kit.W(Margin(Col(0, Text(Content.SurahName(L, last.Track.SurahNumber), Ty.TitleS),
+                    Muted(reciter + " · " + Time(last.PositionMs), Ty.BodyS, 1)), 12, 0, 12, 0), 1),
                 Arabic(Content.Surah(last.Track.SurahNumber).Name, 20));
             page.Children.Add(Card(row, App.Resume, null, null, new Thickness(14)));
         }
 
         page.Children.Add(SectionTop(T("ui.start"), T("ui.explore")));
-        page.Children.Add(Text(T("ui.heroText"), Ty.BodyM, Theme.P.Muted).Margin(0, 0, 0, 10));
+        page.Children.Add(Margin(Text(T("ui.heroText"), Ty.BodyM, Theme.P.Muted), 0, 0, 0, 10));
         // Each tuple holds an icon glyph, a colour tone, a title, a subtitle and the action run on
         // tap.
         var shortcuts = new (string, Tone, string, string, System.Action)[]
@@ -156,8 +156,8 @@ public sealed class HomeScreen : Screen
                 var t = Text(T(x.Item1), Ty.LabelM, Theme.P.Ink500, 1);
                 return Tap(t, () => Nav.Go(x.Item2), T(x.Item1), null, 8, new Thickness(4));
             }), 14, true);
-        return Col(8, links, Text(T("meta.description"), Ty.BodyS, Theme.P.Muted, 0, TextAlignment.Center),
-            Text("QuameRex " + Version, Ty.BodyS, Theme.P.Ink300, 0, TextAlignment.Center)).Margin(0, 28, 0, 0);
+        return Margin(Col(8, links, Text(T("meta.description"), Ty.BodyS, Theme.P.Muted, 0, TextAlignment.Center),
+            Text("QuameRex " + Version, Ty.BodyS, Theme.P.Ink300, 0, TextAlignment.Center)), 0, 28, 0, 0);
     }
 
     UIElement Hero()
@@ -210,8 +210,8 @@ public sealed class HomeScreen : Screen
                 Width = 40, Height = 40, CornerRadius = new CornerRadius(10), Background = Theme.B(Theme.P.Ink100),
                 Child = Icon("\uE050", 24, Theme.P.Ink500),
             },
-            Kit.W(Col(0, Text(Content.SurahName(L, 1) + " · " + reciter, Ty.TitleS, Theme.P.Text, 1),
-                Muted(T("ui.verse") + " 1 / 7 · " + T("ui.listen"), Ty.BodyS, 1)).Margin(10, 0, 10, 0), 1),
+            Kit.W(Margin(Col(0, Text(Content.SurahName(L, 1) + " · " + reciter, Ty.TitleS, Theme.P.Text, 1),
+                Muted(T("ui.verse") + " 1 / 7 · " + T("ui.listen"), Ty.BodyS, 1)), 10, 0, 10, 0), 1),
             FavoriteButton(lib.FavoriteSurahs.Contains(1), T("ui.save"), () => App.ToggleFavoriteSurah(1)));
         var verse = new RichTextBlock
         {
@@ -320,9 +320,9 @@ public sealed class HomeScreen : Screen
         // a neutral tile.
         var row = Row(0,
             Motion.Flame(IconTile("\uEF55", streak > 0 ? Tone.Amber : Tone.Neutral, 40), streak > 0),
-            Col(0, Text(streak.ToString(), Ty.TitleM), Text(s["play.streakLabel"], Ty.BodyS, Theme.P.Muted, 1)).Margin(8, 0, 10, 0),
+            Margin(Col(0, Text(streak.ToString(), Ty.TitleM), Text(s["play.streakLabel"], Ty.BodyS, Theme.P.Muted, 1)), 8, 0, 10, 0),
             ring,
-            Col(0, Text(Math.Min(today, p.Goal) + "/" + p.Goal, Ty.TitleM), Text(s["play.goalPick"], Ty.BodyS, Theme.P.Muted, 1)).Margin(8, 0, 10, 0),
+            Margin(Col(0, Text(Math.Min(today, p.Goal) + "/" + p.Goal, Ty.TitleM), Text(s["play.goalPick"], Ty.BodyS, Theme.P.Muted, 1)), 8, 0, 10, 0),
             levelBadge,
             Grow(), playBtn);
         // Tapping the strip opens the journey page, while its play button opens the resume surah

@@ -255,7 +255,7 @@ public sealed class MushafScreen(Shell shell, int? requested) : Screen(shell)
             Kit.Chip(T("tajweed.toggle"), Lib.Tajweed, () => Store.UpdateLibrary(l => l with { Tajweed = !l.Tajweed }), "\uE65F"),
             wide ? Kit.Chip(T("ui.single"), !spread, () => Store.UpdateLibrary(l => l with { MushafMode = "single" })) : null,
             wide ? Kit.Chip(T("ui.spread"), spread, () => Store.UpdateLibrary(l => l with { MushafMode = "spread" })) : null,
-            Kit.RoundIcon("\uE037", T("ui.listen"), () => App.PlayVerse(pageSurah, pageAyah), 40, dark: true, enabled: true),
+            Kit.RoundIcon("\uE037", T("ui.listen"), () => App.PlayVerse(pageSurah, pageAyah), 40, filled: true, enabled: true),
         })
         {
             if (item is FrameworkElement element) { element.VerticalAlignment = VerticalAlignment.Center; controls.Children.Add(element); }
@@ -282,7 +282,7 @@ public sealed class MushafScreen(Shell shell, int? requested) : Screen(shell)
         // The share text joins the Arabic, translation, reference and link with newlines, skipping
         // any null or empty piece such as a missing translation.
         var second = Kit.Row(8, Kit.W(Kit.OutlineButton(starred ? T("ui.saved") : T("ui.save"), () => { dialog?.Hide(); App.ToggleSaved(s, a); }, starred ? "\uE866" : "\uE867"), 1), Kit.W(Kit.OutlineButton(T("ui.share"), () => { dialog?.Hide(); Shell.Share(string.Join("\n", new[] { Content.Surah(s).Ayahs[a - 1].Ar, translation, $"— {Content.SurahName(L, s)} {s}:{a}", Content.SurahUrl(L, s, a) }.Where(x => !string.IsNullOrEmpty(x)))); }, "\uE80D"), 1));
-        ScrollViewer content = new() { MaxHeight = 480, Width = 480, Content = Kit.Col(10, Kit.QuranText(Content.Surah(s).Ayahs[a - 1].Ar, 24, alignment: TextAlignment.Center), translation == null ? null : Kit.Text(translation, Ty.BodyM, Theme.P.Muted), action, second) };
+        ScrollViewer content = new() { MaxHeight = 480, Width = 480, Content = Kit.Col(10, Kit.QuranText(Content.Surah(s).Ayahs[a - 1].Ar, 24, align: TextAlignment.Center), translation == null ? null : Kit.Text(translation, Ty.BodyM, Theme.P.Muted), action, second) };
         dialog = Shell.Dialog($"{Content.SurahName(L, s)} · {s}:{a}", content);
         await Shell.ShowDialog(dialog);
     }
@@ -512,7 +512,7 @@ public sealed class MushafScreen(Shell shell, int? requested) : Screen(shell)
                     var (sn, an) = (surah.Number, ayah.I);
                     // Each verse from Content.Quran is listed with its number in ornate brackets.
                     // Tapping it opens the same dialog as tapping a word.
-                    panel.Children.Add(Kit.Tap(Kit.QuranText($"{ayah.Ar} ﴿{ayah.I}﴾", size, alignment: TextAlignment.Justify), () => s.VerseSheet(sn, an), $"{sn}:{an}", padding: new Thickness(4)));
+                    panel.Children.Add(Kit.Tap(Kit.QuranText($"{ayah.Ar} ﴿{ayah.I}﴾", size, align: TextAlignment.Justify), () => s.VerseSheet(sn, an), $"{sn}:{an}", padding: new Thickness(4)));
                 }
             return panel;
         }

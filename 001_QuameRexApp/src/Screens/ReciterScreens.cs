@@ -151,7 +151,7 @@ public sealed class RecitersScreen(Shell shell) : Screen(shell)
                     () => App.ToggleFavoriteReciter(r.Id))),
             () => Nav.Go($"reciter/{r.Id}"),
             padding: new Thickness(14, 12, 4, 12),
-            accessibleName: name);
+            name: name);
     }
 }
 

@@ -34,7 +34,7 @@ public sealed class ReportScreen : Screen
             url = Player.State.Media switch
             {
                 Recitation r => C.SurahUrl(L, r.Number),
-                Ayah a => C.SurahUrl(L, a.Surah, a.Verse),
+                Media.Ayah a => C.SurahUrl(L, a.Surah, a.Verse),
                 _ => "",
             };
         }
@@ -49,7 +49,7 @@ public sealed class ReportScreen : Screen
                 Kit.Field(name, T("ui.name"), v => name = v),
                 Kit.Field(email, "Email", v => email = v),
                 Kit.Field(url, "URL", v => url = v),
-                Kit.Field(message, T("ui.report"), v => { message = v; if (send is not null) send.IsEnabled = v.Trim().Length > 0; }, multiline: true, minHeight: 180),
+                Kit.Field(message, T("ui.report"), v => { message = v; if (send is not null) send.IsEnabled = v.Trim().Length > 0; }, multiline: true, height: 180),
             },
         };
         // Initial state comes from the stored message, so a rebuild keeps it. A message of "  "

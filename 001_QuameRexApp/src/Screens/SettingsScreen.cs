@@ -77,7 +77,7 @@ public sealed class SettingsScreen : Screen
         page.Children.Add(Kit.Card(Kit.Col(0,
             Kit.SectionHead("\uE8E2", Tone.Sky, T("ui.language")),
             Kit.Chips(Languages.Codes.Select(c => Kit.Chip(Languages.Names[c], study.Language == c, () => App.SetLanguage(c))))
-        ), padding: 20));
+        ), padding: new(20)));
 
         // The range is 18 to 44 in steps of 1, and each change is stored rounded with Math.Round's
         // default to-even rule, so 23.6 becomes 24, 23.5 becomes 24 and 22.5 becomes 22.
@@ -98,13 +98,13 @@ public sealed class SettingsScreen : Screen
                 ? Toggle(T("ui.translation"), null!, library.Translation, v => Store.UpdateLibrary(l => l with { Translation = v }))
                 : null,
             Toggle(T("app.keepScreenOn"), T("app.keepScreenOnDetail"), study.KeepScreenOn, v => Store.UpdateStudy(s => s with { KeepScreenOn = v }))
-        ), padding: 20));
+        ), padding: new(20)));
 
         page.Children.Add(Kit.Card(Kit.Col(0,
             Kit.SectionHead("\uE2C0", Tone.Emerald, T("app.downloads")),
             Toggle(T("app.wifiOnly"), T("app.wifiOnlyDetail"), study.WifiOnly, v => Store.UpdateStudy(s => s with { WifiOnly = v })),
             Kit.Margin(Kit.OutlineButton(T("app.manageDownloads"), () => Nav.Open("library/downloads")), 0, 6, 0, 0)
-        ), padding: 20));
+        ), padding: new(20)));
 
         // The Off chip is selected for any negative ReminderHour and stores -1.
         var reminders = new List<UIElement> { Kit.Chip(T("app.off"), study.ReminderHour < 0, () => SetReminder(-1)) };
@@ -117,7 +117,7 @@ public sealed class SettingsScreen : Screen
             Kit.Muted(T("app.reminderDetail"), Ty.BodyS),
             new Border { Height = 8 },
             Kit.Chips(reminders)
-        ), padding: 20));
+        ), padding: new(20)));
 
         var syncSection = Kit.Col(0, Kit.SectionHead("\uE627", Tone.Sky, T("app.sync")),
             Kit.Muted(T("app.syncDetail"), Ty.BodyS),
@@ -153,8 +153,8 @@ public sealed class SettingsScreen : Screen
         // Message is used as a key into S, not shown as raw text.
         if (sync.Message.Length > 0) syncSection.Children.Add(Kit.Margin(Kit.Text(S[sync.Message], Ty.BodyS, Theme.P.Ink500), 0, 8, 0, 0));
         // The account URL is built for the current language.
-        syncSection.Children.Add(Kit.TextButton(T("app.manageAccount"), () => Shell.OpenUrl(Content.Url(study.Language, "/account")), link: true));
-        page.Children.Add(Kit.Card(syncSection, padding: 20));
+        syncSection.Children.Add(Kit.TextButton(T("app.manageAccount"), () => Shell.OpenUrl(Content.Url(study.Language, "/account"))));
+        page.Children.Add(Kit.Card(syncSection, padding: new(20)));
 
         // Clearing data also waits for confirmation, and App.ClearAll runs only on true.
         var data = Kit.Col(0,
@@ -164,13 +164,13 @@ public sealed class SettingsScreen : Screen
                 Kit.W(Kit.OutlineButton(T("app.exportBackup"), () => Export(), "\uE2C4"), 1),
                 Kit.W(Kit.OutlineButton(T("app.importBackup"), () => Import(), "\uE2C6"), 1)), 0, 8, 0, 0),
             Kit.TextButton(T("ui.clearData"), async () => { if (await Overlays.Confirm(Shell, T("ui.clearData"), T("app.clearText"), T("ui.reset"))) App.ClearAll(); }, Kit.ErrorColor));
-        page.Children.Add(Kit.Card(data, padding: 20));
+        page.Children.Add(Kit.Card(data, padding: new(20)));
 
         page.Children.Add(Kit.Card(Kit.Col(0,
             Kit.SectionHead("\uE312", Tone.Rose, T("win.shortcuts")),
             Kit.Muted(T("win.mediaKeys"), Ty.BodyS),
             Kit.Margin(Kit.Muted(T("win.shortcutsText"), Ty.BodyS), 0, 6, 0, 0)
-        ), padding: 20));
+        ), padding: new(20)));
 
         // Each tuple becomes a tappable row with an icon tile, a label that fills the width and a
         // trailing chevron, and tapping it calls Nav.Go with the row's route.
@@ -182,7 +182,7 @@ public sealed class SettingsScreen : Screen
             ("\uE153", T("ui.report"), "report")
         })
         {
-            legal.Children.Add(Kit.Tap(Kit.Row(12, Kit.IconTile(icon, Tone.Slate, d: 34), Kit.W(Kit.Text(label, Ty.BodyL), 1), Kit.Icon("\uE315", 24, Theme.P.Ink300)),
+            legal.Children.Add(Kit.Tap(Kit.Row(12, Kit.IconTile(icon, Tone.Slate, size: 34), Kit.W(Kit.Text(label, Ty.BodyL), 1), Kit.Icon("\uE315", 24, Theme.P.Ink300)),
                 () => Nav.Go(route), label, padding: new Thickness(16, 10, 16, 10)));
         }
         page.Children.Add(Kit.Card(legal, padding: new Thickness(0, 6, 0, 6)));
@@ -235,7 +235,7 @@ public sealed class SettingsScreen : Screen
             await FileIO.WriteTextAsync(file, App.ExportBackup());
             Shell.Notify(T("app.backupExported"));
         }
-        catch (Exception ex) { App.Log(ex); Shell.Notify(T("app.error")); }
+        catch (Exception ex) { QuameRex.App.App.Log(ex); Shell.Notify(T("app.error")); }
     }
 
     /// <summary>
@@ -260,6 +260,6 @@ public sealed class SettingsScreen : Screen
             if (await Overlays.Confirm(Shell, T("app.replaceTitle"), T("app.importText"), T("app.importBackup")))
                 App.ImportBackup(text);
         }
-        catch (Exception ex) { App.Log(ex); Shell.Notify(T("app.backupInvalid")); }
+        catch (Exception ex) { QuameRex.App.App.Log(ex); Shell.Notify(T("app.backupInvalid")); }
     }
 }

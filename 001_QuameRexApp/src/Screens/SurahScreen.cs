@@ -658,8 +658,8 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
     {
         // In the on state the icon is tinted and the button gets a filled background and border,
         // and accessibility reports it as selected.
-        var b = Kit.RoundIcon(icon, description, onClick, 40, foreground: on ? P.Ink500 : P.Muted);
-        Kit.Paint(b, on ? P.Ink100 : Microsoft.UI.Colors.Transparent, on ? P.Ink300 : P.Line, hover: P.Ink50, press: P.Ink100, icon: P.Ink300);
+        var b = Kit.RoundIcon(icon, description, onClick, 40, tint: on ? P.Ink500 : P.Muted);
+        Kit.Paint(b, on ? P.Ink100 : Microsoft.UI.Colors.Transparent, on ? P.Ink300 : P.Line, hover: P.Ink50, pressed: P.Ink100, hoverBorder: P.Ink300);
         AutomationProperties.SetItemStatus(b, on ? "selected" : "");
         return b;
     }
@@ -730,17 +730,17 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
         var phase = current == null ? "" : state.Phase switch
         {
             Phase.Paused => T("hifdh.pauseRepeat"),
-            Phase.Starting => T("hifdh.loadingAudio"),
-            Phase.Failed => T("ui.audioError"),
-            Phase.Finished => T("hifdh.complete"),
+            Phase.Buffering => T("hifdh.loadingAudio"),
+            Phase.Error => T("ui.audioError"),
+            Phase.Complete => T("hifdh.complete"),
             _ => "",
         };
         if (phase.Length > 0)
         {
             var (tone, icon) = state.Phase switch
             {
-                Phase.Failed => (Tone.Rose, "\uE001"),
-                Phase.Finished => (Tone.Amber, "\uEA65"),
+                Phase.Error => (Tone.Rose, "\uE001"),
+                Phase.Complete => (Tone.Amber, "\uEA65"),
                 Phase.Paused => (Tone.Violet, "\uE91F"),
                 _ => (Tone.Sky, "\uE88B"),
             };
@@ -756,7 +756,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
         var playing = Running;
         // The ring shows the playing verse's fraction, or 0 when this surah is not loaded.
         playRing = new Ring(current != null ? Player.Fraction : 0, 62, 4, null, S["hifdh.verseProgress"]);
-        var playButton = Kit.RoundIcon(playing ? "\uE034" : "\uE037", T(playing ? "ui.pause" : "ui.play"), Toggle, 52, flat: true);
+        var playButton = Kit.RoundIcon(playing ? "\uE034" : "\uE037", T(playing ? "ui.pause" : "ui.play"), Toggle, 52);
         playButton.HorizontalAlignment = HorizontalAlignment.Center;
         playButton.VerticalAlignment = VerticalAlignment.Center;
         var playArea = new Grid();

@@ -300,7 +300,7 @@ public static class Kit
                 Weight wt => new ColumnDefinition { Width = new GridLength(wt.Value, GridUnitType.Star) },
                 _ => new ColumnDefinition { Width = GridLength.Auto },
             });
-            Grid.SetColumn(c, i++);
+            Grid.SetColumn((FrameworkElement)c, i++);
             // Centres a child vertically only when no local VerticalAlignment exists. This means
             // Top or Bottom applied before Row is kept. A value that comes only from a style does
             // not count as local.
@@ -505,7 +505,7 @@ public static class Kit
     }
 
     /// <summary>Keeps a [Border] or a [Control] fully rounded at any height.</summary>
-    public static T Capsule<T>(T b) where T : FrameworkElement
+    public static T Capsule<T>(this T b) where T : FrameworkElement
     {
         // On every SizeChanged the radius becomes half the new height, e.g. a 44 px high element
         // gets 22. Until the first layout, the element keeps the radius it already had. Only a

@@ -50,15 +50,15 @@ public sealed class MiniPlayer
 		var text = Kit.Col(2, Kit.Text(title, Ty.TitleS, Theme.P.Text), Kit.Text(status, Ty.BodyS, state.Phase == Phase.Error ? Kit.ErrorColor : Theme.P.Muted));
 
 		// Tapping the now-playing part opens the player; the controls beside it have their own taps.
-		var nowPlaying = Kit.Tap(Kit.Row(12, swatch, Kit.W(text)), App.Player.OpenPlayer, title,
+		var nowPlaying = Kit.Tap(Kit.Row(12, swatch, Kit.W(text)), shell.OpenPlayer, title,
 			padding: new Thickness(14, 6, 6, 6));
 
 		var row = Kit.Row(0,
 			Kit.W(nowPlaying),
-			Kit.IconButton(Ic.SkipPrevious, s["ui.previous"], App.Player.Previous, hit: 44),
-			Kit.PlayButton(state.Running, state.Phase == Phase.Buffering, hit: 44, App.Player.Toggle, s[state.Running ? "ui.pause" : "ui.play"]),
-			Kit.IconButton(Ic.SkipNext, s["ui.next"], App.Player.Next, hit: 44),
-			Kit.Margin(Kit.IconButton(Ic.Close, s["a11y.close"], App.Player.Stop, Theme.P.Muted, hit: 44), right: 4));
+			Kit.IconButton(Ic.SkipPrevious, s["ui.previous"], App.Player.Previous, box: 44),
+			Kit.PlayButton(state.Running, state.Phase == Phase.Buffering, 44, App.Player.Toggle, s[state.Running ? "ui.pause" : "ui.play"]),
+			Kit.IconButton(Ic.SkipNext, s["ui.next"], App.Player.Next, box: 44),
+			Kit.Margin(Kit.IconButton(Ic.Close, s["a11y.close"], App.Player.Stop, Theme.P.Muted, box: 44), 0, 0, 4, 0));
 
 		var bar = new StackPanel
 		{

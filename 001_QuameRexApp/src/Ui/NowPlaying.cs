@@ -23,10 +23,10 @@ public static class NowPlaying
 
     public static string Status(PlayerState state, Strings s, string fallback) => state.Phase switch
     {
-        Phase.RepeatPause => s["hifdh.pauseRepeat"],
-        Phase.Loading => s["hifdh.loadingAudio"],
+        Phase.Gap => s["hifdh.pauseRepeat"],
+        Phase.Buffering => s["hifdh.loadingAudio"],
         Phase.Error => s["ui.audioError"],
-        Phase.Ended => s["hifdh.complete"],
+        Phase.Complete => s["hifdh.complete"],
         _ => fallback
     };
 }

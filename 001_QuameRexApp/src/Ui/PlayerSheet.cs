@@ -158,8 +158,8 @@ public sealed class PlayerSheet
             Background = Theme.Gradient(Theme.P.Ink700,
                    Theme.P.Dark ? Windows.UI.Color.FromArgb(255, 6, 18, 14) : Theme.P.Ink900, 45),
         });
-        column.Children.Add(Kit.Margin(Kit.Text(title, Ty.HeadingS, alignment: TextAlignment.Center), 0, 16, 0, 0));
-        column.Children.Add(Kit.Text(meta, Ty.BodyM, Theme.P.Muted, alignment: TextAlignment.Center));
+        column.Children.Add(Kit.Margin(Kit.Text(title, Ty.HeadingS, align: TextAlignment.Center), 0, 16, 0, 0));
+        column.Children.Add(Kit.Text(meta, Ty.BodyM, Theme.P.Muted, align: TextAlignment.Center));
         // The range line needs both an ayah range and a plan; a plan alone shows nothing.
         if (state.Ayah is { } range && state.Plan is not null)
         {
@@ -167,10 +167,10 @@ public sealed class PlayerSheet
             // cycle 2 of 5 reads " · A–B 2/5", and cycle 2 of 0 reads "2/∞".
             var count = (state.Plan.Practice ? $" · A–B {state.Cycle}/{(state.Plan.Cycles != 0 ? state.Plan.Cycles.ToString() : "∞")}" : "");
             column.Children.Add(Kit.Text($"{s["hifdh.range"]} {state.Plan.Start}–{state.Plan.End}{count}",
-                Ty.LabelM, Theme.P.Ink500, alignment: TextAlignment.Center));
+                Ty.LabelM, Theme.P.Ink500, align: TextAlignment.Center));
         }
-        if (state.Phase == Phase.Pausing) column.Children.Add(Kit.Text(s["hifdh.pauseRepeat"], Ty.LabelM, Theme.P.Gold600, alignment: TextAlignment.Center));
-        if (state.Phase == Phase.Failed) column.Children.Add(Kit.Text(s["ui.audioError"], Ty.LabelM, Kit.ErrorColor, alignment: TextAlignment.Center));
+        if (state.Phase == Phase.Gap) column.Children.Add(Kit.Text(s["hifdh.pauseRepeat"], Ty.LabelM, Theme.P.Gold600, align: TextAlignment.Center));
+        if (state.Phase == Phase.Error) column.Children.Add(Kit.Text(s["ui.audioError"], Ty.LabelM, Kit.ErrorColor, align: TextAlignment.Center));
 
         // A station has no seek bar and no times; an 18-high spacer keeps the gap above the
         // transport.
@@ -208,19 +208,19 @@ public sealed class PlayerSheet
         var controls = new List<UIElement?>
         {
             media is Media.Recitation
-                ? Kit.IconButton("\uE043", s["app.shuffle"], Player.ToggleShuffle, state.Shuffle ? Theme.P.Ink500 : Theme.P.Ink300, 24, size: 44)
+                ? Kit.IconButton("\uE043", s["app.shuffle"], Player.ToggleShuffle, state.Shuffle ? Theme.P.Ink500 : Theme.P.Ink300, 24, box: 44)
                 : null,
-            Kit.IconButton("\uE045", s["ui.previous"], Player.Previous, Theme.P.Text, 30, size: 52),
+            Kit.IconButton("\uE045", s["ui.previous"], Player.Previous, Theme.P.Text, 30, box: 52),
             media is not Media.Station
-                ? Kit.IconButton("\uE059", "-10 s", () => Player.SeekBy(-10000), Theme.P.Text, 24, size: 44)
+                ? Kit.IconButton("\uE059", "-10 s", () => Player.SeekBy(-10000), Theme.P.Text, 24, box: 44)
                 : null,
-            Kit.PlayButton(state.Running, state.Phase == Phase.Preparing, 68, Player.Toggle,
+            Kit.PlayButton(state.Running, state.Phase == Phase.Buffering, 68, Player.Toggle,
                            s[state.Running ? "ui.pause" : "ui.play"]),
             media is not Media.Station
-                ? Kit.IconButton("\uE056", "+10 s", () => Player.SeekBy(10000), Theme.P.Text, 24, size: 44)
+                ? Kit.IconButton("\uE056", "+10 s", () => Player.SeekBy(10000), Theme.P.Text, 24, box: 44)
                 : null,
-            Kit.IconButton("\uE044", s["ui.next"], Player.Next, Theme.P.Text, 30, size: 52),
-            media is Media.Recitation ? Kit.IconButton(state.Repeat == RepeatMode.One ? "\uE041" : "\uE040", s["ui.repeat"], Player.CycleRepeat, state.Repeat == RepeatMode.Off ? Theme.P.Ink300 : Theme.P.Ink500, 24, size: 44) : null,
+            Kit.IconButton("\uE044", s["ui.next"], Player.Next, Theme.P.Text, 30, box: 52),
+            media is Media.Recitation ? Kit.IconButton(state.Repeat == RepeatMode.One ? "\uE041" : "\uE040", s["ui.repeat"], Player.CycleRepeat, state.Repeat == RepeatMode.Off ? Theme.P.Ink300 : Theme.P.Ink500, 24, box: 44) : null,
         };
         var transport = new Grid { Margin = new Thickness(0, 8, 0, 8) };
         // Null entries drop out, so a station shows 3 controls, an ayah 5 and a recitation 7.
@@ -279,7 +279,7 @@ public sealed class PlayerSheet
                     // on it rather than at the top of the surah.
                     Media.Ayah a => Content.SurahUrl(locale, a.Surah, a.Verse),
                     _ => Content.Url(locale, "/radio"),
-                }), title), Theme.P.Text, 24, size: 44));
+                }), title), Theme.P.Text, 24, box: 44));
         column.Children.Add(Kit.Margin(Kit.Row(8, actions), 0, 16, 0, 8));
         if (media is Media.Recitation or Media.Ayah)
         {

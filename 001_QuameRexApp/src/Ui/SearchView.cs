@@ -35,7 +35,7 @@ namespace QuameRex.App.Ui
             var (field, input) = Kit.SearchField("", Update, S["ui.searchPlaceholder"],
                 () => { var first = SearchIndex.Find(box!.Text, s.Model.Locale).FirstOrDefault(); if (first != null) onOpen(first.Route); });
             box = input;
-            var bar = Kit.Row(4, Kit.IconButton("\uE5C4", S["a11y.close"], onClose, Theme.P.Text, 24, size: 44), Kit.W(field));
+            var bar = Kit.Row(4, Kit.IconButton("\uE5C4", S["a11y.close"], onClose, Theme.P.Text, 24, box: 44), Kit.W(field));
             bar.Margin = new Thickness(8);
             var scroll = new ScrollViewer { Content = Kit.Margin(results, 12, 0, 12, 24), HorizontalScrollMode = ScrollMode.Disabled };
             var grid = new Grid { MaxWidth = 760 };
@@ -79,7 +79,7 @@ namespace QuameRex.App.Ui
                 // Detail or Arabic leaves that slot empty.
                 var row = Kit.Row(8, Kit.W(Kit.Col(0, Kit.Text(h.Label, Ty.TitleS, Theme.P.Text, 1), h.Detail is null ? null : Kit.Muted(h.Detail, Ty.BodyS, 1))),
                     h.Arabic is null ? null : Kit.Arabic(h.Arabic, h.Group == "reciters" ? 15 : 20, null));
-                results.Children.Add(Kit.Tap(row, () => onOpen(route), h.Label, margin: new(12, 11, 12, 11)));
+                results.Children.Add(Kit.Tap(row, () => onOpen(route), h.Label, padding: new(12, 11, 12, 11)));
             }
         }
     }

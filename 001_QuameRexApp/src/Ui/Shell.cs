@@ -544,7 +544,7 @@ public sealed class Shell : Window
         {
             Width = 40, Height = 40, CornerRadius = new(12), Background = Theme.B(Theme.P.Ink700),
             Child = Kit.LogoMark(26, Kit.White),
-        }, () => Nav.SwitchTab("home"), S["ui.home"], cornerRadius: 12);
+        }, () => Nav.SwitchTab("home"), S["ui.home"], radius: 12);
         home.HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Center;
         home.Margin = new(0, 12, 0, 8);
         var column = new StackPanel { Spacing = 8, VerticalAlignment = VerticalAlignment.Center };
@@ -677,7 +677,7 @@ public sealed class Shell : Window
         if (!Nav.IsRoot)
         {
             cells.Add((Kit.Margin(Kit.IconButton("\uE5C4", S["app.back"], () => Nav.Back(),
-                Theme.P.Text, 24, naturalPadding: false), 4, 0, 0, 0), GridLength.Auto));
+                Theme.P.Text, 24), 4, 0, 0, 0), GridLength.Auto));
         }
         // The small logo appears only at a root in narrow layout, when the rail and its logo are
         // hidden.
@@ -691,7 +691,7 @@ public sealed class Shell : Window
                 : null,
             Kit.Text("QuameRex", Ty.TitleL, Theme.P.Text, maxLines: 1));
         var brand = Kit.Tap(title, () => Nav.SwitchTab("home"), S["ui.home"],
-            cornerRadius: 12, padding: new(8, 6, 10, 6));
+            radius: 12, padding: new(8, 6, 10, 6));
         // The back chip is hidden at root; let the logo lead with a small inset.
         brand.Margin = new(Nav.IsRoot ? 8 : 0, 0, 0, 0);
         brand.HorizontalAlignment = HorizontalAlignment.Left;
@@ -704,7 +704,7 @@ public sealed class Shell : Window
         // Trailing cells are the streak chip (which may be absent), search and the more menu.
         var trailing = Kit.Row(0,
             StreakChip(),
-            Kit.IconButton("\uE8B6", S["ui.search"], OpenSearch, Theme.P.Text, 24, naturalPadding: false),
+            Kit.IconButton("\uE8B6", S["ui.search"], OpenSearch, Theme.P.Text, 24),
             MoreMenu());
         cells.Add((trailing, GridLength.Auto));
         if (!Kit.Rtl)
@@ -789,7 +789,7 @@ public sealed class Shell : Window
         flyout.Items.Add(Item("ui.privacy", "\uEA17", () => Nav.Go("page/privacy")));
         flyout.Items.Add(Item("ui.report", "\uE8B2", () => Nav.Go("report")));
         // The click action is empty because the attached Flyout opens on click by itself.
-        var button = Kit.IconButton("\uE5D4", S["a11y.menu"], () => { }, Theme.P.Text, 24, naturalPadding: false);
+        var button = Kit.IconButton("\uE5D4", S["a11y.menu"], () => { }, Theme.P.Text, 24);
         button.Flyout = flyout;
         button.Margin = new(0, 0, 4, 0);
         return button;
