@@ -98,7 +98,7 @@ namespace QuameRex.App.Ui
             List<string> parts;
             if (uri.Scheme == "quamerex")
                 parts = [uri.Host, .. uri.AbsolutePath.Split('/', StringSplitOptions.RemoveEmptyEntries)];
-            else if (uri.Scheme == "https" && uri.Host.Replace("www.", "") == "listening-portal.example")
+            else if (uri.Scheme == "https" && uri.Host.Replace("www.", "") == new Uri(Content.Site).Host)
                 parts = [.. uri.AbsolutePath.Split('/', StringSplitOptions.RemoveEmptyEntries)];
             else
                 return null;
