@@ -40,6 +40,24 @@ public class ReadingTests
     }
 
     [Fact]
+    public void HifdhPlanStartsAtSavedVerseAndRepeatsAsSet()
+    {
+        var rig = new Rig();
+        rig.Model.UpdateSession(1, h => h with { Start = 2, End = 4, Ayah = 3, Repeat = 2, Pause = 1 });
+        rig.Model.Begin(1);
+        var verses = new List<int> { rig.Model.Player.State.Ayah!.Verse };
+        for (int i = 0; i < 3; i++)
+        {
+            rig.Output.End();
+            Assert.Equal(Phase.Gap, rig.Model.Player.State.Phase);
+            rig.Scheduler.RunAll();
+            verses.Add(rig.Model.Player.State.Ayah!.Verse);
+        }
+        Assert.Equal([3, 3, 4, 4], verses);
+        Assert.Equal(Content.VerseAudioUrl(rig.Model.Session(1).Reciter, 1, 4), rig.Output.Source);
+    }
+
+    [Fact]
     public void RadioPlaysFromItsUrl()
     {
         var rig = new Rig();
