@@ -66,6 +66,22 @@ public class ReadingTests
     }
 
     [Fact]
+    public async Task DownloadEndsDoneAndPlaysLocallyOrFails()
+    {
+        var rig = new Rig(r => r.RequestUri!.AbsolutePath.EndsWith("/001.mp3")
+            ? Handler.Bytes([1, 2, 3]) : new HttpResponseMessage(System.Net.HttpStatusCode.InternalServerError));
+        var good = MediaCatalog.Track(new Media.Recitation(54, 102, 1), "en")!;
+        var bad = MediaCatalog.Track(new Media.Recitation(54, 102, 2), "en")!;
+        rig.Model.Download([good, bad]);
+        for (int i = 0; i < 100 && rig.Model.Downloads.Entries().Any(e => e.Status is DownloadStatus.Waiting or DownloadStatus.Running); i++)
+            await Task.Delay(50);
+        Assert.Equal(DownloadStatus.Done, rig.Model.Downloads.Entry(good)!.Status);
+        Assert.Equal(DownloadStatus.Failed, rig.Model.Downloads.Entry(bad)!.Status);
+        rig.Model.PlaySurah(54, 102, 1);
+        Assert.Equal(rig.Model.Downloads.LocalFile(good), rig.Output.Source);
+    }
+
+    [Fact]
     public void ListeningRecordsProgressAndCelebrates()
     {
         var rig = new Rig();
