@@ -82,6 +82,31 @@ public class ReadingTests
     }
 
     [Fact]
+    public async Task MushafPageLoadsThroughQuranCom()
+    {
+        var dir = Fixture.NewFolder();
+        string? asked = null;
+        var verses = Enumerable.Range(1, 7).Select(a => $$"""
+            {"verse_key":"1:{{a}}","words":[
+              {"char_type_name":"word","text_qpc_hafs":"ٱلْحَمْدُ","text_uthmani_tajweed":"ٱلْحَمْدُ","code_v2":"w{{a}}","page_number":1,"line_number":{{a + 1}}},
+              {"char_type_name":"end","text_qpc_hafs":"{{a}}","text_uthmani_tajweed":"{{a}}","code_v2":"e{{a}}","page_number":1,"line_number":{{a + 1}} }]}
+            """);
+        var body = $$"""{"verses":[{{string.Join(",", verses)}}],"pagination":{"total_pages":1} }""";
+        QuranCom.Init(Path.Combine(dir, "cache", "quran-com"), new HttpClient(new Handler(r =>
+        {
+            asked = r.RequestUri!.ToString();
+            return new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent(body) };
+        })));
+        var page = await QuranCom.Page(1);
+        Assert.Contains("/verses/by_page/1?", asked);
+        Assert.Equal([1], page.Chapters);
+        Assert.Equal(new MushafLine.Title(1), page.Lines[0]);
+        var text = page.Lines.OfType<MushafLine.TextLine>().Where(l => l.Parts.Count > 0).ToList();
+        Assert.Equal(7, text.Count);
+        Assert.IsType<MushafLine.End>(text[6].Parts[1]);
+    }
+
+    [Fact]
     public void ListeningRecordsProgressAndCelebrates()
     {
         var rig = new Rig();
