@@ -15,7 +15,8 @@ public class ReadingTests
         Assert.NotEmpty(Content.Translation("fr", 112, 1)!);
         Assert.NotEmpty(Content.Transliteration(1, 1));
         Assert.Equal("Pause", Strings.Of("fr")["ui.pause"]);
-        Assert.Equal(Strings.Of("en")["ui.bookmarks"], Strings.Of("fr")["ui.bookmarks"]);
+        Assert.Equal(Strings.Of("en")["ui.bookmarks"], Strings.Of("tr")["ui.bookmarks"]);
+        Assert.Equal(Content.Translation("en", 112, 1), Content.Translation("tr", 112, 1));
     }
 
     [Fact]
