@@ -17,6 +17,27 @@ public class ReadingTests
         Assert.Equal("Pause", Strings.Of("fr")["ui.pause"]);
         Assert.Equal(Strings.Of("en")["ui.bookmarks"], Strings.Of("tr")["ui.bookmarks"]);
         Assert.Equal(Content.Translation("en", 112, 1), Content.Translation("tr", 112, 1));
+        string[] rules = ["ham_wasl", "laam_shamsiyah", "slnt", "madda_normal", "madda_permissible",
+            "madda_obligatory", "madda_obligatory_monfasel", "madda_necessary", "ghunnah", "ikhafa", "ikhafa_shafawi",
+            "idgham_ghunnah", "idgham_wo_ghunnah", "idgham_shafawi", "iqlab", "qalaqah", "tafkhim",
+            "idgham_mutajanisayn", "idgham_mutaqaribayn"];
+        foreach (var key in rules.Select(r => "tajweed.rules." + r).Append("a11y.close"))
+            foreach (var locale in new[] { "en", "fr" })
+                Assert.NotEqual(key, Strings.Of(locale)[key]);
+    }
+
+    [Fact]
+    public void LearnArticleAndStaticPagesReadInFrenchAndFallBackToEnglish()
+    {
+        Assert.Equal("Bien écouter", Content.Article("fr", "listening-well")!.Title);
+        Assert.Same(Content.Article("en", "listening-well"), Content.Article("tr", "listening-well"));
+        foreach (var kind in new[] { "about", "sources", "contact", "privacy", "app-privacy" })
+        {
+            var en = Content.StaticPage("en", kind)!;
+            Assert.NotEqual(string.Concat(en.Blocks.Select(b => b.Text)),
+                string.Concat(Content.StaticPage("fr", kind)!.Blocks.Select(b => b.Text)));
+            Assert.Same(en, Content.StaticPage("tr", kind));
+        }
     }
 
     [Fact]
