@@ -451,7 +451,8 @@ public sealed class AppModel
             if (!quiet) SyncMessage("app.synced");
         }
         catch (Exception e) when (e is not OperationCanceledException) { if (!quiet) SyncMessage(MobileSync.MessageKey(e)); }
-        finally { SetSync(Sync with { Busy = false, Email = Cloud.Connected ? Cloud.Email : "" }); }
+        // A quiet sync never set Busy, so it leaves a pairing or sync started meanwhile shown busy.
+        finally { SetSync(Sync with { Busy = quiet && Sync.Busy, Email = Cloud.Connected ? Cloud.Email : "" }); }
     }
 
     public async Task Disconnect()

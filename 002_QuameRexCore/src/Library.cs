@@ -81,7 +81,7 @@ public sealed record Library
         return this with
         {
             Surah = Math.Clamp(Surah, 1, 114),
-            Ayah = Math.Max(Ayah, 1),
+            Ayah = Math.Clamp(Ayah, 1, counts[Math.Clamp(Surah, 1, 114) - 1]),
             AyahReciter = Content.VerseReciters.Any(r => r.Id == AyahReciter)
                 ? AyahReciter
                 : Content.VerseReciters[0].Id,

@@ -154,6 +154,8 @@ public sealed class PlayerEngine
         currentId = queue[index];
         ended = false;
         error = false;
+        // A loaded verse means a completed plan is being listened to again.
+        if (phase == "complete") phase = "";
         // Each newly loaded track gets its own single fallback retry.
         radioFallbackUsed = false;
         playWhenReady = play;

@@ -103,9 +103,15 @@ public static partial class QcfFonts
         byte[] bytes = await Original(page, token);
         // One file per page and palette, e.g. p12.4.ttf.
         string variant = System.IO.Path.Combine(dir, $"p{page}.{palette}.ttf");
-        // Same size as a previous derivation means nothing changed upstream.
-        if (!File.Exists(variant) || new FileInfo(variant).Length != bytes.Length)
-            await Save(variant, WithPalette(bytes, palette), token);
+        // Same size as a previous derivation means nothing changed upstream. The gate keeps two
+        // first requests for the same variant from writing one part file at once.
+        await DownloadGate.WaitAsync(token);
+        try
+        {
+            if (!File.Exists(variant) || new FileInfo(variant).Length != bytes.Length)
+                await Save(variant, WithPalette(bytes, palette), token);
+        }
+        finally { DownloadGate.Release(); }
 
         // Example fallback name for page 7: QCF4007_COLOR.
         QcfFont made = new(page, palette, variant, FamilyName(bytes) ?? $"QCF4{page:000}_COLOR");

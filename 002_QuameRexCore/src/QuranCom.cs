@@ -79,6 +79,14 @@ public static partial class QuranCom {
 			}
 		throw last ?? new HttpRequestException("Quran.com unavailable");
 	}
+	/// <summary>
+	/// Deletes the disk copies of every page url can name (All accepts at most three), so an answer
+	/// that failed validation is fetched again on the next call.
+	/// </summary>
+	static void Forget(Func<int, string> url) {
+		for (var page = 1; page <= 3; page++)
+			if (CacheFile(url(page)) is { } file) try { File.Delete(file); } catch (IOException) { }
+	}
 	static Paged Parse(string text) => JsonSerializer.Deserialize<Paged>(text) ?? throw new JsonException("empty");
 	/// <summary>
 	/// url maps a 1-based page number to a request URL; requests continue while the current page is
@@ -113,36 +121,44 @@ public static partial class QuranCom {
 		// both fetch, and the later write wins.
 		await Gate.WaitAsync(token); try { if (SurahCache.TryGetValue(n, out var cached)) return cached; } finally { Gate.Release(); }
 		var count = Content.Count(n);
-		var verses = await All(page => $"{Api}/verses/by_chapter/{n}?words=true&word_fields=text_qpc_hafs,text_uthmani_tajweed,page_number,line_number&page={page}&per_page=200", token);
-		// The verse count must equal the count Content.Count gives for this surah.
-		if (verses.Count != count) throw new InvalidDataException("count");
-		var result = verses.Select((v, index) => {
-			// Keys must run n:1, n:2 and so on in order, and every verse needs words.
-			if (v.Key != $"{n}:{index + 1}" || v.Words is not { Count: > 0 }) throw new InvalidDataException("verse");
-			Check(v.Words);
-			// Verse-end markers are dropped, leaving only "word" entries per verse.
-			return (IReadOnlyList<QuranWord>)v.Words.Where(w => w.Type == "word").Select(ToWord).ToList();
-		}).ToList();
+		string Url(int page) => $"{Api}/verses/by_chapter/{n}?words=true&word_fields=text_qpc_hafs,text_uthmani_tajweed,page_number,line_number&page={page}&per_page=200";
+		List<IReadOnlyList<QuranWord>> result;
+		try {
+			var verses = await All(Url, token);
+			// The verse count must equal the count Content.Count gives for this surah.
+			if (verses.Count != count) throw new InvalidDataException("count");
+			result = verses.Select((v, index) => {
+				// Keys must run n:1, n:2 and so on in order, and every verse needs words.
+				if (v.Key != $"{n}:{index + 1}" || v.Words is not { Count: > 0 }) throw new InvalidDataException("verse");
+				Check(v.Words);
+				// Verse-end markers are dropped, leaving only "word" entries per verse.
+				return (IReadOnlyList<QuranWord>)v.Words.Where(w => w.Type == "word").Select(ToWord).ToList();
+			}).ToList();
+		} catch (InvalidDataException) { Forget(Url); throw; }
 		await Gate.WaitAsync(token); try { SurahCache[n] = result; } finally { Gate.Release(); }
 		return result;
 	}
 	[GeneratedRegex(@"^(\d{1,3}):(\d{1,3})$")] private static partial Regex VerseKey();
 	public static async Task<MushafPage> Page(int n, CancellationToken token = default) {
 		await Gate.WaitAsync(token); try { if (PageCache.TryGetValue(n, out var cached)) return cached; } finally { Gate.Release(); }
-		var verses = await All(page => $"{Qdc}/verses/by_page/{n}?mushaf={Mushaf}&words=true&word_fields=text_qpc_hafs,text_uthmani_tajweed,code_v2,line_number,page_number&page={page}&per_page=50", token);
-		if (verses.Count == 0) throw new InvalidDataException("empty");
-		var last = 0;
-		foreach (var v in verses) {
-			var match = VerseKey().Match(v.Key ?? "");
-			if (!match.Success) throw new InvalidDataException("key");
-			var surah = int.Parse(match.Groups[1].Value); var ayah = int.Parse(match.Groups[2].Value);
-			// surah * 1000 + ayah orders keys because ayah has at most three digits: 2:286 gives
-			// 2286 and 3:1 gives 3001, so keys may repeat or rise but never fall.
-			if (surah is < 1 or > 114 || ayah < 1 || ayah > Content.Count(surah) || surah * 1000 + ayah < last) throw new InvalidDataException("order");
-			last = surah * 1000 + ayah;
-			Check(v.Words ?? throw new InvalidDataException("words"));
-			if (v.Words.Any(w => string.IsNullOrEmpty(w.Code))) throw new InvalidDataException("code");
-		}
+		string Url(int page) => $"{Qdc}/verses/by_page/{n}?mushaf={Mushaf}&words=true&word_fields=text_qpc_hafs,text_uthmani_tajweed,code_v2,line_number,page_number&page={page}&per_page=50";
+		List<Verse> verses;
+		try {
+			verses = await All(Url, token);
+			if (verses.Count == 0) throw new InvalidDataException("empty");
+			var last = 0;
+			foreach (var v in verses) {
+				var match = VerseKey().Match(v.Key ?? "");
+				if (!match.Success) throw new InvalidDataException("key");
+				var surah = int.Parse(match.Groups[1].Value); var ayah = int.Parse(match.Groups[2].Value);
+				// surah * 1000 + ayah orders keys because ayah has at most three digits: 2:286 gives
+				// 2286 and 3:1 gives 3001, so keys may repeat or rise but never fall.
+				if (surah is < 1 or > 114 || ayah < 1 || ayah > Content.Count(surah) || surah * 1000 + ayah < last) throw new InvalidDataException("order");
+				last = surah * 1000 + ayah;
+				Check(v.Words ?? throw new InvalidDataException("words"));
+				if (v.Words.Any(w => string.IsNullOrEmpty(w.Code))) throw new InvalidDataException("code");
+			}
+		} catch (InvalidDataException) { Forget(Url); throw; }
 		var layout = Build(n, verses);
 		await Gate.WaitAsync(token);
 		try {
@@ -168,7 +184,8 @@ public static partial class QuranCom {
 			var words = v.Words!.Where(w => w.Page == page).ToList();
 			if (words.Count == 0) continue;
 			var start = words.FirstOrDefault(w => w.Type == "word");
-			if (ayah == 1 && start is not null) {
+			// Headings go only where the surah begins, not above the tail of its first verse.
+			if (ayah == 1 && start is not null && v.Words![0].Page == page) {
 				var bismillah = surah is not (1 or 9);
 				headings[start.Line - (bismillah ? 2 : 1)] = new MushafLine.Title(surah);
 				if (bismillah) headings[start.Line - 1] = new MushafLine.BismillahLine();

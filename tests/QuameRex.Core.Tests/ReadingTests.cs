@@ -77,6 +77,14 @@ public class ReadingTests
         }
         Assert.Equal([3, 3, 4, 4], verses);
         Assert.Equal(Content.VerseAudioUrl(rig.Model.Session(1).Reciter, 1, 4), rig.Output.Source);
+        rig.Output.End();
+        Assert.Equal(Phase.Complete, rig.Model.Player.State.Phase);
+        // Stepping back after the plan completed plays that verse, and a pause then resumes it.
+        rig.Model.Player.Previous();
+        Assert.Equal(Phase.Playing, rig.Model.Player.State.Phase);
+        rig.Model.Player.Toggle();
+        rig.Model.Player.Toggle();
+        Assert.Equal((4, Phase.Playing), (rig.Model.Player.State.Ayah!.Verse, rig.Model.Player.State.Phase));
     }
 
     [Fact]
@@ -114,11 +122,14 @@ public class ReadingTests
               {"char_type_name":"end","text_qpc_hafs":"{{a}}","text_uthmani_tajweed":"{{a}}","code_v2":"e{{a}}","page_number":1,"line_number":{{a + 1}} }]}
             """);
         var body = $$"""{"verses":[{{string.Join(",", verses)}}],"pagination":{"total_pages":1} }""";
+        // The first answer is well-formed but lacks the glyph codes; it must not be kept for the next call.
+        var answers = new Queue<string>([body.Replace("code_v2", "code"), body]);
         QuranCom.Init(Path.Combine(dir, "cache", "quran-com"), new HttpClient(new Handler(r =>
         {
             asked = r.RequestUri!.ToString();
-            return new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent(body) };
+            return new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent(answers.Dequeue()) };
         })));
+        await Assert.ThrowsAsync<InvalidDataException>(() => QuranCom.Page(1));
         var page = await QuranCom.Page(1);
         Assert.Contains("/verses/by_page/1?", asked);
         Assert.Equal([1], page.Chapters);
