@@ -193,9 +193,10 @@ public static class Program
             // A second launch — a jump-list entry, a deep link, or a second
             // double-click — hands off to the running window and exits.
             var activation = AppInstance.GetCurrent().GetActivatedEventArgs();
-            // Blocks until the running copy has received the activation; returning earlier would
-            // end this process before the handoff completes.
-            key.RedirectActivationToAsync(activation).AsTask().Wait();
+            // Waits until the running copy has received the activation; returning earlier would
+            // end this process before the handoff completes. The redirect runs on a pool thread,
+            // since a wait on this STA thread for a call made from it can deadlock.
+            Task.Run(() => key.RedirectActivationToAsync(activation).AsTask()).Wait();
             return 0;
         }
         // Raised in the owning process each time a later launch redirects to it.

@@ -23,12 +23,12 @@ public sealed class FlowPanel : Panel
     public int Columns { get; set; }
     /// <summary>
     /// With Columns set and a finite width, each tile gets an equal share after the gaps: width
-    /// 400, Spacing 8 and Columns 3 give (400 − 16) / 3 = 128.
+    /// 400, Spacing 8 and Columns 3 give (400 − 16) / 3 = 128; a width below the gaps gives 0.
     /// </summary>
     private double ItemWidth(double width) =>
         Columns <= 0 || double.IsInfinity(width)
             ? double.PositiveInfinity      /* natural width */
-            : (width - Spacing * (Columns - 1)) / Columns;
+            : Math.Max((width - Spacing * (Columns - 1)) / Columns, 0);
     protected override Windows.Foundation.Size MeasureOverride(Windows.Foundation.Size available)
     {
         var wrap = ItemWidth(available.Width);

@@ -36,9 +36,9 @@ public sealed class JustifiedLine : Panel
         var minGap = height * 0.12;
 
         rows.Clear();
-        // Without Wrap, or when the tokens plus their minimum gaps fit, everything stays on one
-        // row, which can then run past the width.
-        if (!Wrap || total + minGap * Math.Max(Children.Count - 1, 0) <= width)
+        // Without Wrap, with an unbounded width, or when the tokens plus their minimum gaps fit,
+        // everything stays on one row, which can then run past the width.
+        if (!Wrap || double.IsInfinity(available.Width) || total + minGap * Math.Max(Children.Count - 1, 0) <= width)
         {
             rows.Add(Children.ToList()); /* all on one row (may later extend past) */
             return new(width, height);

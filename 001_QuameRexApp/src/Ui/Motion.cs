@@ -312,8 +312,9 @@ public static class Motion
                 VerticalAlignment = VerticalAlignment.Bottom
             };
             var t = Transform(bar);
+            // CenterY puts the pivot at the bar's base; the origin adds to it, so it stays at the top.
             t.CenterY = 18;
-            bar.RenderTransformOrigin = new Point(0.5, 1);
+            bar.RenderTransformOrigin = new Point(0.5, 0);
             // Half height is the resting pose when nothing is animating.
             t.ScaleY = 0.5;
             if (playing && !Reduced)

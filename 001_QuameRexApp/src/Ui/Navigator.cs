@@ -1,6 +1,6 @@
 /*
- * Keeps an in-app route history as a list of route strings. The bottom entry is "home" unless Open
- * or Replace leaves a single other route. Go pushes and Back pops, while SwitchTab and Open
+ * Keeps an in-app route history as a list of route strings. The bottom entry is "home" unless
+ * Replace leaves a single other route. Go pushes and Back pops, while SwitchTab and Open
  * rebuild the list so that a tab sits right above "home" and a detail route sits above the tab
  * that TabOf picks for it. Each change fires Changed once. FromUrl turns app-scheme and website
  * links into the same route strings.
@@ -71,7 +71,7 @@ namespace QuameRex.App.Ui
         {
             // Open("surah/2") gives [home, surahs, surah/2]. Open("surahs") gives [home, surahs]
             // because the tab equals the route. Open("article/x") maps to the home tab and gives
-            // just [article/x].
+            // [home, article/x], with home pushed once.
             var tab = TabOf(route);
             stack.Clear();
             if (tab != "home") stack.Add("home");

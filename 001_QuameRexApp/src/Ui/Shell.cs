@@ -558,7 +558,8 @@ public sealed class Shell : Window
             Background = Theme.B(Theme.P.Card),
             BorderBrush = Theme.B(Theme.P.Line),
         };
-        outer.BorderThickness = Kit.Rtl ? new(0.5, 0, 0, 0) : new(0, 0, 0.5, 0);
+        // The root grid mirrors under right-to-left, so the right edge stays the content side.
+        outer.BorderThickness = new(0, 0, 0.5, 0);
         outer.RowDefinitions.Add(new() { Height = GridLength.Auto });
         outer.RowDefinitions.Add(new() { Height = new(1, GridUnitType.Star) });
         outer.Children.Add(home);

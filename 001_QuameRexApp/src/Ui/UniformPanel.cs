@@ -1,7 +1,7 @@
 /*
  * Grid of equal-width cells: the column count follows the width, cells fill rows left to right,
  * and each row is as tall as its tallest cell. Measure records those row heights in a field that
- * arrange reuses.
+ * arrange fills again for its own column count.
  */
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -40,6 +40,9 @@ public sealed class UniformPanel : Panel
     {
         var n = Columns(final.Width);
         var w = (final.Width - Spacing * (n - 1)) / n;
+        // The column count may differ from measure's, so the rows are taken again for this one.
+        rows = new double[(Children.Count + n - 1) / n];
+        for (int i = 0; i < Children.Count; i++) rows[i / n] = Math.Max(rows[i / n], Children[i].DesiredSize.Height);
         double y = 0;
         for (int r = 0; r < rows.Length; r++)
         {
