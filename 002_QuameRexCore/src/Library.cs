@@ -78,10 +78,11 @@ public sealed record Library
     public Library Clean()
     {
         var counts = Content.Counts;
+        var surah = Math.Clamp(Surah, 1, 114);
         return this with
         {
-            Surah = Math.Clamp(Surah, 1, 114),
-            Ayah = Math.Clamp(Ayah, 1, counts[Math.Clamp(Surah, 1, 114) - 1]),
+            Surah = surah,
+            Ayah = Math.Clamp(Ayah, 1, counts[surah - 1]),
             AyahReciter = Content.VerseReciters.Any(r => r.Id == AyahReciter)
                 ? AyahReciter
                 : Content.VerseReciters[0].Id,
