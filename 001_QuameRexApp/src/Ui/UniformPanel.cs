@@ -1,7 +1,7 @@
 /*
  * Grid of equal-width cells: the column count follows the width, cells fill rows left to right,
- * and each row is as tall as its tallest cell. Measure records those row heights in a field that
- * arrange fills again for its own column count.
+ * and each row is as tall as its tallest cell. Measure and arrange each take those row heights
+ * for their own column count.
  */
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -20,14 +20,13 @@ public sealed class UniformPanel : Panel
     private int Columns(double width) =>
         double.IsInfinity(width) ? Math.Max(Math.Min(Children.Count, MaxColumns), 1)
             : Math.Clamp((int)((width + Spacing) / (MinItemWidth + Spacing)), 1, Math.Max(Math.Min(MaxColumns, Children.Count), 1));
-    private double[] rows = [];
     protected override Windows.Foundation.Size MeasureOverride(Windows.Foundation.Size available)
     {
         var n = Columns(available.Width);
         // With no width limit, cells take MinItemWidth.
         var w = double.IsInfinity(available.Width) ? MinItemWidth : (available.Width - Spacing * (n - 1)) / n;
         var rowCount = (Children.Count + n - 1) / n;
-        rows = new double[rowCount];
+        var rows = new double[rowCount];
         for (int i = 0; i < Children.Count; i++)
         {
             Children[i].Measure(new(w, double.PositiveInfinity));
@@ -41,7 +40,7 @@ public sealed class UniformPanel : Panel
         var n = Columns(final.Width);
         var w = (final.Width - Spacing * (n - 1)) / n;
         // The column count may differ from measure's, so the rows are taken again for this one.
-        rows = new double[(Children.Count + n - 1) / n];
+        var rows = new double[(Children.Count + n - 1) / n];
         for (int i = 0; i < Children.Count; i++) rows[i / n] = Math.Max(rows[i / n], Children[i].DesiredSize.Height);
         double y = 0;
         for (int r = 0; r < rows.Length; r++)
