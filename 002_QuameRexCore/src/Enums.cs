@@ -28,6 +28,4 @@ public enum Changes
     Settings = 512,
     Data = 1024,
     Language = 2048,
-    Locale = Language,
-    Lang = Language,
 }

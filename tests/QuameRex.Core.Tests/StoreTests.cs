@@ -59,7 +59,6 @@ public class StoreTests
         Assert.True(seen.HasFlag(Changes.Study) && !seen.HasFlag(Changes.Language));
         var again = Fixture.Store(rig.Dir).Study;
         Assert.Equal(("fr", 5, false), (again.Language, again.DailyPages, again.WifiOnly));
-        Assert.Equal(Changes.Language, Changes.Locale);
     }
 
     [Fact]

@@ -31,7 +31,7 @@ public sealed class HomeScreen : Screen
 {
     public HomeScreen(Shell shell) : base(shell) { }
 
-    public override Changes Watches => Changes.Downloads | Changes.Lang | Changes.Theme | Changes.Tajweed | Changes.Data;
+    public override Changes Watches => Changes.Downloads | Changes.Language | Changes.Theme | Changes.Tajweed | Changes.Data;
     public override bool WatchesPlayer => true;
     public override double MaxWidth => 1600;
 

@@ -961,11 +961,11 @@ public sealed class Shell : Window
             Queue.TryEnqueue(() => OnStore(changes));
             return;
         }
-        // Because && binds tighter than ||, this reads as Theme, or else Locale together with a
+        // Because && binds tighter than ||, this reads as Theme, or else Language together with a
         // direction flip or a root language mismatch. For example, en to fr keeps the direction
         // but changes the language, so the chrome is rebuilt.
         if (changes.HasFlag(Changes.Theme) ||
-            changes.HasFlag(Changes.Locale) && (Languages.IsRtl(Model.Locale) != Kit.Rtl ||
+            changes.HasFlag(Changes.Language) && (Languages.IsRtl(Model.Locale) != Kit.Rtl ||
                 root.Language != Model.Locale))
         {
             InvalidateChrome();
