@@ -68,9 +68,9 @@ public static class Content
     /// </summary>
     static readonly Lazy<int[]> offsets = new(() =>
     {
-        var lists = new int[114];
-        for (var i = 1; i < 114; i++) lists[i] = lists[i - 1] + Counts[i - 1];
-        return lists;
+        var before = new int[114];
+        for (var i = 1; i < 114; i++) before[i] = before[i - 1] + Counts[i - 1];
+        return before;
     });
     static readonly Lazy<(int, int)[]> pageStarts = new(() =>
     {

@@ -104,22 +104,22 @@ public static partial class MediaCatalog
         if (track?.AudioUrl is null) return null;
         string url = track.AudioUrl;
         // A verse whose position can be read from its own address.
-        var live = LegacyHusary().Match(url);
+        var legacy = LegacyHusary().Match(url);
         // For example, .../Husary_128kbps/002255.mp3 gives surah 2, verse 255. The numbers are
         // range-checked only when the media is resolved.
-        if (live.Success)
-            return new Media.Ayah("ar.husary", int.Parse(live.Groups[1].Value), int.Parse(live.Groups[2].Value), 0);
+        if (legacy.Success)
+            return new Media.Ayah("ar.husary", int.Parse(legacy.Groups[1].Value), int.Parse(legacy.Groups[2].Value), 0);
         var global = VerseUrl().Match(url);
         if (global.Success)
         {
-            int same = int.Parse(global.Groups[2].Value);
+            int number = int.Parse(global.Groups[2].Value);
             // Picks the last surah whose offset lies below the global number, then subtracts that
             // offset. With Offsets[1] = 7 and Offsets[2] = 293, number 262 gives surah 2, verse
             // 262 − 7 = 255. A number at or below Offsets[0] matches no surah, leaves 0, and
             // returns null.
-            int surah = Enumerable.Range(1, 114).LastOrDefault(n => Content.Offsets[n - 1] < same);
+            int surah = Enumerable.Range(1, 114).LastOrDefault(n => Content.Offsets[n - 1] < number);
             if (surah == 0) return null;
-            return new Media.Ayah(global.Groups[1].Value, surah, same - Content.Offsets[surah - 1], 0);
+            return new Media.Ayah(global.Groups[1].Value, surah, number - Content.Offsets[surah - 1], 0);
         }
         // Other addresses fall back to the track's own reciter, style and surah fields, which
         // Resolve checks again later.

@@ -24,7 +24,7 @@ public sealed class SyncException(string key) : Exception(key) {
 
 /// <summary>Account sync client. The session token is sealed with the ISecretProtector the caller provides.</summary>
 public sealed class MobileSync {
-    /// <summary>The UserMessage key a sync exception should display as.</summary>
+    /// <summary>The translation key a sync exception should display as.</summary>
     public static string MessageKey(Exception e) => e switch {
         SyncException sync => sync.Key,
         HttpRequestException or TaskCanceledException or IOException => "app.offline",

@@ -199,7 +199,7 @@ public static partial class QuranCom {
 			: new MushafLine.TextLine(index + 1, rows[index].Select(x => x.W.Type == "end"
 				? (MushafLine.Part)new MushafLine.End(x.S, x.A, x.W.Qpc ?? "", x.W.Code ?? "")
 				: new MushafLine.Word(x.S, x.A, ToWord(x.W))).ToList())).ToList();
-		var head = headings.TryGetValue(0, out var first1) && first1 is MushafLine.Title t ? new List<MushafLine> { t } : new List<MushafLine>();
+		var head = headings.TryGetValue(0, out var above) && above is MushafLine.Title t ? new List<MushafLine> { t } : new List<MushafLine>();
 		return new MushafPage(page, surahs, [.. head, .. body]);
 	}
 	/// <summary>
@@ -234,23 +234,23 @@ public static partial class QuranCom {
 		}
 		Text(tajweed[index..]);
 		var rules = new string?[qpc.Length];
-		int word = 0, tag = 0;
-		// tag walks qpc and word walks the parsed tajweed characters; a qpc character gets a rule
+		int t = 0, q = 0;
+		// q walks qpc and t walks the parsed tajweed characters; a qpc character gets a rule
 		// only when a matching character is found, and any unmatched one stays null.
-		while (tag < qpc.Length && word < chars.Count) {
-			var c = qpc[tag];
-			if (Ignorable(c)) { tag++; continue; }
-			while (word < chars.Count && Ignorable(chars[word].Ch)) word++;
-			if (word >= chars.Count) break;
-			var w = chars[word].Ch;
+		while (q < qpc.Length && t < chars.Count) {
+			var c = qpc[q];
+			if (Ignorable(c)) { q++; continue; }
+			while (t < chars.Count && Ignorable(chars[t].Ch)) t++;
+			if (t >= chars.Count) break;
+			var w = chars[t].Ch;
 			var qb = Base(c); var tb = Base(w);
 			// Unequal diacritics advance only qpc, so the tajweed side can still match a later
 			// mark.
-			if (IsDiacritic(c) && IsDiacritic(w)) { if (c == w) { rules[tag] = chars[word].Rule; word++; } tag++; }
-			else if (qb.Length == 0 && tb.Length > 0) tag++;
-			else if (tb.Length == 0 && qb.Length > 0) word++;
-			else if (qb == tb) { rules[tag] = chars[word].Rule; word++; tag++; }
-			else word++;
+			if (IsDiacritic(c) && IsDiacritic(w)) { if (c == w) { rules[q] = chars[t].Rule; t++; } q++; }
+			else if (qb.Length == 0 && tb.Length > 0) q++;
+			else if (tb.Length == 0 && qb.Length > 0) t++;
+			else if (qb == tb) { rules[q] = chars[t].Rule; t++; q++; }
+			else t++;
 		}
 		// Rules on diacritics move to the nearest preceding base letter when that letter has none,
 		// so colour sits on letters; harakat under madda or alef-maksora rules just lose theirs.
