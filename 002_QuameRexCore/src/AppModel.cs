@@ -333,7 +333,7 @@ public sealed class AppModel
 
     /// The local file for this recitation, if it was saved for offline use.
     public string? LocalFile(Media media) =>
-        media is Recitation r && MediaCatalog.Track(r, Locale) is { } t ? Downloads.LocalFile(t) : (string?)null;
+        media is Recitation r && MediaCatalog.Track(r, Locale) is { } t ? Downloads.LocalFile(t) : null;
 
     // ── Study ──────────────────────────────────────────────────────────────────
 

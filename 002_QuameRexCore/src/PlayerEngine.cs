@@ -7,8 +7,6 @@
  * OnEnded sends control through Gap, Advance and PlanEnded, and the pauses between verses run on
  * scheduler timers.
  */
-using QuameRex;
-
 namespace QuameRex.Core;
 
 /// <summary>
@@ -567,11 +565,10 @@ public sealed class PlayerEngine
         Finished(id);
         if (plan != null) // gap even after the last verse: the pause is the listener's
         {
-            HifdhPlan p = plan;
             // On the last verse without repeat-one, PlanEnded applies the plan's pause; otherwise
             // the gap precedes Advance.
             if (OrderPosition + 1 >= queue.Count && repeat != RepeatMode.One) PlanEnded();
-            else Gap(p.Pause, Advance);
+            else Gap(plan.Pause, Advance);
         }
         else if (repeat == RepeatMode.One)
         {

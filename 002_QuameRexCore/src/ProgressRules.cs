@@ -223,7 +223,7 @@ public static class ProgressRules
             Badges = [.. next.Badges, .. newBadges],
             BestStreak = Math.Max(next.BestStreak, Streak(next, t)),
         };
-        celebrations.AddRange(newBadges.Select(b => new Celebration.BadgeUnlocked(b) as Celebration));
+        celebrations.AddRange(newBadges.Select(b => new Celebration.BadgeUnlocked(b)));
         return (next, celebrations);
     }
 }

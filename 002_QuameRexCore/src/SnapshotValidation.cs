@@ -60,7 +60,7 @@ public static class SnapshotValidation {
         Require(a is not null && a.Count <= 1000);
         return a!.Select(v => {
             Require(v is JsonValue jv && jv.TryGetValue<double>(out var d) && d == Math.Floor(d) && d is >= int.MinValue and <= int.MaxValue);
-            return v!.GetValue<double>() is var d2 ? (int)d2 : 0;
+            return (int)v!.GetValue<double>();
         }).ToList();
     }
 
