@@ -12,9 +12,9 @@ public static class StudyRules
         // Grade 0 resets the interval to 1 day, grade 1 multiplies it by 1.8 with a floor of 2,
         // and any other grade multiplies it by 2.5 with a floor of 3. For example, an interval of
         // 10 with grade 2 becomes 25.
-        var factor = grade switch { 0 => 1, 1 => Math.Max((int)(revision.Interval * 1.8), 2), _ => Math.Max((int)(revision.Interval * 2.5), 3) };
+        var days = grade switch { 0 => 1, 1 => Math.Max((int)(revision.Interval * 1.8), 2), _ => Math.Max((int)(revision.Interval * 2.5), 3) };
         // The interval is capped at one year.
-        var interval = Math.Min(factor, 365);
+        var interval = Math.Min(days, 365);
         return revision with { Interval = interval, Due = ProgressRules.Key((today ?? ProgressRules.Today()).AddDays(interval)) };
     }
 
