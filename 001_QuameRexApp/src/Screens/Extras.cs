@@ -107,7 +107,7 @@ public sealed class RadioScreen : Screen
         var mark = new Border
         {
             Width = 56, Height = 56, CornerRadius = new CornerRadius(28), Background = Theme.B(Kit.White),
-            Child = live ? Motion.MiniEq(true, Theme.P.Ink700) : Kit.Icon("\uE037", 26, Theme.P.Ink700, false)
+            Child = live ? Motion.MiniEq(true, Theme.P.Ink700) : Kit.Icon(Ic.Play, 26, Theme.P.Ink700, false)
         };
         var button = Kit.Tap(Kit.Row(12, Kit.W(text, 1), mark), () => App.PlayRadio(featured.Id),
             featured.Name, padding: new Thickness(16));
@@ -129,7 +129,7 @@ public sealed class RadioScreen : Screen
         // are normalized before the substring test.
         var list = Content.Radios.Where(r => q.Length == 0 || TextMatch.Normalize(r.Name).Contains(q)).ToList();
         results.Child = list.Count == 0
-            ? Kit.EmptyState(T("ui.noResults"), "\uE03E")
+            ? Kit.EmptyState(T("ui.noResults"), Ic.Radio)
             : Kit.CardGrid(list, r =>
             {
                 // A station counts as active when it is selected, even while stopped. Only the
@@ -139,7 +139,7 @@ public sealed class RadioScreen : Screen
                 {
                     Width = 42, Height = 42, CornerRadius = new CornerRadius(13),
                     Background = Theme.B(Tones.Bg(Tone.Rose)),
-                    Child = active ? Motion.MiniEq(state.Running, Tones.Fg(Tone.Rose)) : Kit.Icon("\uE03E", 21, Tones.Fg(Tone.Rose), true)
+                    Child = active ? Motion.MiniEq(state.Running, Tones.Fg(Tone.Rose)) : Kit.Icon(Ic.Radio, 21, Tones.Fg(Tone.Rose), true)
                 };
                 var body = Kit.Col(0,
                     Kit.Text(r.Name, Ty.BodyM, Theme.P.Text, 2),
@@ -183,7 +183,7 @@ public sealed class LearnScreen : Screen
         // list is passed to the card.
         var list = Content.Articles(L).Where(a => q.Length == 0 || TextMatch.Normalize(a.Value.Title + " " + a.Value.Intro).Contains(q)).ToList();
         results.Child = list.Count == 0
-            ? Kit.EmptyState(T("ui.noResults"), "\uE54B")
+            ? Kit.EmptyState(T("ui.noResults"), Ic.LocalLibrary)
             : Kit.Cards(list.Select((x, i) => HomeScreen.ArticleCard(i, x.Value, L, () => Nav.Go("article/" + x.Key))), minWidth: 340, maxColumns: 3, spacing: 10);
     }
 }
@@ -197,7 +197,7 @@ public sealed class ArticleScreen : Screen
     {
         var a = Content.Article(L, slug);
         // An unknown slug shows the not-found empty state instead of throwing.
-        if (a == null) return Kit.Page(Kit.EmptyState(T("errors.notFoundText"), "\uE54B"));
+        if (a == null) return Kit.Page(Kit.EmptyState(T("errors.notFoundText"), Ic.LocalLibrary));
         var content = new StackPanel { Spacing = 10 };
         content.Children.Add(Kit.Col(0,
             Kit.Eyebrow(a.Meta),
@@ -221,7 +221,7 @@ public sealed class ArticleScreen : Screen
         }
         var url = Content.ArticleUrl(L, slug);
         content.Children.Add(Kit.Row(8,
-            Kit.W(Kit.OutlineButton(T("ui.share"), () => Shell.Share(a.Title + " — " + url, a.Title), "\uE80D"), 1),
+            Kit.W(Kit.OutlineButton(T("ui.share"), () => Shell.Share(a.Title + " — " + url, a.Title), Ic.Share), 1),
             Kit.W(Kit.OutlineButton(T("ui.guides"), () => Nav.Go("learn")), 1)));
         return Kit.Page(content, new Thickness(18, 4, 18, 40));
     }

@@ -70,7 +70,7 @@ public sealed class HomeScreen : Screen
             {
                 Width = 46, Height = 46, CornerRadius = new CornerRadius(23),
                 Background = Theme.B(Theme.P.Ink700),
-                Child = Icon("\uE037", 24, White),
+                Child = Icon(Ic.Play, 24, White),
             };
             var row = Row(0, ci,
                 Kit.W(Margin(Col(0, Text(Content.SurahName(L, last.Track.SurahNumber), Ty.TitleS),
@@ -85,15 +85,15 @@ public sealed class HomeScreen : Screen
         // tap.
         var shortcuts = new (string, Tone, string, string, System.Action)[]
         {
-            ("\uF01F", Tone.Sky, T("ui.listenQuran"), T("ui.allSurahs"), () => Nav.SwitchTab("surahs")),
-            ("\uE666", Tone.Amber, T("ui.readPages"), T("ui.pages604"), () => Nav.SwitchTab("mushaf")),
-            ("\uEB4C", Tone.Emerald, T("ui.memorize"), T("ui.follow"), () => Nav.Go("hifdh")),
-            ("\uE03E", Tone.Rose, T("ui.live"), Count("counts.stations", Content.Radios.Count), () => Nav.Go("radio")),
+            (Ic.Headphones, Tone.Sky, T("ui.listenQuran"), T("ui.allSurahs"), () => Nav.SwitchTab("surahs")),
+            (Ic.AutoStories, Tone.Amber, T("ui.readPages"), T("ui.pages604"), () => Nav.SwitchTab("mushaf")),
+            (Ic.Spa, Tone.Emerald, T("ui.memorize"), T("ui.follow"), () => Nav.Go("hifdh")),
+            (Ic.Radio, Tone.Rose, T("ui.live"), Count("counts.stations", Content.Radios.Count), () => Nav.Go("radio")),
         };
         page.Children.Add(Cards(shortcuts.Select(f =>
         {
             var head = Row(0, Top(IconTile(f.Item1, f.Item2)), Grow(),
-                Top(Icon("\uE5C8", 18, Theme.P.Ink400)));
+                Top(Icon(Ic.ArrowForward, 18, Theme.P.Ink400)));
             var txt = Col(0, head, new Border { Height = 14 },
                 Text(f.Item3, Ty.TitleM, Theme.P.Text, 2), Text(f.Item4, Ty.BodyS, Theme.P.Muted, 2));
             // The tone tint is stronger on dark themes (alpha 0.1 against 0.06), while the border
@@ -171,7 +171,7 @@ public sealed class HomeScreen : Screen
         var badge = Kit.Capsule(eyebrow);
         var actions = Chips(new UIElement[]
         {
-            DarkButton(T("ui.listen"), () => Nav.Open("surah/1"), "\uE5C8", true, false),
+            DarkButton(T("ui.listen"), () => Nav.Open("surah/1"), Ic.ArrowForward, true, false),
             OutlineButton(T("ui.memorize"), () => Nav.Go("hifdh"), null, true, false),
         }, 10, false);
         var player = Player.State;
@@ -208,7 +208,7 @@ public sealed class HomeScreen : Screen
         var head = Row(0, new Border
             {
                 Width = 40, Height = 40, CornerRadius = new CornerRadius(10), Background = Theme.B(Theme.P.Ink100),
-                Child = Icon("\uE050", 24, Theme.P.Ink500),
+                Child = Icon(Ic.VolumeUp, 24, Theme.P.Ink500),
             },
             Kit.W(Margin(Col(0, Text(Content.SurahName(L, 1) + " · " + reciter, Ty.TitleS, Theme.P.Text, 1),
                 Muted(T("ui.verse") + " 1 / 7 · " + T("ui.listen"), Ty.BodyS, 1)), 10, 0, 10, 0), 1),
@@ -311,7 +311,7 @@ public sealed class HomeScreen : Screen
         var resume = s["ui.resume"] + " · " + Content.SurahName(shell.Model.Locale, last);
         // The ring gets the raw ratio of listened to goal, which can exceed 1. The text beside it
         // caps the done count at the goal, so 9 of 5 reads "5/5".
-        var ring = new Ring(today / (double)p.Goal, 40, 4, Icon("\uE8E1", 18, Tones.Fg(Tone.Rose), true),
+        var ring = new Ring(today / (double)p.Goal, 40, 4, Icon(Ic.TrackChanges, 18, Tones.Fg(Tone.Rose), true),
             s.Get("play.goalProgress", ("done", today), ("goal", p.Goal)), null, null);
         var levelBadge = Motion.LevelBadge(level, 40, 12, Ty.TitleM);
         AutomationProperties.SetName(levelBadge, s.Get("play.level", ("level", level)));
@@ -319,7 +319,7 @@ public sealed class HomeScreen : Screen
         // The flame is amber and animated only while the streak is above zero; a zero streak shows
         // a neutral tile.
         var row = Row(0,
-            Motion.Flame(IconTile("\uEF55", streak > 0 ? Tone.Amber : Tone.Neutral, 40), streak > 0),
+            Motion.Flame(IconTile(Ic.Flame, streak > 0 ? Tone.Amber : Tone.Neutral, 40), streak > 0),
             Margin(Col(0, Text(streak.ToString(), Ty.TitleM), Text(s["play.streakLabel"], Ty.BodyS, Theme.P.Muted, 1)), 8, 0, 10, 0),
             ring,
             Margin(Col(0, Text(Math.Min(today, p.Goal) + "/" + p.Goal, Ty.TitleM), Text(s["play.goalPick"], Ty.BodyS, Theme.P.Muted, 1)), 8, 0, 10, 0),

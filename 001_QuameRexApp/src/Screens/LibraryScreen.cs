@@ -113,9 +113,9 @@ public sealed class LibraryScreen : Screen
         // e.g. "4/12" when 4 of 12 ids are earned.
         var tiles = new (string icon, string label, Tone tone)[]
         {
-            ("\uEF55", T("play.streak", ("count", streak)), Tone.Orange),
-            ("\uEB4C", $"{Store.Library.LearnedTotal} {T("ui.learned").ToLower(System.Globalization.CultureInfo.CurrentCulture)}", Tone.Emerald),
-            ("\uEA23", $"{progress.Badges.Count}/{ProgressRules.BadgeIds.Count}", Tone.Amber)
+            (Ic.Flame, T("play.streak", ("count", streak)), Tone.Orange),
+            (Ic.Spa, $"{Store.Library.LearnedTotal} {T("ui.learned").ToLower(System.Globalization.CultureInfo.CurrentCulture)}", Tone.Emerald),
+            (Ic.Trophy, $"{progress.Badges.Count}/{ProgressRules.BadgeIds.Count}", Tone.Amber)
         };
         // Each tile gets its own equal-width column, so the three share the header width evenly.
         for (var i = 0; i < tiles.Length; i++)
@@ -172,7 +172,7 @@ public sealed class LibraryScreen : Screen
 
         var streakCard = Card(Col(0,
             // The flame only burns when there is a streak to keep.
-            Ui.Motion.Flame(IconTile("\uEF55", streak > 0 ? Tone.Orange : Tone.Neutral, 48), streak > 0),
+            Ui.Motion.Flame(IconTile(Ic.Flame, streak > 0 ? Tone.Orange : Tone.Neutral, 48), streak > 0),
             new Border { Height = 8 },
             Text(T("play.streak", ("count", streak)), Ui.Ty.TitleL),
             Muted(T("play.bestStreak") + " · " + T("play.streak", ("count", progress.BestStreak)), Ui.Ty.BodyS),
@@ -244,7 +244,7 @@ public sealed class LibraryScreen : Screen
             {
                 Margin = new Thickness(0, 10, 0, 0), CornerRadius = new CornerRadius(16),
                 Background = B(Tones.Bg(Tone.Sky)), Padding = new Thickness(12),
-                Child = Row(10, IconTile("\uF01F", Tone.Sky, 36), W(Text(T("play.startStreak"), Ui.Ty.LabelM), 1))
+                Child = Row(10, IconTile(Ic.Headphones, Tone.Sky, 36), W(Text(T("play.startStreak"), Ui.Ty.LabelM), 1))
             });
         }
         else
@@ -312,9 +312,9 @@ public sealed class LibraryScreen : Screen
         // figure comes from the library, as in the header.
         var totalChips = Row(14, new (string icon, Tone tone, int count)[]
         {
-            ("\uF01F", Tone.Sky, totals.Listened),
-            ("\uEB4C", Tone.Emerald, library.LearnedTotal),
-            ("\uE666", Tone.Amber, totals.Pages)
+            (Ic.Headphones, Tone.Sky, totals.Listened),
+            (Ic.Spa, Tone.Emerald, library.LearnedTotal),
+            (Ic.AutoStories, Tone.Amber, totals.Pages)
         }.Select(x => (UIElement)Row(6, IconTile(x.icon, x.tone, 28), Text($"{x.count}", Ui.Ty.LabelL))).ToArray());
         totalChips.HorizontalAlignment = HorizontalAlignment.Left;
         week.Children.Add(Margin(totalChips, 0, 12, 0, 0));
@@ -377,7 +377,7 @@ public sealed class LibraryScreen : Screen
         // Each saved section shows an empty state when it has nothing but still adds its (empty)
         // card list.
         if (library.FavoriteSurahs.Count == 0)
-            column.Children.Add(EmptyState(T("ui.empty"), "\uE87E"));
+            column.Children.Add(EmptyState(T("ui.empty"), Ic.FavoriteBorder));
         // Favourite surahs are listed in numeric order; each card opens the surah and also offers
         // playback with the default reciter.
         column.Children.Add(Cards(library.FavoriteSurahs.OrderBy(id => id).Select(n => SurahCard(
@@ -386,7 +386,7 @@ public sealed class LibraryScreen : Screen
 
         column.Children.Add(SectionTop(T("ui.favorites"), T("ui.reciters")));
         if (library.FavoriteReciters.Count == 0)
-            column.Children.Add(EmptyState(T("ui.empty"), "\uE029"));
+            column.Children.Add(EmptyState(T("ui.empty"), Ic.Mic));
         // Reciter ids that Content.Reciter cannot resolve yield null, and OfType drops them, so
         // stale ids are skipped without error.
         column.Children.Add(Cards(library.FavoriteReciters.Select(Content.Reciter).OfType<ReciterInfo>().Select(r =>
@@ -396,15 +396,15 @@ public sealed class LibraryScreen : Screen
 
         column.Children.Add(SectionTop(T("ui.bookmarks"), T("ui.verses")));
         if (library.SavedAyahs.Count == 0)
-            column.Children.Add(EmptyState(T("ui.empty"), "\uE867"));
+            column.Children.Add(EmptyState(T("ui.empty"), Ic.BookmarkBorder));
         // Bookmarked verses are sorted by surah number, then by verse number within it.
         foreach (var saved in library.SavedAyahs.OrderBy(x => x.S).ThenBy(x => x.A))
         {
             var header = Row(0,
-                Icon("\uE866", 18, P.Ink500, false),
+                Icon(Ic.Bookmark, 18, P.Ink500, false),
                 W(Margin(Text($"{Content.SurahName(L, saved.S)} · {saved.S}:{saved.A}", Ui.Ty.TitleS), 8, 0, 8, 0), 1),
-                IconButton("\uE037", T("ui.listen"), () => App.PlayVerse(saved.S, saved.A), P.Ink500),
-                IconButton("\uE872", T("app.delete"), () => App.ToggleSaved(saved.S, saved.A), P.Ink300));
+                IconButton(Ic.Play, T("ui.listen"), () => App.PlayVerse(saved.S, saved.A), P.Ink500),
+                IconButton(Ic.Delete, T("app.delete"), () => App.ToggleSaved(saved.S, saved.A), P.Ink300));
             // Verse numbers start at 1, so verse A is read from index A - 1 of the surah's verse
             // list.
             column.Children.Add(Card(Col(0, header,
@@ -449,23 +449,23 @@ public sealed class LibraryScreen : Screen
             App.CreatePlaylist(newName);
             // Clears the stored name after the playlist is requested.
             newName = "";
-        }, "\uE145", newName.Trim().Length > 0);
+        }, Ic.Add, newName.Trim().Length > 0);
         column.Children.Add(Card(Col(10, Text(T("app.newPlaylist"), Ui.Ty.TitleS),
             Row(8, W(name, 1), create))));
 
         if (lists.Count == 0)
-            column.Children.Add(EmptyState(T("app.playlistsEmpty"), "\uE03D"));
+            column.Children.Add(EmptyState(T("app.playlistsEmpty"), Ic.QueueMusic));
         foreach (var list in lists)
         {
             var row = Row(0,
                 new Border
                 {
                     Width = 44, Height = 44, CornerRadius = new CornerRadius(14), Background = B(P.Ink100),
-                    Child = Icon("\uE05F", 24, P.Ink500, false)
+                    Child = Icon(Ic.PlaylistPlay, 24, P.Ink500, false)
                 },
                 W(Margin(Col(0, Text(list.Name, Ui.Ty.TitleS, P.Text, 1),
                     Muted(T("app.tracks", ("count", list.Tracks.Count)), Ui.Ty.BodyS)), 12, 0, 12, 0), 1),
-                IconButton("\uE037", T("ui.play"), () => App.PlayTracks(list.Tracks), P.Ink500, 24, list.Tracks.Count > 0));
+                IconButton(Ic.Play, T("ui.play"), () => App.PlayTracks(list.Tracks), P.Ink500, 24, list.Tracks.Count > 0));
             column.Children.Add(Card(row, () => Nav.Go("playlist/" + list.Id), null, null, new Thickness(14), list.Name));
         }
         return column;
@@ -490,7 +490,7 @@ public sealed class LibraryScreen : Screen
                     Path.Combine(QuameRex.App.App.DataFolder, "audio") + Path.DirectorySeparatorChar)
                     .AbsoluteUri), null, true), -12, 4, 0, -8)), null, P.Paper2));
         if (entries.Count == 0)
-            column.Children.Add(EmptyState(T("app.downloadsEmpty"), "\uE2C0"));
+            column.Children.Add(EmptyState(T("app.downloadsEmpty"), Ic.CloudDownload));
         foreach (var entry in entries.OrderBy(x => x.Track.SurahNumber))
         {
             // Status checks run in a fixed order: done, then failed, then waiting for network,
@@ -506,9 +506,9 @@ public sealed class LibraryScreen : Screen
             // Play appears only for finished downloads and retry only for failed ones; delete is
             // always offered.
             var actions = Row(0, W(line, 1), entry.IsDone
-                ? IconButton("\uE037", T("ui.play"), () => App.PlayTracks(new[] { track }), P.Ink500)
-                : null, entry.IsFailed ? IconButton("\uE5D5", T("app.retry"), () => App.Download(new[] { track }), P.Ink500) : null,
-                IconButton("\uE872", T("app.delete"), () => App.Downloads.Remove(track), P.Ink300));
+                ? IconButton(Ic.Play, T("ui.play"), () => App.PlayTracks(new[] { track }), P.Ink500)
+                : null, entry.IsFailed ? IconButton(Ic.Refresh, T("app.retry"), () => App.Download(new[] { track }), P.Ink500) : null,
+                IconButton(Ic.Delete, T("app.delete"), () => App.Downloads.Remove(track), P.Ink300));
             // A progress bar is added only while unfinished and when the total size is known; 5 MB
             // of 20 MB fills 0.25.
             var progressBar = !entry.IsDone && entry.Total > 0
@@ -542,7 +542,7 @@ public sealed class LibraryScreen : Screen
             Muted(T("app.planStarted", ("date", LongDate(settings.StartDate, L))), Ui.Ty.BodyS))));
 
         column.Children.Add(SectionTop(T("app.plan"), T("app.toRead", ("count", pending.Count))));
-        if (pending.Count == 0) column.Children.Add(EmptyState(T("app.planDone"), "\uE2E6"));
+        if (pending.Count == 0) column.Children.Add(EmptyState(T("app.planDone"), Ic.TaskAlt));
         // Only the first 20 pending pages get cards; a note follows when more remain.
         foreach (var page in pending.Take(20))
         {
@@ -552,7 +552,7 @@ public sealed class LibraryScreen : Screen
             var row = Row(0, W(Col(0, Text(T("ui.page") + " " + page, Ui.Ty.TitleS),
                 Muted(Content.SurahName(L, surah) + " · " + surah + ":" + ayah, Ui.Ty.BodyS)), 1),
                 TextButton(T("ui.read"), () => Nav.Open($"mushaf/{page}"), null, true),
-                IconButton("\uE5CA", T("app.markRead"), () => App.MarkPage(page, true), P.Ink500));
+                IconButton(Ic.Check, T("app.markRead"), () => App.MarkPage(page, true), P.Ink500));
             column.Children.Add(Card(row, null, null, null, new Thickness(12)));
         }
         if (pending.Count > 20) column.Children.Add(Muted(T("app.morePages"), Ui.Ty.BodyS));
@@ -562,7 +562,7 @@ public sealed class LibraryScreen : Screen
         // year-first dates.
         var due = settings.Revisions.Count(r => string.CompareOrdinal(r.Due, today) <= 0);
         column.Children.Add(SectionTop(T("app.revisions"), T("app.revisionsDue", ("count", due))));
-        if (settings.Revisions.Count == 0) column.Children.Add(EmptyState(T("app.revisionsEmpty"), "\uEB7B"));
+        if (settings.Revisions.Count == 0) column.Children.Add(EmptyState(T("app.revisionsEmpty"), Ic.EventRepeat));
         // Revisions are listed earliest due first, using the same ordinal string order as the due
         // count.
         foreach (var revision in settings.Revisions.OrderBy(x => x.Due, StringComparer.Ordinal))
@@ -571,7 +571,7 @@ public sealed class LibraryScreen : Screen
             var header = Row(0,
                 W(Col(0, Text($"{Content.SurahName(L, revision.Surah)} · {revision.Surah}:{revision.From}–{revision.To}", Ui.Ty.TitleS),
                     Muted(T("app.nextReview", ("date", revision.Due)), Ui.Ty.BodyS)), 1),
-                IconButton("\uE872", T("app.delete"), () => App.RemoveRevision(revision.Id), P.Ink300));
+                IconButton(Ic.Delete, T("app.delete"), () => App.RemoveRevision(revision.Id), P.Ink300));
             // Practising records the revision with App first, then opens the surah at the
             // revision's first verse.
             var practice = OutlineButton(T("app.reciteFromMemory"),

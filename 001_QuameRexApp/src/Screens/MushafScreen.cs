@@ -238,24 +238,24 @@ public sealed class MushafScreen(Shell shell, int? requested) : Screen(shell)
         // spread mode the pair 603–604 has no next.
         foreach (var item in new FrameworkElement[]
         {
-            Kit.Bottom(Kit.Margin(Kit.RoundIcon("\uE408", T("ui.previous"), () => Go(page - Per), 40, enabled: page > 1), 0, 0, 0, 1)),
+            Kit.Bottom(Kit.Margin(Kit.RoundIcon(Ic.Before, T("ui.previous"), () => Go(page - Per), 40, enabled: page > 1), 0, 0, 0, 1)),
             SetWidth(Kit.Select(T("ui.page"), page, Enumerable.Range(1, 604).ToList(), p => $"{p}", Go), 104),
             SetWidth(Kit.Select(T("ui.surah"), pageSurah, Enumerable.Range(1, 114).ToList(), s => $"{s}. {surahs[s - 1].Name}", s => Go(surahs[s - 1].Page)), 250),
             SetWidth(Kit.Select(T("ui.juz"), juz, Enumerable.Range(1, 30).ToList(), j => $"{j}", j => Go(Content.JuzPages[j])), 88),
-            Kit.Bottom(Kit.Margin(Kit.RoundIcon("\uE409", T("ui.next"), () => Go(page + Per), 40, enabled: page + Per <= 604), 0, 0, 0, 1)),
+            Kit.Bottom(Kit.Margin(Kit.RoundIcon(Ic.Next, T("ui.next"), () => Go(page + Per), 40, enabled: page + Per <= 604), 0, 0, 0, 1)),
         }) { item.VerticalAlignment = VerticalAlignment.Bottom; navigation.Children.Add(item); }
         var controls = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, VerticalAlignment = VerticalAlignment.Bottom };
         // Zoom steps by 10, and the buttons stop at 80 and 160. The layout chips are null when the
         // view is not wide, and the type test below drops them.
         foreach (var item in new UIElement[]
         {
-            Kit.RoundIcon("\uE900", T("ui.zoom") + " −", () => Store.UpdateLibrary(l => l with { MushafZoom = l.MushafZoom - 10 }), 40, enabled: Lib.MushafZoom > 80),
+            Kit.RoundIcon(Ic.ZoomOut, T("ui.zoom") + " −", () => Store.UpdateLibrary(l => l with { MushafZoom = l.MushafZoom - 10 }), 40, enabled: Lib.MushafZoom > 80),
             Kit.Text($"{Lib.MushafZoom}%", Ty.LabelM, Theme.P.Muted, 1),
-            Kit.RoundIcon("\uE8FF", T("ui.zoom") + " +", () => Store.UpdateLibrary(l => l with { MushafZoom = l.MushafZoom + 10 }), 40, enabled: Lib.MushafZoom < 160),
-            Kit.Chip(T("tajweed.toggle"), Lib.Tajweed, () => Store.UpdateLibrary(l => l with { Tajweed = !l.Tajweed }), "\uE65F"),
+            Kit.RoundIcon(Ic.ZoomIn, T("ui.zoom") + " +", () => Store.UpdateLibrary(l => l with { MushafZoom = l.MushafZoom + 10 }), 40, enabled: Lib.MushafZoom < 160),
+            Kit.Chip(T("tajweed.toggle"), Lib.Tajweed, () => Store.UpdateLibrary(l => l with { Tajweed = !l.Tajweed }), Ic.AutoAwesome),
             wide ? Kit.Chip(T("ui.single"), !spread, () => Store.UpdateLibrary(l => l with { MushafMode = "single" })) : null,
             wide ? Kit.Chip(T("ui.spread"), spread, () => Store.UpdateLibrary(l => l with { MushafMode = "spread" })) : null,
-            Kit.RoundIcon("\uE037", T("ui.listen"), () => App.PlayVerse(pageSurah, pageAyah), 40, filled: true, enabled: true),
+            Kit.RoundIcon(Ic.Play, T("ui.listen"), () => App.PlayVerse(pageSurah, pageAyah), 40, filled: true, enabled: true),
         })
         {
             if (item is FrameworkElement element) { element.VerticalAlignment = VerticalAlignment.Center; controls.Children.Add(element); }
@@ -278,10 +278,10 @@ public sealed class MushafScreen(Shell shell, int? requested) : Screen(shell)
         // Declared before the buttons so their handlers can hide it. It is assigned before the
         // dialog is shown, so before any button can be clicked.
         ContentDialog? dialog = null;
-        var action = Kit.Row(8, Kit.W(Kit.DarkButton(T("ui.listen"), () => { dialog?.Hide(); App.PlayVerse(s, a); }, "\uE037"), 1), Kit.W(Kit.OutlineButton(T("ui.memorize"), () => { dialog?.Hide(); Nav.Open($"surah/{s}/{a}"); }, "\uEA19"), 1));
+        var action = Kit.Row(8, Kit.W(Kit.DarkButton(T("ui.listen"), () => { dialog?.Hide(); App.PlayVerse(s, a); }, Ic.Play), 1), Kit.W(Kit.OutlineButton(T("ui.memorize"), () => { dialog?.Hide(); Nav.Open($"surah/{s}/{a}"); }, Ic.MenuBook), 1));
         // The share text joins the Arabic, translation, reference and link with newlines, skipping
         // any null or empty piece such as a missing translation.
-        var second = Kit.Row(8, Kit.W(Kit.OutlineButton(starred ? T("ui.saved") : T("ui.save"), () => { dialog?.Hide(); App.ToggleSaved(s, a); }, starred ? "\uE866" : "\uE867"), 1), Kit.W(Kit.OutlineButton(T("ui.share"), () => { dialog?.Hide(); Shell.Share(string.Join("\n", new[] { Content.Surah(s).Ayahs[a - 1].Ar, translation, $"— {Content.SurahName(L, s)} {s}:{a}", Content.SurahUrl(L, s, a) }.Where(x => !string.IsNullOrEmpty(x)))); }, "\uE80D"), 1));
+        var second = Kit.Row(8, Kit.W(Kit.OutlineButton(starred ? T("ui.saved") : T("ui.save"), () => { dialog?.Hide(); App.ToggleSaved(s, a); }, starred ? Ic.Bookmark : Ic.BookmarkBorder), 1), Kit.W(Kit.OutlineButton(T("ui.share"), () => { dialog?.Hide(); Shell.Share(string.Join("\n", new[] { Content.Surah(s).Ayahs[a - 1].Ar, translation, $"— {Content.SurahName(L, s)} {s}:{a}", Content.SurahUrl(L, s, a) }.Where(x => !string.IsNullOrEmpty(x)))); }, Ic.Share), 1));
         ScrollViewer content = new() { MaxHeight = 480, Width = 480, Content = Kit.Col(10, Kit.QuranText(Content.Surah(s).Ayahs[a - 1].Ar, 24, align: TextAlignment.Center), translation == null ? null : Kit.Text(translation, Ty.BodyM, Theme.P.Muted), action, second) };
         dialog = Shell.Dialog($"{Content.SurahName(L, s)} · {s}:{a}", content);
         await Shell.ShowDialog(dialog);
@@ -497,7 +497,7 @@ public sealed class MushafScreen(Shell shell, int? requested) : Screen(shell)
             var panel = new StackPanel { Spacing = 8 };
             // Retry resets both flags and reloads, and Load's first Render shows the spinner
             // again.
-            var retry = Kit.Chip(s.T("app.retry"), false, () => { failed = false; ready = false; Load(); }, "\uE5D5");
+            var retry = Kit.Chip(s.T("app.retry"), false, () => { failed = false; ready = false; Load(); }, Ic.Refresh);
             retry.HorizontalAlignment = HorizontalAlignment.Left;
             panel.Children.Add(Kit.Card(Kit.Col(6, Kit.Text(s.T("errors.mushafLoad"), Ty.BodyS), retry), null, Theme.P.Gold100, Theme.P.Gold200, new Thickness(12), null, 20));
             // last holds the surah of the previous verse listed.

@@ -107,7 +107,7 @@ public sealed class RecitersScreen(Shell shell) : Screen(shell)
             sort = sort == "name" ? "count" : "name";
             Refresh();
         }));
-        Grid radio = Kit.Row(8, Kit.IconTile("\xE03E", Tone.Rose, 30), Kit.Text(T("ui.radio"), Ty.LabelL, P.Ink500, 1));
+        Grid radio = Kit.Row(8, Kit.IconTile(Ic.Radio, Tone.Rose, 30), Kit.Text(T("ui.radio"), Ty.LabelL, P.Ink500, 1));
         Button jump = Kit.Tap(radio, () => Nav.Go("radio"), T("ui.radio"), padding: new Thickness(4));
         jump.HorizontalAlignment = HorizontalAlignment.Right;
         // An empty result list shows an empty-state message in place of the card grid.
@@ -115,7 +115,7 @@ public sealed class RecitersScreen(Shell shell) : Screen(shell)
             Kit.Margin(Kit.Chips(chips), 0, 10, 0, 0),
             Kit.Margin(Kit.Row(8, Kit.W(Kit.Text(Count("counts.reciters", sorted.Count), Ty.LabelM, P.Muted), 1), jump), 0, 10, 0, 4),
             sorted.Count == 0
-                ? Kit.EmptyState(T("ui.noResults"), "\xEA76")
+                ? Kit.EmptyState(T("ui.noResults"), Ic.SearchOff)
                 : Kit.CardGrid(sorted, Row_, 380, 8, 10));
     }
 
@@ -184,7 +184,7 @@ public sealed class ReciterScreen(Shell shell, int id) : Screen(shell)
         // reads Moshafs[0], so it needs at least one edition.
         if (reciter == null || reciter.Moshafs.Count == 0)
         {
-            return Kit.Page(Kit.EmptyState(T("errors.notFoundText"), "\xEA76"));
+            return Kit.Page(Kit.EmptyState(T("errors.notFoundText"), Ic.SearchOff));
         }
         if (moshafId < 0)
         {
@@ -220,7 +220,7 @@ public sealed class ReciterScreen(Shell shell, int id) : Screen(shell)
                         + Count("counts.surahs", moshaf.Surahs.Count), Ty.BodyS)), 14, 0, 14, 0), 1),
                 Kit.Col(0, Kit.FavoriteButton(lib.FavoriteReciters.Contains(id), T("ui.save"),
                             () => App.ToggleFavoriteReciter(id)),
-                        Kit.IconButton("\xE80D", T("ui.share"), () => Shell.Share(name + " — "
+                        Kit.IconButton(Ic.Share, T("ui.share"), () => Shell.Share(name + " — "
                             + Content.ReciterUrl(L, id), name), P.Ink500)))
         };
 
@@ -234,9 +234,9 @@ public sealed class ReciterScreen(Shell shell, int id) : Screen(shell)
         FrameworkElement actions = Kit.Card(Kit.Col(8,
             editionPick,
             new Border { Height = 2 },
-            Kit.DarkButton(T("ui.listen"), () => App.PlaySurah(id, moshaf.Id, moshaf.Surahs[0]), "\xE037"),
+            Kit.DarkButton(T("ui.listen"), () => App.PlaySurah(id, moshaf.Id, moshaf.Surahs[0]), Ic.Play),
             Kit.OutlineButton(T("app.addToPlaylist"),
-                () => Overlays.PlaylistPicker(Shell, tracks), "\xE03B"),
+                () => Overlays.PlaylistPicker(Shell, tracks), Ic.PlaylistAdd),
             Kit.OutlineButton(T("app.downloadAll"), async () =>
             {
                 // Downloading starts only if the confirm dialog returns true. The dialog title
@@ -246,7 +246,7 @@ public sealed class ReciterScreen(Shell shell, int id) : Screen(shell)
                 {
                     App.Download(tracks);
                 }
-            }, "\xF090")));
+            }, Ic.Download)));
 
         FrameworkElement heading = Kit.Row(8,
             Kit.W(Kit.Col(0, Kit.Eyebrow(T("ui.recordings")), Kit.Text(T("ui.surahs"), Ty.HeadlineS)), 1),
@@ -269,8 +269,8 @@ public sealed class ReciterScreen(Shell shell, int id) : Screen(shell)
             SurahMeta meta = surahs[n - 1];
             bool cached = track != null && offline.Contains(track.AudioUrl);
             UIElement? offlineCell = track == null ? null
-                : cached ? Kit.Margin(Kit.Icon("\xF091", 24, P.Ink500, false), 12, 0, 12, 0)
-                : Kit.IconButton("\xF090", T("nav.download"),
+                : cached ? Kit.Margin(Kit.Icon(Ic.DownloadDone, 24, P.Ink500, false), 12, 0, 12, 0)
+                : Kit.IconButton(Ic.Download, T("nav.download"),
                     () => App.Download([track]), P.Ink300);
             UIElement cell = Kit.Row(0,
                 Kit.NumberBadge(n),
@@ -279,7 +279,7 @@ public sealed class ReciterScreen(Shell shell, int id) : Screen(shell)
                     Kit.Muted(Count("counts.verses", meta.Ayahs) + (cached ? " · " + T("app.offlineReady") : ""),
                         Ty.BodyS)), 12, 0, 12, 0), 1),
                 offlineCell!,
-                Kit.IconButton(running ? "\xE034" : "\xE037", T("ui.play"),
+                Kit.IconButton(running ? Ic.Pause : Ic.Play, T("ui.play"),
                     () => App.PlaySurah(id, moshaf.Id, n),
                     P.Dark ? P.Ink500 : P.Ink700),
                 new Border { Width = 4 });

@@ -54,7 +54,7 @@ public sealed class ReportScreen : Screen
         };
         // Initial state comes from the stored message, so a rebuild keeps it. A message of "  "
         // trims to length 0, which leaves the button disabled.
-        send = Kit.DarkButton(T("ui.sendCorrection"), Send, "\uE163", message.Trim().Length > 0);
+        send = Kit.DarkButton(T("ui.sendCorrection"), Send, Ic.Send, message.Trim().Length > 0);
         body.Children.Add(send);
         body.Children.Add(Kit.Muted(T("ui.mailNote")));
         return Kit.Page(body, new Thickness(18, 4, 18, 40));

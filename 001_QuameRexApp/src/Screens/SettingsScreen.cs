@@ -75,7 +75,7 @@ public sealed class SettingsScreen : Screen
         page.Children.Add(Kit.PageHero("QuameRex", T("app.settings")));
 
         page.Children.Add(Kit.Card(Kit.Col(0,
-            Kit.SectionHead("\uE8E2", Tone.Sky, T("ui.language")),
+            Kit.SectionHead(Ic.Translate, Tone.Sky, T("ui.language")),
             Kit.Chips(Languages.Codes.Select(c => Kit.Chip(Languages.Names[c], study.Language == c, () => App.SetLanguage(c))))
         ), padding: new(20)));
 
@@ -87,7 +87,7 @@ public sealed class SettingsScreen : Screen
         // SetTheme runs only when the tapped theme differs from Store.Theme, so tapping the active
         // chip does nothing; when the language is "ar", null stands in for the translation toggle.
         page.Children.Add(Kit.Card(Kit.Col(0,
-            Kit.SectionHead("\uE40A", Tone.Violet, T("app.appearance")),
+            Kit.SectionHead(Ic.Palette, Tone.Violet, T("app.appearance")),
             Kit.Chips(new[] { ("system", "app.themeSystem"), ("light", "app.themeLight"), ("dark", "app.themeDark") }
                 .Select(x => Kit.Chip(T(x.Item2), Store.Theme == x.Item1, () => { if (Store.Theme != x.Item1) Store.SetTheme(x.Item1); }))),
             Kit.Margin(Kit.Text(T("app.arabicSize", ("size", (int)study.FontSize)), Ty.TitleS), 0, 12, 0, 0),
@@ -101,7 +101,7 @@ public sealed class SettingsScreen : Screen
         ), padding: new(20)));
 
         page.Children.Add(Kit.Card(Kit.Col(0,
-            Kit.SectionHead("\uE2C0", Tone.Emerald, T("app.downloads")),
+            Kit.SectionHead(Ic.CloudDownload, Tone.Emerald, T("app.downloads")),
             Toggle(T("app.wifiOnly"), T("app.wifiOnlyDetail"), study.WifiOnly, v => Store.UpdateStudy(s => s with { WifiOnly = v })),
             Kit.Margin(Kit.OutlineButton(T("app.manageDownloads"), () => Nav.Open("library/downloads")), 0, 6, 0, 0)
         ), padding: new(20)));
@@ -113,13 +113,13 @@ public sealed class SettingsScreen : Screen
         foreach (var h in new[] { 5, 7, 12, 18, 20, 22 })
             reminders.Add(Kit.Chip($"{h:00}:00", study.ReminderHour == h, () => SetReminder(h)));
         page.Children.Add(Kit.Card(Kit.Col(0,
-            Kit.SectionHead("\uE7F7", Tone.Amber, T("app.reminder")),
+            Kit.SectionHead(Ic.Notifications, Tone.Amber, T("app.reminder")),
             Kit.Muted(T("app.reminderDetail"), Ty.BodyS),
             new Border { Height = 8 },
             Kit.Chips(reminders)
         ), padding: new(20)));
 
-        var syncSection = Kit.Col(0, Kit.SectionHead("\uE627", Tone.Sky, T("app.sync")),
+        var syncSection = Kit.Col(0, Kit.SectionHead(Ic.Sync, Tone.Sky, T("app.sync")),
             Kit.Muted(T("app.syncDetail"), Ty.BodyS),
             new Border { Height = 8 });
         // An empty email counts as not connected, so only the connect button shows; every sync
@@ -128,7 +128,7 @@ public sealed class SettingsScreen : Screen
         if (sync.Email.Length == 0)
         {
             // Shell.OpenUrl is handed over so that App.Connect can open pages through the shell.
-            syncSection.Children.Add(Kit.DarkButton(T("app.syncConnect"), () => App.Connect(Shell.OpenUrl), "\uE157", sync.Busy == false));
+            syncSection.Children.Add(Kit.DarkButton(T("app.syncConnect"), () => App.Connect(Shell.OpenUrl), Ic.Link, sync.Busy == false));
         }
         else
         {
@@ -136,8 +136,8 @@ public sealed class SettingsScreen : Screen
             // Upload calls SyncNow(false, false) straight away, but Restore first asks for
             // confirmation and calls SyncNow(true, false) only when the user confirms.
             syncSection.Children.Add(Kit.Margin(Kit.Row(8,
-                Kit.W(Kit.DarkButton(T("app.syncUpload"), () => App.SyncNow(false, false), "\uE2C3", sync.Busy == false), 1),
-                Kit.W(Kit.OutlineButton(T("app.syncRestore"), async () => { if (await Overlays.Confirm(Shell, T("app.replaceTitle"), T("app.restoreText"), T("app.syncRestore"))) await App.SyncNow(true, false); }, "\uE2C0", sync.Busy == false), 1)), 0, 8, 0, 0));
+                Kit.W(Kit.DarkButton(T("app.syncUpload"), () => App.SyncNow(false, false), Ic.CloudUpload, sync.Busy == false), 1),
+                Kit.W(Kit.OutlineButton(T("app.syncRestore"), async () => { if (await Overlays.Confirm(Shell, T("app.replaceTitle"), T("app.restoreText"), T("app.syncRestore"))) await App.SyncNow(true, false); }, Ic.CloudDownload, sync.Busy == false), 1)), 0, 8, 0, 0));
             syncSection.Children.Add(Kit.TextButton(T("app.syncDisconnect"), () => App.Disconnect(), Theme.P.Muted, sync.Busy == false));
         }
         // The code is checked on its own, apart from the email branch above, so it shows in both
@@ -158,16 +158,16 @@ public sealed class SettingsScreen : Screen
 
         // Clearing data also waits for confirmation, and App.ClearAll runs only on true.
         var data = Kit.Col(0,
-            Kit.SectionHead("\uE8BA", Tone.Slate, T("app.backup")),
+            Kit.SectionHead(Ic.BackupRestore, Tone.Slate, T("app.backup")),
             Kit.Muted(T("app.backupDetail"), Ty.BodyS),
             Kit.Margin(Kit.Row(8,
-                Kit.W(Kit.OutlineButton(T("app.exportBackup"), () => Export(), "\uE2C4"), 1),
-                Kit.W(Kit.OutlineButton(T("app.importBackup"), () => Import(), "\uE2C6"), 1)), 0, 8, 0, 0),
+                Kit.W(Kit.OutlineButton(T("app.exportBackup"), () => Export(), Ic.FileDownload), 1),
+                Kit.W(Kit.OutlineButton(T("app.importBackup"), () => Import(), Ic.FileUpload), 1)), 0, 8, 0, 0),
             Kit.TextButton(T("ui.clearData"), async () => { if (await Overlays.Confirm(Shell, T("ui.clearData"), T("app.clearText"), T("ui.reset"))) App.ClearAll(); }, Kit.ErrorColor));
         page.Children.Add(Kit.Card(data, padding: new(20)));
 
         page.Children.Add(Kit.Card(Kit.Col(0,
-            Kit.SectionHead("\uE312", Tone.Rose, T("win.shortcuts")),
+            Kit.SectionHead(Ic.Keyboard, Tone.Rose, T("win.shortcuts")),
             Kit.Muted(T("win.mediaKeys"), Ty.BodyS),
             Kit.Margin(Kit.Muted(T("win.shortcutsText"), Ty.BodyS), 0, 6, 0, 0)
         ), padding: new(20)));
@@ -177,12 +177,12 @@ public sealed class SettingsScreen : Screen
         var legal = new StackPanel();
         foreach (var (icon, label, route) in new[]
         {
-            ("\uE88E", T("ui.about"), "page/about"), ("\uEA19", T("ui.sources"), "page/sources"),
-            ("\uE9E0", T("ui.privacy"), "page/app-privacy"), ("\uE873", T("app.licenses"), "page/licenses"),
-            ("\uE153", T("ui.report"), "report")
+            (Ic.Info, T("ui.about"), "page/about"), (Ic.MenuBook, T("ui.sources"), "page/sources"),
+            (Ic.Shield, T("ui.privacy"), "page/app-privacy"), (Ic.Description, T("app.licenses"), "page/licenses"),
+            (Ic.Flag, T("ui.report"), "report")
         })
         {
-            legal.Children.Add(Kit.Tap(Kit.Row(12, Kit.IconTile(icon, Tone.Slate, size: 34), Kit.W(Kit.Text(label, Ty.BodyL), 1), Kit.Icon("\uE315", 24, Theme.P.Ink300)),
+            legal.Children.Add(Kit.Tap(Kit.Row(12, Kit.IconTile(icon, Tone.Slate, size: 34), Kit.W(Kit.Text(label, Ty.BodyL), 1), Kit.Icon(Ic.ChevronEnd, 24, Theme.P.Ink300)),
                 () => Nav.Go(route), label, padding: new Thickness(16, 10, 16, 10)));
         }
         page.Children.Add(Kit.Card(legal, padding: new Thickness(0, 6, 0, 6)));

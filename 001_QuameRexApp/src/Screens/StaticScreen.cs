@@ -79,7 +79,7 @@ public sealed class StaticScreen : Screen
                 // Only the contact page gets the mail button, after its links.
                 if (kind == "contact")
                     body.Children.Add(Kit.DarkButton("contact@recitations.example",
-                        () => Shell.OpenUrl("mailto:contact@recitations.example"), "\uE163", true));
+                        () => Shell.OpenUrl("mailto:contact@recitations.example"), Ic.Send, true));
                 break;
         }
         return Kit.Page(body, new Thickness(18, 4, 18, 40));

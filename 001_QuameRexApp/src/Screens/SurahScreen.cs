@@ -230,7 +230,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
         // Back to the verse the player is reading, shown while the reader has scrolled away from it.
         // Centred low, over the list rather than the console.
         followButton = Tap(Kit.Row(6,
-            Kit.Icon("\uE313", 24, White, false),
+            Kit.Icon(Ic.ArrowDown, 24, White, false),
             Kit.Text($"{T("hifdh.followVerse")} · {Current}", Ty.LabelL, White)), () =>
         {
             // Clearing the deadline stops OnTick from running a second catch-up after this
@@ -526,10 +526,10 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
         var soft = Alpha(White, 0.14);
         var stats = Chips(new[]
             {
-                ("\uE9EF", $"{kh} / 114"),
-                ("\uE55F", Meta.Meccan ? T("ui.meccan") : T("ui.medinan")),
-                ("\uE242", Count("counts.verses", Total)),
-                ("\uEA19", $"{T("ui.page")} {Surah.Ayahs[0].P}"),
+                (Ic.Tag, $"{kh} / 114"),
+                (Ic.Place, Meta.Meccan ? T("ui.meccan") : T("ui.medinan")),
+                (Ic.ListNumbered, Count("counts.verses", Total)),
+                (Ic.MenuBook, $"{T("ui.page")} {Surah.Ayahs[0].P}"),
             }.Select(c => (UIElement)new Border { Background = B(soft), Padding = new(8, 4, 10, 4),
                 Child = Kit.Row(5, Icon(c.Item1, 14, P.Gold200), Text(c.Item2, Ty.LabelM, White)) }.Capsule()), 6, false);
         var heroBackground = Gradient(P.HeroTop, P.HeroBottom);
@@ -537,7 +537,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
         var memorized = new Ring((double)learned / Total, 78, 7,
             Col(0,
                 memorised
-                    ? (UIElement)Centered(Icon("\uEA23", 24, P.Gold400))
+                    ? (UIElement)Centered(Icon(Ic.Trophy, 24, P.Gold400))
                     : Centered(Text($"{learned}/{Total}", Ty.TitleM, White)),
                 Centered(Text(memorised ? T("play.memorized") : T("ui.learned"), Ty.LabelS, Alpha(White, 0.75)))),
             null,
@@ -549,12 +549,12 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
 
         var inside = Col(14, stats, head,
             Text(T("hifdh.intro"), Ty.BodyS, Alpha(White, 0.78), 0),
-            GoldButton(resume, () => Begin(), "\uE037"));
+            GoldButton(resume, () => Begin(), Ic.Play));
 
         // Who recites it, and play it straight away.
         if (moshaf != null)
         {
-            var mini = Col(0, Row(4, Text(reciter.Name(L), Ty.TitleS, White), Icon("\uE313", 22, Alpha(White, 0.7), false)),
+            var mini = Col(0, Row(4, Text(reciter.Name(L), Ty.TitleS, White), Icon(Ic.ArrowDown, 22, Alpha(White, 0.7), false)),
                 Text(moshaf.Name + (offline ? $" · {T("app.offlineReady")}" : ""), Ty.BodyS, Alpha(White, 0.65)));
             // The dialog is started without awaiting, so the tap handler returns at once.
             var chooser = Tap(mini, () => _ = ReciterDialog(), T("ui.chooseReciter"), null, 10, new Thickness(8, 4, 8, 4));
@@ -562,17 +562,17 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
                 wrapRow.HorizontalAlignment = HorizontalAlignment.Left; // keep the chip intrinsic
             // Plays the whole surah with the chosen reciter and moshaf, not the verse practice.
             var open = Tap(new Border { Width = 44, Height = 44, CornerRadius = new(22), Background = B(White),
-                    Child = Icon(playing ? "\uE034" : "\uF01F", 22, P.HeroTop, false) }, () =>
+                    Child = Icon(playing ? Ic.Pause : Ic.Headphones, 22, P.HeroTop, false) }, () =>
                 App.PlaySurah(reciter.Id, moshaf.Id, kh), $"{T("ui.listen")} · {reciter.Name(L)}", null, 22);
             inside.Children.Add(new Border { CornerRadius = new(22), Background = B(Alpha(Colors.Black, 0.16)),
                 Padding = new(12, 6, 0, 6),
                 Child = Kit.Row(0, new Border { Width = 32, Height = 32, CornerRadius = new(10), Background = B(soft),
-                        Child = Icon("\uE029", 17, P.Gold200) },
+                        Child = Icon(Ic.Mic, 17, P.Gold200) },
                     W(chooser, 1), // the chip fills what is left
-                    track != null ? IconButton("\uE03B", T("app.addToPlaylist"), () => QuameRex.App.Ui.Overlays.PlaylistPicker(Shell, [track]), White) : null!,
+                    track != null ? IconButton(Ic.PlaylistAdd, T("app.addToPlaylist"), () => QuameRex.App.Ui.Overlays.PlaylistPicker(Shell, [track]), White) : null!,
                     track == null ? null! : offline
-                        ? Margin(Icon("\uF091", 24, P.Gold400, false), 12, 0, 12, 0)
-                        : IconButton("\uF090", T("nav.download"), () => App.Download([track]), White),
+                        ? Margin(Icon(Ic.DownloadDone, 24, P.Gold400, false), 12, 0, 12, 0)
+                        : IconButton(Ic.Download, T("nav.download"), () => App.Download([track]), White),
                     Margin(open, 2, 0, 4, 0)) });
         }
 
@@ -604,9 +604,9 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
         var grid = new Grid { ColumnSpacing = 10 };
         (Mask m, string icon, string label)[] opts =
         [
-            (Mask.All, "\uE8F4", T("test.all")),
-            (Mask.First, "\uE261", T("test.first")),
-            (Mask.Hidden, "\uE8F5", T("test.hidden")),
+            (Mask.All, Ic.Visibility, T("test.all")),
+            (Mask.First, Ic.ShortText, T("test.first")),
+            (Mask.Hidden, Ic.VisibilityOff, T("test.hidden")),
         ];
         for (var i = 0; i < opts.Length; i++)
         {
@@ -635,7 +635,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
             Grid.SetColumn(card, i);
             grid.Children.Add(card);
         }
-        var section = Col(0, Margin(Kit.Row(10, Kit.IconTile("\uEA4A", Tone.Violet, 32), Text(T("test.mode"), Ty.TitleM, null, 0)), 4, 0, 0, 8),
+        var section = Col(0, Margin(Kit.Row(10, Kit.IconTile(Ic.Psychology, Tone.Violet, 32), Text(T("test.mode"), Ty.TitleM, null, 0)), 4, 0, 0, 8),
             grid);
         // Left-aligns the heading row inside the column instead of stretching it.
         section.Children[0].SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Left);
@@ -646,7 +646,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
             {
                 Margin = new(0, 10, 0, 0), CornerRadius = new(14),
                 Background = B(Tones.Bg(Tone.Amber)), Padding = new(10),
-                Child = Kit.Row(8, Icon("\uE0F0", 18, Tones.Fg(Tone.Amber)), Kit.W(Text(T("test.hint"), Ty.BodyS, null, 0), 1)),
+                Child = Kit.Row(8, Icon(Ic.Lightbulb, 18, Tones.Fg(Tone.Amber)), Kit.W(Text(T("test.hint"), Ty.BodyS, null, 0), 1)),
             });
         }
         testSlot.Child = Margin(section, 16, 6, 16, 6);
@@ -703,7 +703,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
             Kit.Muted($"{subtitle} · {config.Speed.ToString(CultureInfo.InvariantCulture)}×{cycle} · {learnedInRange}/{config.End - config.Start + 1} {T("ui.learned").ToLowerInvariant()}", Ty.BodyS, 1));
 
         var topRow = Kit.Row(0, jewel, Kit.W(Margin(column, 12, 0, 12, 0), 1), // the column takes what the buttons leave
-            ToggleIcon("\uE666", T("ui.readingMode"), reading, () =>
+            ToggleIcon(Ic.AutoStories, T("ui.readingMode"), reading, () =>
             {
                 // Reading mode changes the page's structure and the verse drawing, so it rebuilds
                 // instead of patching.
@@ -711,7 +711,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
                 Invalidate();
             }),
             new Border { Width = 6 },
-            ToggleIcon("\uE429", T("hifdh.settings"), settingsOpen, () =>
+            ToggleIcon(Ic.Tune, T("hifdh.settings"), settingsOpen, () =>
             {
                 // Opening or closing settings only re-renders the console and the settings slot,
                 // on the next dispatcher turn.
@@ -739,10 +739,10 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
         {
             var (tone, icon) = state.Phase switch
             {
-                Phase.Error => (Tone.Rose, "\uE001"),
-                Phase.Complete => (Tone.Amber, "\uEA65"),
-                Phase.Paused => (Tone.Violet, "\uE91F"),
-                _ => (Tone.Sky, "\uE88B"),
+                Phase.Error => (Tone.Rose, Ic.ErrorOutline),
+                Phase.Complete => (Tone.Amber, Ic.Celebration),
+                Phase.Paused => (Tone.Violet, Ic.RecordVoiceOver),
+                _ => (Tone.Sky, Ic.Hourglass),
             };
             var pill = new Border
             {
@@ -756,7 +756,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
         var playing = Running;
         // The ring shows the playing verse's fraction, or 0 when this surah is not loaded.
         playRing = new Ring(current != null ? Player.Fraction : 0, 62, 4, null, S["hifdh.verseProgress"]);
-        var playButton = Kit.RoundIcon(playing ? "\uE034" : "\uE037", T(playing ? "ui.pause" : "ui.play"), Toggle, 52);
+        var playButton = Kit.RoundIcon(playing ? Ic.Pause : Ic.Play, T(playing ? "ui.pause" : "ui.play"), Toggle, 52);
         playButton.HorizontalAlignment = HorizontalAlignment.Center;
         playButton.VerticalAlignment = VerticalAlignment.Center;
         var playArea = new Grid();
@@ -765,19 +765,19 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
 
         var controls = new UIElement[]
         {
-            ToggleIcon("\uE55C", T(follow ? "hifdh.following" : "hifdh.followVerse"), follow, () =>
+            ToggleIcon(Ic.MyLocation, T(follow ? "hifdh.following" : "hifdh.followVerse"), follow, () =>
             {
                 quietUntil = DateTime.MinValue;
                 follow = !follow;
                 if (follow) FollowNow(animate: true);
                 RefreshConsole();
             }),
-            Kit.RoundIcon("\uE408", T("ui.previous"), () => StepVerse(-1), 42, enabled: ayah > rangeStart),
+            Kit.RoundIcon(Ic.Before, T("ui.previous"), () => StepVerse(-1), 42, enabled: ayah > rangeStart),
             playArea,
-            Kit.RoundIcon("\uE409", T("ui.next"), () => StepVerse(1), 42, enabled: ayah < rangeEnd),
+            Kit.RoundIcon(Ic.Next, T("ui.next"), () => StepVerse(1), 42, enabled: ayah < rangeEnd),
             current != null
-                ? Kit.RoundIcon("\uE047", T("hifdh.stop"), App.StopPractice, 40)
-                : Kit.RoundIcon("\uF053", T("hifdh.restartBeginning"), () => Begin(restart: true), 40),
+                ? Kit.RoundIcon(Ic.Stop, T("hifdh.stop"), App.StopPractice, 40)
+                : Kit.RoundIcon(Ic.RestartAlt, T("hifdh.restartBeginning"), () => Begin(restart: true), 40),
         };
         var controlRow = new Grid { Margin = new(0, 6, 0, 0) };
         // Each control gets its own equal column and is centred in it, so the row spreads evenly
@@ -884,15 +884,15 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
 
         // The translation chip is left out when the interface language is Arabic.
         var chips = Kit.Chips(
-            Kit.Chip(T("hifdh.restartRange"), false, () => Begin(restart: true), "\uF053"),
+            Kit.Chip(T("hifdh.restartRange"), false, () => Begin(restart: true), Ic.RestartAlt),
             Kit.Chip(T("ui.translit"), lib.Translit, () => Store.UpdateLibrary(l => l with { Translit = !l.Translit })),
             L != "ar" ? Kit.Chip(T("ui.translation"), lib.Translation, () => Store.UpdateLibrary(l => l with { Translation = !l.Translation })) : null,
-            Kit.Chip(T("tajweed.toggle"), lib.Tajweed, () => Store.UpdateLibrary(l => l with { Tajweed = !l.Tajweed }), "\uE65F"),
-            Kit.Chip(saved ? T("ui.saved") : T("ui.save"), saved, () => App.ToggleFavoriteSurah(kh), saved ? "\uE87D" : "\uE87E"),
-            Kit.Chip(T("app.addRevision"), false, () => App.AddRevision(kh, c.Start, c.End), "\uEB7B"),
+            Kit.Chip(T("tajweed.toggle"), lib.Tajweed, () => Store.UpdateLibrary(l => l with { Tajweed = !l.Tajweed }), Ic.AutoAwesome),
+            Kit.Chip(saved ? T("ui.saved") : T("ui.save"), saved, () => App.ToggleFavoriteSurah(kh), saved ? Ic.Favorite : Ic.FavoriteBorder),
+            Kit.Chip(T("app.addRevision"), false, () => App.AddRevision(kh, c.Start, c.End), Ic.EventRepeat),
             Kit.Chip(T("app.addRangeToPlaylist"), false, () =>
                 QuameRex.App.Ui.Overlays.PlaylistPicker(Shell, Enumerable.Range(c.Start, c.End - c.Start + 1)
-                    .Select(a => (AudioTrack?)MediaCatalog.Track(new Ayah(c.Reciter, kh, a), L)).OfType<AudioTrack>().ToList()), "\uE03B"));
+                    .Select(a => (AudioTrack?)MediaCatalog.Track(new Ayah(c.Reciter, kh, a), L)).OfType<AudioTrack>().ToList()), Ic.PlaylistAdd));
 
         return Margin(Kit.Card(Col(0,
             Margin(Kit.Row(8, Kit.W(Text(T("hifdh.settings"), Ty.TitleS, null, 0), 1),
@@ -949,9 +949,9 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
             {
                 var id = r.Id;
                 var fav = lib.FavoriteReciters.Contains(r.Id);
-                var row = Kit.Row(10, Kit.Icon(fav ? "\uE87D" : "\uE91F", 18, fav ? Heart : P.Ink300, false),
+                var row = Kit.Row(10, Kit.Icon(fav ? Ic.Favorite : Ic.RecordVoiceOver, 18, fav ? Heart : P.Ink300, false),
                     Kit.W(Text(r.Name(L), Ty.LabelM, P.Text, 1, null, r.Id == lib.Reciter ? 3 : 0), 1),
-                    r.Id == lib.Reciter ? Kit.Icon("\uE5CA", 22, P.Ink500, false) : null!);
+                    r.Id == lib.Reciter ? Kit.Icon(Ic.Check, 22, P.Ink500, false) : null!);
                 list.Children.Add(Tap(row, () =>
                 {
                     // Hides the dialog, then stores the reciter. That library change reaches
@@ -1025,7 +1025,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
 
             // --- header: verse number + play, and the verse's actions at the end ---
             var header = Kit.Row(4,
-                Kit.Icon(playingVerse ? "\uE034" : "\uE037", 15, P.Ink500, false),
+                Kit.Icon(playingVerse ? Ic.Pause : Ic.Play, 15, P.Ink500, false),
                 Kit.Text($"{n}:{a}", Ty.BodyM, P.Ink500));
             var play = Kit.Tap(header, () => s.PlayVerse(a), s.S.Get("a11y.playVerse", ("ref", $"{n}:{a}")),
                 P.Ink50, 10, new Thickness(9, 5, 9, 5));
@@ -1034,17 +1034,17 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
             play.Resources["ButtonBorderBrush"] = B(P.Ink200);
             play.Resources["ButtonBorderBrushPointerOver"] = B(P.Ink300);
             play.HorizontalAlignment = HorizontalAlignment.Left;
-            var check = Kit.Icon("\uE5CA", 18, learned ? White : P.Ink300, false);
+            var check = Kit.Icon(Ic.Check, 18, learned ? White : P.Ink300, false);
             var markLearned = Kit.Tap(check, () =>
             {
                 if (!learned) Motion.Pop(check, 1.28);
                 s.Store.ToggleLearned(n, a);
             }, Str("ui.markLearned"), learned ? P.Learned : null, 18, new Thickness(9, 7, 9, 7));
             AutomationProperties.SetItemStatus(markLearned, learned ? "selected" : "");
-            var save = Kit.IconButton(saved ? "\uE866" : "\uE867", Str("ui.save"), () => s.App.ToggleSaved(n, a),
+            var save = Kit.IconButton(saved ? Ic.Bookmark : Ic.BookmarkBorder, Str("ui.save"), () => s.App.ToggleSaved(n, a),
                 saved ? P.Ink500 : P.Ink300, 20, true, false, 38);
             AutomationProperties.SetItemStatus(save, saved ? "selected" : "");
-            var share = Kit.IconButton("\uE80D", Str("ui.share"), () => s.ShareVerse(a), P.Ink300, 18, true, false, 38);
+            var share = Kit.IconButton(Ic.Share, Str("ui.share"), () => s.ShareVerse(a), P.Ink300, 18, true, false, 38);
             var header2 = Kit.Row(0,
                 play,
                 Kit.W(Kit.Margin(Kit.Text($"{Str("ui.juz")} {data.J} · {Str("ui.page")} {data.P}", Ty.LabelS, P.Muted), 10, 0, 0, 0), 1),

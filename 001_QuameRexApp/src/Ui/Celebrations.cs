@@ -85,9 +85,9 @@ namespace QuameRex.App.Ui
             var (glyph, tone) = c switch
             {
                 Celebration.BadgeUnlocked b => Ic.Badge(b.Badge),
-                Celebration.LevelUp => ("\uE838", Tone.Amber),
+                Celebration.LevelUp => (Ic.Star, Tone.Amber),
                 Celebration.GoalReached => Ic.Badge("goal"),
-                _ => ("\uEA23", Tone.Amber),
+                _ => (Ic.Trophy, Tone.Amber),
             };
             // Only badges get a detail line, built as "name · desc" from that badge's string keys.
             var detail = c is Celebration.BadgeUnlocked b2 ? S["badges." + b2.Badge + ".name"] + " · " + S["badges." + b2.Badge + ".desc"] : null;

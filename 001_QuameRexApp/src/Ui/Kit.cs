@@ -202,8 +202,8 @@ public static class Kit
             IsTextScaleFactorEnabled = false,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
-            MirroredWhenRightToLeft = ic is "\uE5C4" or "\uE5C8" or "\uE314" or "\uE315" or "\uE261" or "\uE89E"
-                or "\uE03B" or "\uE05F" or "\uE163" or "\uE408" or "\uE409",
+            MirroredWhenRightToLeft = ic is Ic.ArrowBack or Ic.ArrowForward or Ic.ChevronStart or Ic.ChevronEnd or Ic.ShortText or Ic.OpenInNew
+                or Ic.PlaylistAdd or Ic.PlaylistPlay or Ic.Send or Ic.Before or Ic.Next,
         };
     }
 
@@ -865,7 +865,7 @@ public static class Kit
     {
         // on picks the glyph and colour (Heart versus Ink300) together with the item status; the
         // built button keeps that state.
-        var b = IconButton(on ? "\uE87D" : "\uE87E", description, onClick, on ? Heart : Theme.P.Ink300, 24, true);
+        var b = IconButton(on ? Ic.Favorite : Ic.FavoriteBorder, description, onClick, on ? Heart : Theme.P.Ink300, 24, true);
         AutomationProperties.SetItemStatus(b, on ? "selected" : "");
         return b;
     }
@@ -877,7 +877,7 @@ public static class Kit
         // running chooses between the two glyphs. The button stays clickable in every state.
         FrameworkElement label = loading
             ? new ProgressRing { IsActive = true, Width = size * 0.5, Height = size * 0.5, Foreground = Theme.B(White) }
-            : Icon(running ? "\uE034" : "\uE037", size * 0.5, White); // stop / play_arrow
+            : Icon(running ? Ic.Pause : Ic.Play, size * 0.5, White);
 
         var b = Clickable(label, onClick, description);
         b.Width = b.Height = size;
@@ -936,7 +936,7 @@ public static class Kit
         // clear is declared before it is assigned so the TextChanged lambda can use it. Clearing
         // sets Text to empty, which raises TextChanged: onChange gets the empty string, the button
         // hides itself, and focus returns to the box.
-        clear = IconButton("\uE5CD", "×", () => { box.Text = ""; box.Focus(FocusState.Programmatic); }, Theme.P.Muted, 20, box: 40);
+        clear = IconButton(Ic.Close, "×", () => { box.Text = ""; box.Focus(FocusState.Programmatic); }, Theme.P.Muted, 20, box: 40);
         // The starting visibility follows the initial value, because TextChanged only keeps it
         // current afterwards.
         clear.Visibility = value.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -958,7 +958,7 @@ public static class Kit
 
         // Search icon in an Auto column, the box in a star column through W so it takes all
         // remaining width, and the clear button in an Auto column at the end.
-        var inner = Row(4, Margin(Icon("\uE8B6", 22, Theme.P.Muted), 14, 0, 4, 0), W(box), clear);
+        var inner = Row(4, Margin(Icon(Ic.Search, 22, Theme.P.Muted), 14, 0, 4, 0), W(box), clear);
         var field = new Border
         {
             Child = inner,
@@ -1354,7 +1354,7 @@ public static class Kit
     public static FrameworkElement SurahCard(SurahMeta s, Strings strings, Action onClick, bool favorite = false, double learned = 0, Action? onPlay = null)
     {
         // A small heart is added only for favourites; the null otherwise is dropped by Row.
-        var names = Row(4, Text(s.Name, Ty.TitleS, Theme.P.Text, maxLines: 1), favorite ? Icon("\uE87D", 12, Heart) : null);
+        var names = Row(4, Text(s.Name, Ty.TitleS, Theme.P.Text, maxLines: 1), favorite ? Icon(Ic.Favorite, 12, Heart) : null);
         names.HorizontalAlignment = HorizontalAlignment.Left;
         // The meta line is Meccan or Medinan plus the verse count, filled into counts.verses under
         // the key count.
@@ -1375,13 +1375,13 @@ public static class Kit
             Arabic(s.Ar, 20, maxLines: 1),
             onPlay is null
                 ? new Border { Width = 10 }
-                : IconButton("\uE037", strings["ui.listen"], onPlay, Theme.P.Dark ? Theme.P.Ink500 : Theme.P.Ink700, 24, true));
+                : IconButton(Ic.Play, strings["ui.listen"], onPlay, Theme.P.Dark ? Theme.P.Ink500 : Theme.P.Ink700, 24, true));
         // With a click action, the whole row is a Card button named after the chapter; the play
         // IconButton inside is a separate button.
         return Card(card, onClick, padding: new Thickness(14, 12, 6, 12), name: s.Name, radius: 20);
     }
 
-    public static FrameworkElement EmptyState(string text, string icon = "\uEB4C", UIElement? action = null)
+    public static FrameworkElement EmptyState(string text, string icon = Ic.Spa, UIElement? action = null)
     {
         // The action is centred only when it is a FrameworkElement; any other UIElement is added
         // as it is, and a null action is dropped.
@@ -1486,7 +1486,7 @@ public static class Kit
     {
         // The text is also the accessible name and tooltip; its star column pushes the trailing
         // icon to the far edge.
-        return Tap(Row(8, W(Text(text, Ty.BodyM, Theme.P.Ink500)), Icon("\uE89E", 16, Theme.P.Ink300)), onClick, text,
+        return Tap(Row(8, W(Text(text, Ty.BodyM, Theme.P.Ink500)), Icon(Ic.OpenInNew, 16, Theme.P.Ink300)), onClick, text,
             radius: 10, padding: new Thickness(0, 6, 0, 6));
     }
 
@@ -1596,7 +1596,7 @@ public static class Kit
     {
         // A click scrolls to vertical offset 0 with animation allowed, leaving horizontal offset
         // and zoom unchanged.
-        var b = Clickable(Icon("\uE316", 24, Strong), () => scroll.ChangeView(null, 0, null, false), label);
+        var b = Clickable(Icon(Ic.ArrowUp, 24, Strong), () => scroll.ChangeView(null, 0, null, false), label);
         b.Width = b.Height = 46;
         b.CornerRadius = new CornerRadius(23);
         b.HorizontalContentAlignment = HorizontalAlignment.Center;

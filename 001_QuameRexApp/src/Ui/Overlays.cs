@@ -25,7 +25,7 @@ public static class Overlays
         {
             var c = code; /* capture */
             var row = Kit.Row(8, Kit.W(Kit.Text(Languages.Names[code], Ty.TitleS), 1),
-                app.Locale == code ? Kit.Icon("\uE5CA", 22, Theme.P.Ink500, false) : null);
+                app.Locale == code ? Kit.Icon(Ic.Check, 22, Theme.P.Ink500, false) : null);
             list.Children.Add(Kit.Tap(row, () => { dialog?.Hide(); app.SetLanguage(c); },
                 Languages.Names[code], null, 12, new Thickness(12)));
         }

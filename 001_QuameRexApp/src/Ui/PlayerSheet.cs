@@ -142,7 +142,7 @@ public sealed class PlayerSheet
         // The station's mark, or the surah's name in Arabic for a recitation or an ayah.
         UIElement art = media switch
         {
-            Media.Station => Kit.Icon("\uE03E", 54, Theme.P.Gold400),
+            Media.Station => Kit.Icon(Ic.Radio, 54, Theme.P.Gold400),
             Media.Recitation recitation => Kit.Arabic(Content.Surah(recitation.Number).Name, 34, Kit.White),
             Media.Ayah ayah => Kit.Arabic(Content.Surah(ayah.Surah).Name, 34, Kit.White),
             _ => new Border(),
@@ -208,19 +208,19 @@ public sealed class PlayerSheet
         var controls = new List<UIElement?>
         {
             media is Media.Recitation
-                ? Kit.IconButton("\uE043", s["app.shuffle"], Player.ToggleShuffle, state.Shuffle ? Theme.P.Ink500 : Theme.P.Ink300, 24, box: 44)
+                ? Kit.IconButton(Ic.Shuffle, s["app.shuffle"], Player.ToggleShuffle, state.Shuffle ? Theme.P.Ink500 : Theme.P.Ink300, 24, box: 44)
                 : null,
-            Kit.IconButton("\uE045", s["ui.previous"], Player.Previous, Theme.P.Text, 30, box: 52),
+            Kit.IconButton(Ic.SkipPrevious, s["ui.previous"], Player.Previous, Theme.P.Text, 30, box: 52),
             media is not Media.Station
-                ? Kit.IconButton("\uE059", "-10 s", () => Player.SeekBy(-10000), Theme.P.Text, 24, box: 44)
+                ? Kit.IconButton(Ic.Replay10, "-10 s", () => Player.SeekBy(-10000), Theme.P.Text, 24, box: 44)
                 : null,
             Kit.PlayButton(state.Running, state.Phase == Phase.Buffering, 68, Player.Toggle,
                            s[state.Running ? "ui.pause" : "ui.play"]),
             media is not Media.Station
-                ? Kit.IconButton("\uE056", "+10 s", () => Player.SeekBy(10000), Theme.P.Text, 24, box: 44)
+                ? Kit.IconButton(Ic.Forward10, "+10 s", () => Player.SeekBy(10000), Theme.P.Text, 24, box: 44)
                 : null,
-            Kit.IconButton("\uE044", s["ui.next"], Player.Next, Theme.P.Text, 30, box: 52),
-            media is Media.Recitation ? Kit.IconButton(state.Repeat == RepeatMode.One ? "\uE041" : "\uE040", s["ui.repeat"], Player.CycleRepeat, state.Repeat == RepeatMode.Off ? Theme.P.Ink300 : Theme.P.Ink500, 24, box: 44) : null,
+            Kit.IconButton(Ic.SkipNext, s["ui.next"], Player.Next, Theme.P.Text, 30, box: 52),
+            media is Media.Recitation ? Kit.IconButton(state.Repeat == RepeatMode.One ? Ic.RepeatOne : Ic.Repeat, s["ui.repeat"], Player.CycleRepeat, state.Repeat == RepeatMode.Off ? Theme.P.Ink300 : Theme.P.Ink500, 24, box: 44) : null,
         };
         var transport = new Grid { Margin = new Thickness(0, 8, 0, 8) };
         // Null entries drop out, so a station shows 3 controls, an ayah 5 and a recitation 7.
@@ -257,7 +257,7 @@ public sealed class PlayerSheet
         // timer's chip gets the extra icon.
         column.Children.Add(Kit.Chips(new[] { 0, 10, 15, 30, 45, 60 }.Select(m =>
             Kit.Chip(m == 0 ? s["app.off"] : s.Get("app.minutes", ("count", m)),
-                state.SleepMinutes == m, () => Player.Sleep(m), m > 0 && state.SleepMinutes == m ? "\uEF44" : null)),
+                state.SleepMinutes == m, () => Player.Sleep(m), m > 0 && state.SleepMinutes == m ? Ic.Bedtime : null)),
             8, false));
 
         // Adding to a playlist needs a track, and downloading is offered for a recitation only.
@@ -267,11 +267,11 @@ public sealed class PlayerSheet
         // With no catalog track, only the share button remains.
         if (track is not null)
         {
-            actions.Add(Kit.W(Kit.OutlineButton(s["app.addToPlaylist"], () => Overlays.PlaylistPicker(shell, [track]), "\uE03B", true, true), 1));
-            if (media is Media.Recitation) actions.Add(Kit.W(Kit.OutlineButton(s["nav.download"], () => App.Download([track]), "\uF090", true, true), 1));
+            actions.Add(Kit.W(Kit.OutlineButton(s["app.addToPlaylist"], () => Overlays.PlaylistPicker(shell, [track]), Ic.PlaylistAdd, true, true), 1));
+            if (media is Media.Recitation) actions.Add(Kit.W(Kit.OutlineButton(s["nav.download"], () => App.Download([track]), Ic.Download, true, true), 1));
         }
         // The shared text is the title, a dash and a link; a station links to the radio page.
-        actions.Add(Kit.IconButton("\uE80D", s["ui.share"],
+        actions.Add(Kit.IconButton(Ic.Share, s["ui.share"],
             () => shell.Share(title + " — " + (media switch
                 {
                     Media.Recitation r => Content.SurahUrl(locale, r.Number),
@@ -326,7 +326,7 @@ public sealed class PlayerSheet
                 Width = 28, Child = Kit.Text($"{i + 1}", Ty.LabelM, Theme.P.Muted, 1),
             },
             Kit.W(Kit.Col(0, Kit.Text(title, Ty.TitleS, Theme.P.Text, 1), Kit.Muted(sub, Ty.BodyS, 1)), 1),
-            current ? Kit.Icon(state.Running ? "\uE034" : "\uE037", 24, Theme.P.Ink500) : null),
+            current ? Kit.Icon(state.Running ? Ic.Pause : Ic.Play, 24, Theme.P.Ink500) : null),
             () => Player.SkipTo(i), title, current ? Theme.P.Ink100 : null, radius: 12, padding: new Thickness(12, 10, 12, 10));
     }
 }

@@ -35,7 +35,7 @@ namespace QuameRex.App.Ui
             var (field, input) = Kit.SearchField("", Update, S["ui.searchPlaceholder"],
                 () => { var first = SearchIndex.Find(box!.Text, s.Model.Locale).FirstOrDefault(); if (first != null) onOpen(first.Route); });
             box = input;
-            var bar = Kit.Row(4, Kit.IconButton("\uE5C4", S["a11y.close"], onClose, Theme.P.Text, 24, box: 44), Kit.W(field));
+            var bar = Kit.Row(4, Kit.IconButton(Ic.ArrowBack, S["a11y.close"], onClose, Theme.P.Text, 24, box: 44), Kit.W(field));
             bar.Margin = new Thickness(8);
             var scroll = new ScrollViewer { Content = Kit.Margin(results, 12, 0, 12, 24), HorizontalScrollMode = ScrollMode.Disabled };
             var grid = new Grid { MaxWidth = 760 };
@@ -61,7 +61,7 @@ namespace QuameRex.App.Ui
                 return;
             }
             var hits = SearchIndex.Find(query, s.Model.Locale);
-            if (hits.Count == 0) { results.Children.Add(Kit.EmptyState(S["ui.noResults"], "\uEA76", null)); return; }
+            if (hits.Count == 0) { results.Children.Add(Kit.EmptyState(S["ui.noResults"], Ic.SearchOff, null)); return; }
             string? g = null;
             foreach (var h in hits)
             {

@@ -55,11 +55,11 @@ public sealed class Shell : Window
     /// </summary>
     private static readonly (string Route, string Icon, string Key)[] Items =
     [
-        ("home", "\uE88A", "ui.home"),
-        ("surahs", "\uEA19", "ui.surahs"),
-        ("mushaf", "\uE666", "ui.mushaf"),
-        ("reciters", "\uE91F", "ui.reciters"),
-        ("library", "\uE98B", "ui.account"),
+        ("home", Ic.Home, "ui.home"),
+        ("surahs", Ic.MenuBook, "ui.surahs"),
+        ("mushaf", Ic.AutoStories, "ui.mushaf"),
+        ("reciters", Ic.RecordVoiceOver, "ui.reciters"),
+        ("library", Ic.Bookmarks, "ui.account"),
     ];
 
     public AppModel Model { get; }
@@ -677,7 +677,7 @@ public sealed class Shell : Window
         // The back button appears only off the root of a tab.
         if (!Nav.IsRoot)
         {
-            cells.Add((Kit.Margin(Kit.IconButton("\uE5C4", S["app.back"], () => Nav.Back(),
+            cells.Add((Kit.Margin(Kit.IconButton(Ic.ArrowBack, S["app.back"], () => Nav.Back(),
                 Theme.P.Text, 24), 4, 0, 0, 0), GridLength.Auto));
         }
         // The small logo appears only at a root in narrow layout, when the rail and its logo are
@@ -705,7 +705,7 @@ public sealed class Shell : Window
         // Trailing cells are the streak chip (which may be absent), search and the more menu.
         var trailing = Kit.Row(0,
             StreakChip(),
-            Kit.IconButton("\uE8B6", S["ui.search"], OpenSearch, Theme.P.Text, 24),
+            Kit.IconButton(Ic.Search, S["ui.search"], OpenSearch, Theme.P.Text, 24),
             MoreMenu());
         cells.Add((trailing, GridLength.Auto));
         if (!Kit.Rtl)
@@ -749,7 +749,7 @@ public sealed class Shell : Window
         // to orange and the chip to gold.
         var active = progress.Days.TryGetValue(today, out var day) && day.Active;
         var chip = Kit.Tap(Kit.Row(3,
-            Motion.Flame(Kit.Icon("\uEF55", 16, active ? Tones.Fg(Tone.Orange) : Tones.Fg(Tone.Slate), true), active),
+            Motion.Flame(Kit.Icon(Ic.Flame, 16, active ? Tones.Fg(Tone.Orange) : Tones.Fg(Tone.Slate), true), active),
             Kit.Text(streak.ToString(), Ty.LabelM, active ? Theme.P.Gold600 : Theme.P.Muted, maxLines: 1)),
             () => Nav.Open("library/journey"),
             S["play.streakLabel"] + " · " + S.Get("play.streak", ("count", streak)),
@@ -778,19 +778,19 @@ public sealed class Shell : Window
             return item;
         }
         var flyout = new MenuFlyout { Placement = FlyoutPlacementMode.BottomEdgeAlignedRight };
-        flyout.Items.Add(Item("nav.hifdh", "\uEB4C", () => Nav.Go("hifdh")));
-        flyout.Items.Add(Item("ui.radio", "\uE03E", () => Nav.Go("radio")));
-        flyout.Items.Add(Item("ui.learn", "\uE80C", () => Nav.Go("learn")));
-        flyout.Items.Add(Item("ui.language", "\uE894", () => Overlays.LanguageDialog(this)));
-        flyout.Items.Add(Item("app.settings", "\uE8B8", () => Nav.Go("settings")));
+        flyout.Items.Add(Item("nav.hifdh", Ic.Spa, () => Nav.Go("hifdh")));
+        flyout.Items.Add(Item("ui.radio", Ic.Radio, () => Nav.Go("radio")));
+        flyout.Items.Add(Item("ui.learn", Ic.School, () => Nav.Go("learn")));
+        flyout.Items.Add(Item("ui.language", Ic.Language, () => Overlays.LanguageDialog(this)));
+        flyout.Items.Add(Item("app.settings", Ic.Settings, () => Nav.Go("settings")));
         flyout.Items.Add(new MenuFlyoutSeparator());
-        flyout.Items.Add(Item("ui.about", "\uE88E", () => Nav.Go("page/about")));
-        flyout.Items.Add(Item("ui.sources", "\uF1C4", () => Nav.Go("page/sources")));
-        flyout.Items.Add(Item("ui.contact", "\uE158", () => Nav.Go("page/contact")));
-        flyout.Items.Add(Item("ui.privacy", "\uEA17", () => Nav.Go("page/privacy")));
-        flyout.Items.Add(Item("ui.report", "\uE8B2", () => Nav.Go("report")));
+        flyout.Items.Add(Item("ui.about", Ic.Info, () => Nav.Go("page/about")));
+        flyout.Items.Add(Item("ui.sources", Ic.Source, () => Nav.Go("page/sources")));
+        flyout.Items.Add(Item("ui.contact", Ic.Mail, () => Nav.Go("page/contact")));
+        flyout.Items.Add(Item("ui.privacy", Ic.Policy, () => Nav.Go("page/privacy")));
+        flyout.Items.Add(Item("ui.report", Ic.ReportProblem, () => Nav.Go("report")));
         // The click action is empty because the attached Flyout opens on click by itself.
-        var button = Kit.IconButton("\uE5D4", S["a11y.menu"], () => { }, Theme.P.Text, 24);
+        var button = Kit.IconButton(Ic.MoreVert, S["a11y.menu"], () => { }, Theme.P.Text, 24);
         button.Flyout = flyout;
         button.Margin = new(0, 0, 4, 0);
         return button;
@@ -849,7 +849,7 @@ public sealed class Shell : Window
         catch (Exception error)
         {
             App.Log(error);
-            content = Kit.EmptyState(S["app.error"], "\uE001");
+            content = Kit.EmptyState(S["app.error"], Ic.ErrorOutline);
         }
         Show(content, fade: true);
     }
