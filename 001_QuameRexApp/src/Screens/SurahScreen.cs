@@ -44,12 +44,12 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
     /// The surah number from the constructor's n. Surah, Meta, Config, Learned and every App call
     /// on this screen are keyed by it, and Meta uses it minus one as a zero-based index.
     /// </summary>
-    int kh = n;
+    int surahNumber = n;
     /// <summary>
     /// The deep-linked verse, or null. Opened scrolls to it once if it is in range, and
     /// Store.Remember records verse 1 when it is null.
     /// </summary>
-    int? ki = initialAyah;
+    int? linkedAyah = initialAyah;
     /// <summary>
     /// The test mode picked in RefreshTest. VerseView ignores it in reading mode and treats every
     /// verse as Mask.All there.
@@ -127,18 +127,18 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
     /// </summary>
     int bumped;
 
-    int Number => kh;
-    SurahData Surah => Content.Surah(kh);
-    SurahMeta Meta => Content.Surahs(L)[kh - 1];
+    int Number => surahNumber;
+    SurahData Surah => Content.Surah(surahNumber);
+    SurahMeta Meta => Content.Surahs(L)[surahNumber - 1];
     int Total => Surah.Ayahs.Count;
-    HifdhSession Config => App.Session(kh);
+    HifdhSession Config => App.Session(surahNumber);
 
     Ayah Local
     {
         // This yields the player's verse only when it belongs to this surah, and null otherwise.
         // Playback of another surah therefore leaves Running, Practice, the progress bar and
         // following idle on this screen.
-        get { var a = Player.State.Ayah; return a is { Surah: var s } && s == kh ? a : null!; }
+        get { var a = Player.State.Ayah; return a is { Surah: var s } && s == surahNumber ? a : null!; }
     }
 
     /// <summary>
@@ -152,7 +152,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
     /// range. Plain playback of this surah uses 1 to Total.
     /// </summary>
     bool Practice => Local != null && Player.State.Plan?.Practice == true;
-    List<int> Learned => Store.Library.LearnedIn(kh);
+    List<int> Learned => Store.Library.LearnedIn(surahNumber);
 
     /// <summary>
     /// Joins every setting that changes how a verse is drawn. OnStore rebuilds the page when the
@@ -260,9 +260,9 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
         remembered = true;
         // Queued on the dispatcher rather than run inside the Loaded handler. Without a deep link,
         // verse 1 is recorded.
-        Shell.Queue.TryEnqueue(() => Store.Remember(kh, ki ?? 1));
+        Shell.Queue.TryEnqueue(() => Store.Remember(surahNumber, linkedAyah ?? 1));
         // An out-of-range deep link is ignored for scrolling, but the surah is still remembered.
-        if (ki is { } k && k >= 1 && k <= Total)
+        if (linkedAyah is { } k && k >= 1 && k <= Total)
         {
             // After the list has laid out, so the verse is where it says.
             Shell.Queue.TryEnqueue(DispatcherQueuePriority.Low, () =>
@@ -272,7 +272,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
                 ScrollTo(k, animate: false, gap: 24);
                 // Saving the linked verse as the session's verse makes Current, the console and
                 // the hero's resume label point at it while nothing is playing.
-                App.UpdateSession(kh, s => s with { Ayah = k });
+                App.UpdateSession(surahNumber, s => s with { Ayah = k });
             });
         }
     }
@@ -282,7 +282,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
         loading = true;
         try
         {
-            words = await QuranCom.Surah(kh);
+            words = await QuranCom.Surah(surahNumber);
             // Views realised before the words arrived are redrawn. Views realised later read the
             // words in their constructor's Refresh.
             foreach (var v in views.Values) v.Refresh();
@@ -451,7 +451,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
     {
         // Any deliberate play action turns following back on.
         follow = true;
-        App.Begin(kh, restart);
+        App.Begin(surahNumber, restart);
     }
 
     void Toggle()
@@ -468,14 +468,14 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
         follow = true;
         // When another surah is playing, stepping starts this surah's practice instead of moving
         // the other one along.
-        if (Player.State.Ayah is { } current && current.Surah != kh) { Begin(); return; }
-        App.Step(kh, direction);
+        if (Player.State.Ayah is { } current && current.Surah != surahNumber) { Begin(); return; }
+        App.Step(surahNumber, direction);
     }
 
     void PlayVerse(int a)
     {
         follow = true;
-        App.PlayVerse(kh, a);
+        App.PlayVerse(surahNumber, a);
     }
 
     void ShareVerse(int a)
@@ -485,11 +485,11 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
         var text = string.Join("\n", new[]
         {
             Surah.Ayahs[a - 1].Ar,
-            Content.Translation(L, kh, a),
-            $"— {Meta.Name} {kh}:{a}",
-            Content.SurahUrl(L, kh, a),
+            Content.Translation(L, surahNumber, a),
+            $"— {Meta.Name} {surahNumber}:{a}",
+            Content.SurahUrl(L, surahNumber, a),
         }.Where(x => !string.IsNullOrEmpty(x)));
-        Shell.Share(text, $"{Meta.Name} {kh}:{a}");
+        Shell.Share(text, $"{Meta.Name} {surahNumber}:{a}");
     }
 
     // ----- the hero ----------------------------------------------------------------------------
@@ -501,7 +501,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
         if (reading)
         {
             // The head that stood over a new surah — tiny here.
-            heroSlot.Child = Margin(Row(8, W(Col(0, Eyebrow($"{kh} / 114 · {Count("counts.verses", Total)}"),
+            heroSlot.Child = Margin(Row(8, W(Col(0, Eyebrow($"{surahNumber} / 114 · {Count("counts.verses", Total)}"),
                 Text(Meta.Name, Ty.HeadlineS, P.Text)), 1), Arabic(Surah.Name, 28, null, false, 1)),
                 16, 8, 16, 8);
             return;
@@ -509,14 +509,14 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
         var library = Store.Library;
         // The library's reciter is kept only if one of their moshafs includes this surah.
         // Otherwise the first reciter in the catalogue that has it is used.
-        var reciter = Content.Reciter(library.Reciter) is { } chosen && chosen.Moshafs.Any(m => m.Surahs.Contains(kh))
+        var reciter = Content.Reciter(library.Reciter) is { } chosen && chosen.Moshafs.Any(m => m.Surahs.Contains(surahNumber))
             ? chosen
-            : Content.Reciters.First(r => r.Moshafs.Any(m => m.Surahs.Contains(kh)));
-        var moshaf = MediaCatalog.MoshafFor(reciter, reciter.DefaultMoshaf?.Id ?? 0, kh);
-        var track = moshaf == null ? null : MediaCatalog.Track(new Recitation(reciter.Id, moshaf.Id, kh), L);
+            : Content.Reciters.First(r => r.Moshafs.Any(m => m.Surahs.Contains(surahNumber)));
+        var moshaf = MediaCatalog.MoshafFor(reciter, reciter.DefaultMoshaf?.Id ?? 0, surahNumber);
+        var track = moshaf == null ? null : MediaCatalog.Track(new Recitation(reciter.Id, moshaf.Id, surahNumber), L);
         // This is true only for whole-surah playback by this reciter of this surah, and separate
         // from verse practice.
-        var playing = Player.State.Surah is { } r && r.ReciterId == reciter.Id && r.Number == kh && Player.State.Running;
+        var playing = Player.State.Surah is { } r && r.ReciterId == reciter.Id && r.Number == surahNumber && Player.State.Running;
         // The download tick replaces the download button once the track's entry is done.
         var offline = track != null && App.Downloads.Entry(track) is { IsDone: true };
         var learned = Learned.Count;
@@ -526,7 +526,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
         var soft = Alpha(White, 0.14);
         var stats = Chips(new[]
             {
-                (Ic.Tag, $"{kh} / 114"),
+                (Ic.Tag, $"{surahNumber} / 114"),
                 (Ic.Place, Meta.Meccan ? T("ui.meccan") : T("ui.medinan")),
                 (Ic.ListNumbered, Count("counts.verses", Total)),
                 (Ic.MenuBook, $"{T("ui.page")} {Surah.Ayahs[0].P}"),
@@ -563,7 +563,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
             // Plays the whole surah with the chosen reciter and moshaf, not the verse practice.
             var open = Tap(new Border { Width = 44, Height = 44, CornerRadius = new(22), Background = B(White),
                     Child = Icon(playing ? Ic.Pause : Ic.Headphones, 22, P.HeroTop, false) }, () =>
-                App.PlaySurah(reciter.Id, moshaf.Id, kh), $"{T("ui.listen")} · {reciter.Name(L)}", null, 22);
+                App.PlaySurah(reciter.Id, moshaf.Id, surahNumber), $"{T("ui.listen")} · {reciter.Name(L)}", null, 22);
             inside.Children.Add(new Border { CornerRadius = new(22), Background = B(Alpha(Colors.Black, 0.16)),
                 Padding = new(12, 6, 0, 6),
                 Child = Kit.Row(0, new Border { Width = 32, Height = 32, CornerRadius = new(10), Background = B(soft),
@@ -640,7 +640,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
         // Left-aligns the heading row inside the column instead of stretching it.
         section.Children[0].SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Left);
         // The tap-to-reveal hint appears only while a mask is active.
-        if (mask != Mask.None)
+        if (mask != Mask.All)
         {
             section.Children.Add(new Border
             {
@@ -838,7 +838,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
         var panel = new StackPanel();
         if (settingsOpen) panel.Children.Add(HifdhSettings());
         // The opening formula is shown above the verses for every surah but 1 and 9.
-        if (kh != 1 && kh != 9)
+        if (surahNumber != 1 && surahNumber != 9)
             panel.Children.Add(Margin(QuranText("بِسْمِ ٱللَّهِ ٱلرَّحْمَٰنِ ٱلرَّحِيمِ", 26, P.Ink500, TextAlignment.Center), 16, 10, 16, 6));
         settingsSlot.Child = panel;
     }
@@ -848,9 +848,9 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
     FrameworkElement HifdhSettings()
     {
         // Read fresh from the App's session, so the card always shows the saved values.
-        var c = App.Session(kh);
+        var c = App.Session(surahNumber);
         var lib = Store.Library;
-        var saved = lib.FavoriteSurahs.Contains(kh);
+        var saved = lib.FavoriteSurahs.Contains(surahNumber);
 
         string Speed(float v) => v.ToString(CultureInfo.InvariantCulture) + "×";
 
@@ -888,11 +888,11 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
             Kit.Chip(T("ui.translit"), lib.Translit, () => Store.UpdateLibrary(l => l with { Translit = !l.Translit })),
             L != "ar" ? Kit.Chip(T("ui.translation"), lib.Translation, () => Store.UpdateLibrary(l => l with { Translation = !l.Translation })) : null,
             Kit.Chip(T("tajweed.toggle"), lib.Tajweed, () => Store.UpdateLibrary(l => l with { Tajweed = !l.Tajweed }), Ic.AutoAwesome),
-            Kit.Chip(saved ? T("ui.saved") : T("ui.save"), saved, () => App.ToggleFavoriteSurah(kh), saved ? Ic.Favorite : Ic.FavoriteBorder),
-            Kit.Chip(T("app.addRevision"), false, () => App.AddRevision(kh, c.Start, c.End), Ic.EventRepeat),
+            Kit.Chip(saved ? T("ui.saved") : T("ui.save"), saved, () => App.ToggleFavoriteSurah(surahNumber), saved ? Ic.Favorite : Ic.FavoriteBorder),
+            Kit.Chip(T("app.addRevision"), false, () => App.AddRevision(surahNumber, c.Start, c.End), Ic.EventRepeat),
             Kit.Chip(T("app.addRangeToPlaylist"), false, () =>
                 QuameRex.App.Ui.Overlays.PlaylistPicker(Shell, Enumerable.Range(c.Start, c.End - c.Start + 1)
-                    .Select(a => (AudioTrack?)MediaCatalog.Track(new Ayah(c.Reciter, kh, a), L)).OfType<AudioTrack>().ToList()), Ic.PlaylistAdd));
+                    .Select(a => (AudioTrack?)MediaCatalog.Track(new Ayah(c.Reciter, surahNumber, a), L)).OfType<AudioTrack>().ToList()), Ic.PlaylistAdd));
 
         return Margin(Kit.Card(Col(0,
             Margin(Kit.Row(8, Kit.W(Text(T("hifdh.settings"), Ty.TitleS, null, 0), 1),
@@ -904,7 +904,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
         // Session updates are queued on the dispatcher, not applied inside the select's change
         // handler.
         void Tweak(Func<HifdhSession, HifdhSession> change) =>
-            Shell.Queue.TryEnqueue(() => App.UpdateSession(kh, change));
+            Shell.Queue.TryEnqueue(() => App.UpdateSession(surahNumber, change));
     }
 
     /// <summary>Every rule Quran.com pins to a span, with its colour — explained, since a colour alone is not knowledge.</summary>
@@ -931,7 +931,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
         var lib = Store.Library;
         // The surah is recited by most of the catalogue, so almost any of these fits; the chosen ones still lead,
         // as everywhere else a reciter is offered.
-        var ordered = Content.Reciters.Where(r => r.Moshafs.Any(m => m.Surahs.Contains(kh))).OrderBy(r => r.Name(L)).ToList();
+        var ordered = Content.Reciters.Where(r => r.Moshafs.Any(m => m.Surahs.Contains(surahNumber))).OrderBy(r => r.Name(L)).ToList();
         // Favourites come first, and each group keeps the alphabetical order.
         ordered = [.. ordered.Where(r => lib.FavoriteReciters.Contains(r.Id)), .. ordered.Where(r => !lib.FavoriteReciters.Contains(r.Id))];
         // A long list to scroll through — the box filters it.
@@ -1018,7 +1018,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
             // Reading mode acts as Mask.All, so nothing is hidden and selection is on.
             var mask = s.reading ? Mask.All : s.mask;
             // Uncovered verses draw in full even while a test mask is on.
-            var masked = mask != Mask.None && !s.revealed.Contains(a);
+            var masked = mask != Mask.All && !s.revealed.Contains(a);
             // Reading mode enlarges the script by 6 over the study font size.
             var size = s.reading ? s.Store.Study.FontSize + 6 : s.Store.Study.FontSize;
             string Str(string key) => s.S[key];
@@ -1070,7 +1070,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
             recitation.Blocks.Add(para);
             // In a test, a tap on the verse shows it, or hides it again.
             UIElement textBlock = recitation;
-            if (mask != Mask.None)
+            if (mask != Mask.All)
             {
                 var reveal = Kit.Tap(recitation, () =>
                 {
@@ -1144,10 +1144,10 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
         // Surah 1 has no previous link and 114 no next. Replace swaps the route instead of
         // stacking a new screen.
         var row = Kit.Row(10,
-            kh > 1 ? Kit.W(Kit.OutlineButton($"{T("ui.previous")}: {Content.SurahName(L, kh - 1)}",
-                () => Nav.Replace($"surah/{kh - 1}"), null, true, true), 1) : null,
-            kh < 114 ? Kit.W(Kit.OutlineButton($"{T("ui.next")}: {Content.SurahName(L, kh + 1)}",
-                () => Nav.Replace($"surah/{kh + 1}"), null, true, true), 1) : null);
+            surahNumber > 1 ? Kit.W(Kit.OutlineButton($"{T("ui.previous")}: {Content.SurahName(L, surahNumber - 1)}",
+                () => Nav.Replace($"surah/{surahNumber - 1}"), null, true, true), 1) : null,
+            surahNumber < 114 ? Kit.W(Kit.OutlineButton($"{T("ui.next")}: {Content.SurahName(L, surahNumber + 1)}",
+                () => Nav.Replace($"surah/{surahNumber + 1}"), null, true, true), 1) : null);
         row.Margin = new(16);
         return row;
     }
@@ -1155,4 +1155,4 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
 
 /// <summary>The memorisation test: All shows every word (the same as no mask), First only each
 /// verse's first word, Hidden none.</summary>
-public enum Mask { All, First, Hidden, None = All }
+public enum Mask { All, First, Hidden }

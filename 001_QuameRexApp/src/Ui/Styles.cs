@@ -9,7 +9,7 @@ public enum Ty
 {
     Display, HeadlineL, HeadlineM, HeadlineS, TitleL, TitleM, TitleS,
     BodyL, BodyM, BodyS, LabelL, LabelM, LabelS,
-    Title, Title4, HeadingS, MetaS, EyebrowS, Caption,
+    Title4, HeadingS, MetaS, EyebrowS, Caption,
 }
 
 /// <summary>A colour family; its shades are in Tones.</summary>
