@@ -66,13 +66,13 @@ public sealed class HomeScreen : Screen
         {
             page.Children.Add(SectionTop(T("ui.continue"), Content.SurahName(L, last.Track.SurahNumber)));
             var reciter = Content.Reciter(last.Track.ReciterId)?.Name(L) ?? last.Track.ReciterName;
-            var ci = new Border
+            var playMark = new Border
             {
                 Width = 46, Height = 46, CornerRadius = new CornerRadius(23),
                 Background = Theme.B(Theme.P.Ink700),
                 Child = Icon(Ic.Play, 24, White),
             };
-            var row = Row(0, ci,
+            var row = Row(0, playMark,
                 Kit.W(Margin(Col(0, Text(Content.SurahName(L, last.Track.SurahNumber), Ty.TitleS),
                     Muted(reciter + " · " + Time(last.PositionMs), Ty.BodyS, 1)), 12, 0, 12, 0), 1),
                 Arabic(Content.Surah(last.Track.SurahNumber).Name, 20));
@@ -98,8 +98,8 @@ public sealed class HomeScreen : Screen
                 Text(f.Item3, Ty.TitleM, Theme.P.Text, 2), Text(f.Item4, Ty.BodyS, Theme.P.Muted, 2));
             // The tone tint is stronger on dark themes (alpha 0.1 against 0.06), while the border
             // alpha stays at 0.25 on both.
-            var bg = Theme.P.Dark ? 0.1 : 0.06;
-            return (UIElement)Card(txt, f.Item5, Alpha(Tones.Fg(f.Item2), bg), Alpha(Tones.Fg(f.Item2), 0.25), null, f.Item3);
+            var tint = Theme.P.Dark ? 0.1 : 0.06;
+            return (UIElement)Card(txt, f.Item5, Alpha(Tones.Fg(f.Item2), tint), Alpha(Tones.Fg(f.Item2), 0.25), null, f.Item3);
         }), 240, 4, 10));
 
         page.Children.Add(SectionTop(T("ui.surahs"), T("ui.allSurahs"),
@@ -237,8 +237,8 @@ public sealed class HomeScreen : Screen
         if (fatiha is null) _ = Load(FillVerse);
         // A null translation becomes a null child in the column, so no translation line is shown.
         var translation = Content.Translation(L, 1, 1);
-        var initialControl = PlayButton(playing, false, 46, () => App.PlayVerse(1, 1), T(playing ? "ui.pause" : "ui.play"));
-        var controls = Row(12, initialControl,
+        var play = PlayButton(playing, false, 46, () => App.PlayVerse(1, 1), T(playing ? "ui.pause" : "ui.play"));
+        var controls = Row(12, play,
             Kit.W(Motion.EqBars(playing, Theme.P.Ink500, Theme.P.Ink300, 32, 44), 1));
         var meta = Row(0, Kit.W(Muted(T("ui.repeat") + " · " + T("ui.memorize"), Ty.BodyS, 0), 1),
             TextAction(T("ui.open"), () => Nav.Open("surah/1")));

@@ -95,7 +95,7 @@ public sealed class LibraryScreen : Screen
         var progress = Store.Progress;
         // The middle value of the level tuple is discarded; the third is used below as an XP
         // threshold.
-        var (level, _, remaining) = ProgressRules.LevelOf(progress.Xp);
+        var (level, _, ceiling) = ProgressRules.LevelOf(progress.Xp);
         var streak = ProgressRules.Streak(progress);
 
         var top = Row(14,
@@ -138,7 +138,7 @@ public sealed class LibraryScreen : Screen
         // and 420 XP it reads 80 XP to level + 1.
         var body = Col(14,
             top,
-            Col(6, meter, Text(T("play.toNext", ("xp", remaining - progress.Xp), ("level", level + 1)),
+            Col(6, meter, Text(T("play.toNext", ("xp", ceiling - progress.Xp), ("level", level + 1)),
                 Ui.Ty.BodyS, Alpha(White, 0.75))),
             metrics,
             // Every number above lives on this device, and the note says so plainly.
@@ -259,14 +259,14 @@ public sealed class LibraryScreen : Screen
             };
             // The app language L may not be a culture .NET knows; the lookup then throws and the
             // invariant culture supplies the day names.
-            System.Globalization.CultureInfo ic;
+            System.Globalization.CultureInfo culture;
             try
             {
-                ic = System.Globalization.CultureInfo.GetCultureInfo(L);
+                culture = System.Globalization.CultureInfo.GetCultureInfo(L);
             }
             catch (System.Globalization.CultureNotFoundException)
             {
-                ic = System.Globalization.CultureInfo.InvariantCulture;
+                culture = System.Globalization.CultureInfo.InvariantCulture;
             }
             for (var index = 0; index < last.Count; index++)
             {
@@ -294,7 +294,7 @@ public sealed class LibraryScreen : Screen
                 };
                 // Shortest day names in the chosen culture keep seven labels narrow, e.g. "Mo" in
                 // English.
-                var label = Text(ic.DateTimeFormat.GetShortestDayName(day.DayOfWeek), Ui.Ty.MetaS,
+                var label = Text(culture.DateTimeFormat.GetShortestDayName(day.DayOfWeek), Ui.Ty.MetaS,
                     isToday ? P.Text : P.Muted, 1, TextAlignment.Center);
                 label.HorizontalAlignment = HorizontalAlignment.Center;
                 column.Children.Add(number);

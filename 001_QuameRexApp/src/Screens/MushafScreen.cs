@@ -77,7 +77,7 @@ public sealed class MushafScreen(Shell shell, int? requested) : Screen(shell)
         // shell width, taking off 80 when the shell is 600 or wider. Example: a shell width of 760
         // gives 680, which is below 700, so the view is not wide. A shell width of 0 or less
         // counts as wide.
-        wide = measured > 0 ? measured >= 700 : Shell.Width_ <= 0 || Shell.Width_ - (Shell.Width_ >= 600 ? 80 : 0) >= 700;
+        wide = measured > 0 ? measured >= 700 : Shell.ContentWidth <= 0 || Shell.ContentWidth - (Shell.ContentWidth >= 600 ? 80 : 0) >= 700;
         spread = wide && Lib.MushafMode == "spread";
         // A spread holds two pages, so 604 pages need 302 items.
         var count = spread ? 302 : 604;
@@ -479,8 +479,8 @@ public sealed class MushafScreen(Shell shell, int? requested) : Screen(shell)
             list.Add(outer);
             // Hover leaves the active verse's colour alone. On exit, each part gets the active
             // colour back or turns transparent.
-            outer.PointerEntered += (_, _) => { if (s.active != key) foreach (var note in marks[key]) note.Background = Theme.B(Theme.P.Ink50); };
-            outer.PointerExited += (_, _) => { foreach (var note in marks[key]) note.Background = s.active == key ? Theme.B(Theme.P.ActiveVerse) : Theme.Transparent; };
+            outer.PointerEntered += (_, _) => { if (s.active != key) foreach (var mark in marks[key]) mark.Background = Theme.B(Theme.P.Ink50); };
+            outer.PointerExited += (_, _) => { foreach (var mark in marks[key]) mark.Background = s.active == key ? Theme.B(Theme.P.ActiveVerse) : Theme.Transparent; };
             outer.Tapped += (_, _) => s.VerseSheet(part.S, part.A);
             return outer;
         }
@@ -489,7 +489,7 @@ public sealed class MushafScreen(Shell shell, int? requested) : Screen(shell)
         {
             // A null verse, or one with no parts on this page, changes nothing.
             if (verse is not { } v || !marks.TryGetValue(v, out var list)) return;
-            foreach (var note in list) note.Background = s.active == v ? Theme.B(Theme.P.ActiveVerse) : Theme.Transparent;
+            foreach (var mark in list) mark.Background = s.active == v ? Theme.B(Theme.P.ActiveVerse) : Theme.Transparent;
         }
 
         private UIElement Offline(double size)

@@ -79,12 +79,12 @@ public sealed class RecitersScreen(Shell shell) : Screen(shell)
                 "warsh" => r.Warsh,
                 _ => true
             });
-        CultureInfo ci = Culture();
+        CultureInfo culture = Culture();
         // "count" sorts by MaxSurahs, largest first. Any other value sorts by local name with a
         // culture-aware comparer that ignores case.
         List<ReciterInfo> sorted = sort == "count"
             ? list.OrderByDescending(r => r.MaxSurahs).ToList()
-            : list.OrderBy(r => r.Name(L), StringComparer.Create(ci, true)).ToList();
+            : list.OrderBy(r => r.Name(L), StringComparer.Create(culture, true)).ToList();
         List<UIElement> chips = [];
         // The chip ids match the cases of the filter switch. A chip shows as selected when its id
         // equals filter. The Hafs and Warsh labels are not translated.
@@ -116,7 +116,7 @@ public sealed class RecitersScreen(Shell shell) : Screen(shell)
             Kit.Margin(Kit.Row(8, Kit.W(Kit.Text(Count("counts.reciters", sorted.Count), Ty.LabelM, P.Muted), 1), jump), 0, 10, 0, 4),
             sorted.Count == 0
                 ? Kit.EmptyState(T("ui.noResults"), Ic.SearchOff)
-                : Kit.CardGrid(sorted, Row_, 380, 8, 10));
+                : Kit.CardGrid(sorted, ReciterCard, 380, 8, 10));
     }
 
     /// <summary>
@@ -128,7 +128,7 @@ public sealed class RecitersScreen(Shell shell) : Screen(shell)
         try { return CultureInfo.GetCultureInfo(L); } catch (CultureNotFoundException) { return CultureInfo.InvariantCulture; }
     }
 
-    private UIElement Row_(ReciterInfo r)
+    private UIElement ReciterCard(ReciterInfo r)
     {
         Library lib = Store.Library;
         string name = r.Name(L);

@@ -71,13 +71,13 @@ namespace QuameRex.App.Ui
             // enqueue.
             if (!pending.TryDequeue(out var c)) { showing = false; return; }
             showing = true;
-            var name = s.Model.Locale;
+            var locale = s.Model.Locale;
             var title = c switch
             {
                 Celebration.BadgeUnlocked _ => S["play.badgeUnlocked"],
                 Celebration.LevelUp lv => S.Get("play.levelUp", ("level", lv.Level)),
                 Celebration.GoalReached _ => S["play.goalReached"],
-                Celebration.SurahMemorized sm => S.Get("play.surahMemorized", ("name", Content.SurahName(name, sm.Surah))),
+                Celebration.SurahMemorized sm => S.Get("play.surahMemorized", ("name", Content.SurahName(locale, sm.Surah))),
                 _ => "",
             };
             // Badges and goals take their glyph and tone from Ic.Badge, while memorized surahs and
@@ -93,7 +93,7 @@ namespace QuameRex.App.Ui
             var detail = c is Celebration.BadgeUnlocked b2 ? S["badges." + b2.Badge + ".name"] + " · " + S["badges." + b2.Badge + ".desc"] : null;
 
             burst++;
-            var confetti = Motion.Confetti(burst, s.Width_, s.Height_);
+            var confetti = Motion.Confetti(burst, s.ContentWidth, s.ContentHeight);
             layer.Children.Add(confetti);
             var card = new Border
             {

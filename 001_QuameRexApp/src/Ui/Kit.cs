@@ -1619,7 +1619,7 @@ public static class Kit
     /// </summary>
     public sealed class Factory : IElementFactory
     {
-        private Func<int, UIElement> ls;
+        private Func<int, UIElement> build;
         /// <summary>
         /// Cache keyed by index. Entries are never removed, so each element built once stays alive
         /// as long as the factory does.
@@ -1628,7 +1628,7 @@ public static class Kit
 
         public Factory(Func<int, UIElement> build)
         {
-            ls = build;
+            this.build = build;
             built = [];
         }
 
@@ -1644,7 +1644,7 @@ public static class Kit
             // element survives scrolling away and back.
             if (!built.TryGetValue(i, out var element))
             {
-                built[i] = element = ls(i);
+                built[i] = element = build(i);
             }
 
             return element;

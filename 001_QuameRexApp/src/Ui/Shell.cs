@@ -1445,6 +1445,6 @@ public sealed class Shell : Window
     /// <summary>
     /// The root's current laid-out size, for screens that size content to the window.
     /// </summary>
-    public double Width_ => root.ActualWidth;
-    public double Height_ => root.ActualHeight;
+    public double ContentWidth => root.ActualWidth;
+    public double ContentHeight => root.ActualHeight;
 }

@@ -29,11 +29,11 @@ public sealed class SplitPanel : Panel
             // The first child gets the Ratio share of the width minus the gap and is placed at the
             // left edge; the second takes the rest. For example, width 1016, Spacing 16 and Ratio
             // 0.5 give 500 each.
-            var right = (available.Width - Spacing) * Ratio;
-            var left = available.Width - Spacing - right;
+            var first = (available.Width - Spacing) * Ratio;
+            var second = available.Width - Spacing - first;
             /* Children beyond the two columns measure to zero. */
-            Children[0].Measure(new(right, double.PositiveInfinity));
-            Children[1].Measure(new(left, double.PositiveInfinity));
+            Children[0].Measure(new(first, double.PositiveInfinity));
+            Children[1].Measure(new(second, double.PositiveInfinity));
             // Extra children are measured and arranged at zero size, so they take no space in this
             // mode.
             for (int i = 2; i < Children.Count; i++) Children[i].Measure(new(0, 0));
@@ -55,13 +55,13 @@ public sealed class SplitPanel : Panel
         if (Children.Count == 0) return final;
         if (Side(final.Width))
         {
-            var right = (final.Width - Spacing) * Ratio;
-            var left = final.Width - Spacing - right;
+            var first = (final.Width - Spacing) * Ratio;
+            var second = final.Width - Spacing - first;
             var height = final.Height; /* stretch: both columns take the full height */
             // With StretchHeight on, both columns take the panel's full arranged height rather
             // than their own.
-            Children[0].Arrange(new(0, 0, right, StretchHeight ? height : Children[0].DesiredSize.Height));
-            Children[1].Arrange(new(right + Spacing, 0, left, StretchHeight ? height : Children[1].DesiredSize.Height));
+            Children[0].Arrange(new(0, 0, first, StretchHeight ? height : Children[0].DesiredSize.Height));
+            Children[1].Arrange(new(first + Spacing, 0, second, StretchHeight ? height : Children[1].DesiredSize.Height));
             for (int i = 2; i < Children.Count; i++) Children[i].Arrange(new(0, 0, 0, 0));
             return final;
         }
