@@ -99,7 +99,7 @@ public sealed class HomeScreen : Screen
             // The tone tint is stronger on dark themes (alpha 0.1 against 0.06), while the border
             // alpha stays at 0.25 on both.
             var tint = Theme.P.Dark ? 0.1 : 0.06;
-            return (UIElement)Card(txt, f.Item5, Alpha(Tones.Fg(f.Item2), tint), Alpha(Tones.Fg(f.Item2), 0.25), null, f.Item3);
+            return Card(txt, f.Item5, Alpha(Tones.Fg(f.Item2), tint), Alpha(Tones.Fg(f.Item2), 0.25), null, f.Item3);
         }), 240, 4, 10));
 
         page.Children.Add(SectionTop(T("ui.surahs"), T("ui.allSurahs"),

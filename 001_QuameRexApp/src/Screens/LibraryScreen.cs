@@ -205,7 +205,7 @@ public sealed class LibraryScreen : Screen
             picker.ColumnDefinitions.Add(new ColumnDefinition());
             var pill = Text($"{value}", Ui.Ty.LabelS, on ? White : P.Text, 1, TextAlignment.Center);
             pill.HorizontalAlignment = HorizontalAlignment.Center;
-            var cell = Tap(pill, () => Store.SetGoal(value), $"{value}", on ? P.Ink700 : (Color?)null, 16);
+            var cell = Tap(pill, () => Store.SetGoal(value), $"{value}", on ? P.Ink700 : null, 16);
             cell.Height = 32;
             cell.VerticalContentAlignment = VerticalAlignment.Center;
             // Marks the chosen cell as "selected" for assistive tools, since the colour alone does
@@ -315,7 +315,7 @@ public sealed class LibraryScreen : Screen
             (Ic.Headphones, Tone.Sky, totals.Listened),
             (Ic.Spa, Tone.Emerald, library.LearnedTotal),
             (Ic.AutoStories, Tone.Amber, totals.Pages)
-        }.Select(x => (UIElement)Row(6, IconTile(x.icon, x.tone, 28), Text($"{x.count}", Ui.Ty.LabelL))).ToArray());
+        }.Select(x => Row(6, IconTile(x.icon, x.tone, 28), Text($"{x.count}", Ui.Ty.LabelL))).ToArray());
         totalChips.HorizontalAlignment = HorizontalAlignment.Left;
         week.Children.Add(Margin(totalChips, 0, 12, 0, 0));
 
@@ -579,7 +579,7 @@ public sealed class LibraryScreen : Screen
             // The grade index passed to App.Grade comes from the label's position: 0 for hard, 1
             // for good, 2 for easy.
             var grades = Chips(new[] { T("app.hard"), T("app.good"), T("app.easy") }.Select((label, i) =>
-                (UIElement)Chip(label, false, () => App.Grade(revision.Id, i), null)), 8, false);
+                Chip(label, false, () => App.Grade(revision.Id, i), null)), 8, false);
             // Due revisions get a gold background and border so they stand out from ones not yet
             // due.
             column.Children.Add(Card(Col(0, header, Margin(practice, 0, 6, 0, 0),

@@ -530,7 +530,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
                 (Ic.Place, Meta.Meccan ? T("ui.meccan") : T("ui.medinan")),
                 (Ic.ListNumbered, Count("counts.verses", Total)),
                 (Ic.MenuBook, $"{T("ui.page")} {Surah.Ayahs[0].P}"),
-            }.Select(c => (UIElement)new Border { Background = B(soft), Padding = new(8, 4, 10, 4),
+            }.Select(c => new Border { Background = B(soft), Padding = new(8, 4, 10, 4),
                 Child = Kit.Row(5, Icon(c.Item1, 14, P.Gold200), Text(c.Item2, Ty.LabelM, White)) }.Capsule()), 6, false);
         var heroBackground = Gradient(P.HeroTop, P.HeroBottom);
         // The circle is verses learned, not elapsed time — the continuous scrubber below carries time.
@@ -892,7 +892,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
             Kit.Chip(T("app.addRevision"), false, () => App.AddRevision(surahNumber, c.Start, c.End), Ic.EventRepeat),
             Kit.Chip(T("app.addRangeToPlaylist"), false, () =>
                 QuameRex.App.Ui.Overlays.PlaylistPicker(Shell, Enumerable.Range(c.Start, c.End - c.Start + 1)
-                    .Select(a => (AudioTrack?)MediaCatalog.Track(new Ayah(c.Reciter, surahNumber, a), L)).OfType<AudioTrack>().ToList()), Ic.PlaylistAdd));
+                    .Select(a => MediaCatalog.Track(new Ayah(c.Reciter, surahNumber, a), L)).OfType<AudioTrack>().ToList()), Ic.PlaylistAdd));
 
         return Margin(Kit.Card(Col(0,
             Margin(Kit.Row(8, Kit.W(Text(T("hifdh.settings"), Ty.TitleS, null, 0), 1),
@@ -921,7 +921,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
                 card.Child = Kit.Row(5,
                     new Microsoft.UI.Xaml.Shapes.Ellipse { Width = 9, Height = 9, Fill = B(P.Tajweed.TryGetValue(r, out var c) ? c : P.Muted) },
                     Kit.Text(T("tajweed.rules." + r), Ty.LabelM, P.Text));
-                return (UIElement)card.Capsule();
+                return card.Capsule();
             }), 6, false);
         return Col(6, Text(T("tajweed.legendTitle"), Ty.LabelL, null, 0), chips, Muted(T("tajweed.teacherNote"), Ty.BodyS));
     }

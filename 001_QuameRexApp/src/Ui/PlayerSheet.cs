@@ -321,7 +321,7 @@ public sealed class PlayerSheet
         // The current row gets a tinted background and an icon that follows whether playback is
         // running.
         var current = i == state.Index;
-        return Kit.Tap(Kit.Row(0, (UIElement)new Border
+        return Kit.Tap(Kit.Row(0, new Border
             {
                 Width = 28, Child = Kit.Text($"{i + 1}", Ty.LabelM, Theme.P.Muted, 1),
             },

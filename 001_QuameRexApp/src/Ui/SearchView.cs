@@ -56,7 +56,7 @@ namespace QuameRex.App.Ui
             // text into the box.
             if (query.Trim().Length == 0)
             {
-                var tips = Kit.Chips(new[] { "2:255", "Al-Kahf", "36", "Alafasy", "الملك" }.Select(t => (UIElement)Kit.Chip(t, false, () => box!.Text = t)), 8, false);
+                var tips = Kit.Chips(new[] { "2:255", "Al-Kahf", "36", "Alafasy", "الملك" }.Select(t => Kit.Chip(t, false, () => box!.Text = t)), 8, false);
                 results.Children.Add(Kit.Margin(Kit.Col(8, Kit.Eyebrow(S["app.searchTips"]), tips), 12, 12, 12, 12));
                 return;
             }
