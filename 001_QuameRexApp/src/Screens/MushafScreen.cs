@@ -159,7 +159,7 @@ public sealed class MushafScreen(Shell shell, int? requested) : Screen(shell)
         // A new one-shot timer is made for each selection. A page is recorded as read only after
         // it stays selected for 8 seconds, and Leave stops the timer.
         readTimer?.Stop();
-    readTimer = Shell.Queue.CreateTimer();
+        readTimer = Shell.Queue.CreateTimer();
         readTimer.Interval = TimeSpan.FromSeconds(8);
         readTimer.IsRepeating = false;
         readTimer.Tick += (_, _) => Store.RecordPage();
@@ -376,7 +376,7 @@ public sealed class MushafScreen(Shell shell, int? requested) : Screen(shell)
         /// The width of one printed line in multiples of the font size; it is narrower with the QCF
         /// font.
         /// </summary>
-        private double LineEm => family != null ? 17.2 : 22.6;
+        private double LineEm => family != null ? QcfFonts.LineEm : 22.6;
         /// <summary>
         /// The largest size at which a line fits the width and 15 lines of 2.05 em fit the height,
         /// never below 8. Example with width 600, height 800 and the QCF font: 568/17.2 ≈ 33 and
@@ -439,7 +439,7 @@ public sealed class MushafScreen(Shell shell, int? requested) : Screen(shell)
                     // is not doubled.
                     return new Border { MinHeight = height, Margin = new Thickness(0, 3, 0, 3), CornerRadius = new CornerRadius(10), Background = Theme.B(Theme.P.Gold100), BorderBrush = Theme.B(Theme.P.Gold400), BorderThickness = new Thickness(1), Child = new TextBlock { Text = "سُورَةُ " + Content.Surah(title.Surah).Name.Replace("سُورَةُ ", "").Trim(), FontFamily = Theme.Amiri, FontSize = size * (family != null ? 0.7 : 0.9), Foreground = Theme.B(Kit.Strong), FlowDirection = FlowDirection.RightToLeft, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 2, 0, 2) } };
                 case MushafLine.BismillahLine:
-                    return new Border { Height = height, Child = new TextBlock { Text = "بِسْمِ ٱللَّهِ ٱلرَّحْمَٰنِ ٱلرَّحِيمِ", FontFamily = Theme.Quran, FontSize = size * (family != null ? 0.78 : 1), Foreground = Theme.B(Theme.P.Text), FlowDirection = FlowDirection.RightToLeft, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } };
+                    return new Border { Height = height, Child = new TextBlock { Text = Content.Bismillah, FontFamily = Theme.Quran, FontSize = size * (family != null ? 0.78 : 1), Foreground = Theme.B(Theme.P.Text), FlowDirection = FlowDirection.RightToLeft, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } };
                 // An empty text line still takes a full line height, which keeps the page's line
                 // grid.
                 case MushafLine.TextLine { Parts.Count: 0 }:
@@ -509,10 +509,9 @@ public sealed class MushafScreen(Shell shell, int? requested) : Screen(shell)
                     if (surah.Number != last && ayah.I == 1)
                         panel.Children.Add(new Border { CornerRadius = new CornerRadius(10), Background = Theme.B(Theme.P.Gold100), Padding = new Thickness(6), Child = Kit.Arabic("سُورَةُ " + surah.Name.Replace("سُورَةُ ", "").Trim(), size, Theme.P.Text, false, 1) });
                     last = surah.Number;
-                    var (sn, an) = (surah.Number, ayah.I);
                     // Each verse from Content.Quran is listed with its number in ornate brackets.
                     // Tapping it opens the same dialog as tapping a word.
-                    panel.Children.Add(Kit.Tap(Kit.QuranText($"{ayah.Ar} ﴿{ayah.I}﴾", size, align: TextAlignment.Justify), () => s.VerseSheet(sn, an), $"{sn}:{an}", padding: new Thickness(4)));
+                    panel.Children.Add(Kit.Tap(Kit.QuranText($"{ayah.Ar} ﴿{ayah.I}﴾", size, align: TextAlignment.Justify), () => s.VerseSheet(surah.Number, ayah.I), $"{surah.Number}:{ayah.I}", padding: new Thickness(4)));
                 }
             return panel;
         }

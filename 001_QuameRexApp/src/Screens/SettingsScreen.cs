@@ -60,7 +60,7 @@ public sealed class SettingsScreen : Screen
     /// the switch sits to its right; when detail is null, null is passed to Kit.Col in its place.
     /// </summary>
     private static UIElement Toggle(string label, string? detail, bool on, Action<bool> changed) => Kit.Margin(Kit.Row(12,
-        Kit.W(Kit.Col(0, Kit.Text(label, Ty.TitleS), detail == null ? null! : Kit.Muted(detail, Ty.BodyS)), 1),
+        Kit.W(Kit.Col(0, Kit.Text(label, Ty.TitleS), detail == null ? null : Kit.Muted(detail, Ty.BodyS)), 1),
         Kit.Switch(on, changed, label)), 0, 4, 0, 4);
 
     public override UIElement Build()
@@ -83,7 +83,7 @@ public sealed class SettingsScreen : Screen
         // default to-even rule, so 23.6 becomes 24, 23.5 becomes 24 and 22.5 becomes 22.
         var slider = Kit.Slider(study.FontSize, 18, 44, v => Store.UpdateStudy(s => s with { FontSize = (float)Math.Round(v) }), 1, T("app.arabicSize", ("size", (int)study.FontSize)));
         // The specimen is drawn at the stored size, so it matches the slider's label.
-        var specimen = Kit.QuranText("بِسْمِ ٱللَّهِ ٱلرَّحْمَٰنِ ٱلرَّحِيمِ", study.FontSize);
+        var specimen = Kit.QuranText(Content.Bismillah, study.FontSize);
         // SetTheme runs only when the tapped theme differs from Store.Theme, so tapping the active
         // chip does nothing; when the language is "ar", null stands in for the translation toggle.
         page.Children.Add(Kit.Card(Kit.Col(0,
@@ -92,10 +92,10 @@ public sealed class SettingsScreen : Screen
                 .Select(x => Kit.Chip(T(x.Item2), Store.Theme == x.Item1, () => { if (Store.Theme != x.Item1) Store.SetTheme(x.Item1); }))),
             Kit.Margin(Kit.Text(T("app.arabicSize", ("size", (int)study.FontSize)), Ty.TitleS), 0, 12, 0, 0),
             slider, specimen,
-            Toggle(T("tajweed.toggle"), null!, library.Tajweed, v => Store.UpdateLibrary(l => l with { Tajweed = v })),
-            Toggle(T("ui.translit"), null!, library.Translit, v => Store.UpdateLibrary(l => l with { Translit = v })),
+            Toggle(T("tajweed.toggle"), null, library.Tajweed, v => Store.UpdateLibrary(l => l with { Tajweed = v })),
+            Toggle(T("ui.translit"), null, library.Translit, v => Store.UpdateLibrary(l => l with { Translit = v })),
             study.Language != "ar"
-                ? Toggle(T("ui.translation"), null!, library.Translation, v => Store.UpdateLibrary(l => l with { Translation = v }))
+                ? Toggle(T("ui.translation"), null, library.Translation, v => Store.UpdateLibrary(l => l with { Translation = v }))
                 : null,
             Toggle(T("app.keepScreenOn"), T("app.keepScreenOnDetail"), study.KeepScreenOn, v => Store.UpdateStudy(s => s with { KeepScreenOn = v }))
         ), padding: new(20)));

@@ -133,12 +133,12 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
     int Total => Surah.Ayahs.Count;
     HifdhSession Config => App.Session(surahNumber);
 
-    Ayah Local
+    Ayah? Local
     {
         // This yields the player's verse only when it belongs to this surah, and null otherwise.
         // Playback of another surah therefore leaves Running, Practice, the progress bar and
         // following idle on this screen.
-        get { var a = Player.State.Ayah; return a is { Surah: var s } && s == surahNumber ? a : null!; }
+        get { var a = Player.State.Ayah; return a is { Surah: var s } && s == surahNumber ? a : null; }
     }
 
     /// <summary>
@@ -383,13 +383,13 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
     {
         // A library or settings change that alters how verses are drawn rebuilds the page. Nothing
         // else is patched, because the rebuild redraws everything.
-        if ((changes & (Changes.Library | Changes.Settings)) != 0 && Look() != look)
+        if ((changes & (Changes.Library | Changes.Settings)) != Changes.None && Look() != look)
         {
             Invalidate();
             return;
         }
         // Changes outside these flags leave the page as it is.
-        if ((changes & (Changes.Library | Changes.Session | Changes.Learned)) == 0) return;
+        if ((changes & (Changes.Library | Changes.Session | Changes.Learned)) == Changes.None) return;
         // The patch runs later on the dispatcher queue, not inside the store's notification.
         Shell.Queue.TryEnqueue(() =>
         {
@@ -569,8 +569,8 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
                 Child = Kit.Row(0, new Border { Width = 32, Height = 32, CornerRadius = new(10), Background = B(soft),
                         Child = Icon(Ic.Mic, 17, P.Gold200) },
                     W(chooser, 1), // the chip fills what is left
-                    track != null ? IconButton(Ic.PlaylistAdd, T("app.addToPlaylist"), () => QuameRex.App.Ui.Overlays.PlaylistPicker(Shell, [track]), White) : null!,
-                    track == null ? null! : offline
+                    track != null ? IconButton(Ic.PlaylistAdd, T("app.addToPlaylist"), () => QuameRex.App.Ui.Overlays.PlaylistPicker(Shell, [track]), White) : null,
+                    track == null ? null : offline
                         ? Margin(Icon(Ic.DownloadDone, 24, P.Gold400, false), 12, 0, 12, 0)
                         : IconButton(Ic.Download, T("nav.download"), () => App.Download([track]), White),
                     Margin(open, 2, 0, 4, 0)) });
@@ -839,7 +839,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
         if (settingsOpen) panel.Children.Add(HifdhSettings());
         // The opening formula is shown above the verses for every surah but 1 and 9.
         if (surahNumber != 1 && surahNumber != 9)
-            panel.Children.Add(Margin(QuranText("بِسْمِ ٱللَّهِ ٱلرَّحْمَٰنِ ٱلرَّحِيمِ", 26, P.Ink500, TextAlignment.Center), 16, 10, 16, 6));
+            panel.Children.Add(Margin(QuranText(Content.Bismillah, 26, P.Ink500, TextAlignment.Center), 16, 10, 16, 6));
         settingsSlot.Child = panel;
     }
 
@@ -951,7 +951,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
                 var fav = lib.FavoriteReciters.Contains(r.Id);
                 var row = Kit.Row(10, Kit.Icon(fav ? Ic.Favorite : Ic.RecordVoiceOver, 18, fav ? Heart : P.Ink300, false),
                     Kit.W(Text(r.Name(L), Ty.LabelM, P.Text, 1, null, r.Id == lib.Reciter ? 3 : 0), 1),
-                    r.Id == lib.Reciter ? Kit.Icon(Ic.Check, 22, P.Ink500, false) : null!);
+                    r.Id == lib.Reciter ? Kit.Icon(Ic.Check, 22, P.Ink500, false) : null);
                 list.Children.Add(Tap(row, () =>
                 {
                     // Hides the dialog, then stores the reciter. That library change reaches

@@ -23,10 +23,9 @@ public static class Overlays
         ContentDialog? dialog = null;
         foreach (var code in Languages.Codes)
         {
-            var c = code; /* capture */
             var row = Kit.Row(8, Kit.W(Kit.Text(Languages.Names[code], Ty.TitleS), 1),
                 app.Locale == code ? Kit.Icon(Ic.Check, 22, Theme.P.Ink500, false) : null);
-            list.Children.Add(Kit.Tap(row, () => { dialog?.Hide(); app.SetLanguage(c); },
+            list.Children.Add(Kit.Tap(row, () => { dialog?.Hide(); app.SetLanguage(code); },
                 Languages.Names[code], null, 12, new Thickness(12)));
         }
         var scroller = new ScrollViewer { Content = list, MaxHeight = 420 };

@@ -1062,7 +1062,7 @@ public sealed class Shell : Window
     {
         // The sheet is told with no change flags. Screens only react when they declare
         // WatchesDownloads.
-        sheet?.OnStore(0);
+        sheet?.OnStore(Changes.None);
         var s = screen;
         if (s == null || !s.WatchesDownloads)
         {
