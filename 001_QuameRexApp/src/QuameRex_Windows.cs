@@ -31,12 +31,6 @@ using Windows.Storage.Pickers;
 using QuameRex.Core;
 using QuameRex.App.Services;
 using QuameRex.App.Ui;
-using A = Microsoft.UI.Xaml.Automation.AutomationProperties;
-using H = Microsoft.UI.Xaml.HorizontalAlignment;
-using V = Microsoft.UI.Xaml.VerticalAlignment;
-using Cast = Microsoft.UI.Xaml.Media.Animation.DiscreteObjectKeyFrame;
-using Clock = Microsoft.UI.Xaml.Media.Animation.KeySpline;
-using ModifierKeys = Windows.System.VirtualKeyModifiers;
 
 namespace QuameRex.App;
 

@@ -12,7 +12,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using QuameRex.App.Ui;
 using QuameRex.Core;
-using Windows.UI;
 using static QuameRex.App.Ui.Kit;
 using static QuameRex.App.Ui.Theme;
 

@@ -20,7 +20,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using QuameRex.Core;
-using V = Windows.UI;
+using Color = Windows.UI.Color;
 
 namespace QuameRex.App.Ui;
 
@@ -30,10 +30,10 @@ public static class Kit
     /// Fixed colours that stay the same in light and dark palettes, unlike the values read from
     /// Theme.P.
     /// </summary>
-    public static readonly Windows.UI.Color White = Microsoft.UI.Colors.White;
-    public static readonly Windows.UI.Color GoldInk = Windows.UI.Color.FromArgb(255, 36, 27, 8);
-    public static readonly Windows.UI.Color Heart = Windows.UI.Color.FromArgb(255, 208, 80, 107);
-    public static readonly Windows.UI.Color ErrorColor = Windows.UI.Color.FromArgb(255, 198, 40, 40);
+    public static readonly Color White = Microsoft.UI.Colors.White;
+    public static readonly Color GoldInk = Color.FromArgb(255, 36, 27, 8);
+    public static readonly Color Heart = Color.FromArgb(255, 208, 80, 107);
+    public static readonly Color ErrorColor = Color.FromArgb(255, 198, 40, 40);
     /// <summary>
     /// NumberBadge cycles through these six tones by number, so badges 1 and 7 share a tone.
     /// </summary>
@@ -50,12 +50,12 @@ public static class Kit
     /// Keeps the RGB channels and replaces alpha with a taken as a fraction of 255, e.g. a = 0.08
     /// gives (byte)20.4 = 20; callers pass fractions between 0 and 1.
     /// </summary>
-    public static V.Color Alpha(V.Color c, double a) => V.Color.FromArgb((byte)(255 * a), c.R, c.G, c.B);
+    public static Color Alpha(Color c, double a) => Color.FromArgb((byte)(255 * a), c.R, c.G, c.B);
     /// <summary>
     /// Evaluated on every read: the plain text colour in the dark palette, Ink700 in the light one,
     /// so it follows whichever palette is current when an element is built.
     /// </summary>
-    public static V.Color Strong => Theme.P.Dark ? Theme.P.Text : Theme.P.Ink700;
+    public static Color Strong => Theme.P.Dark ? Theme.P.Text : Theme.P.Ink700;
 
     /// <summary>
     /// Maps each type style to (font size, weight code for Weigh, line height, character spacing in
@@ -98,7 +98,7 @@ public static class Kit
     /// sets LineHeight to 0, which means automatic, because the spec's line height only fits the
     /// spec's size.
     /// </summary>
-    public static TextBlock Text(string text, Ty style = Ty.BodyM, V.Color? color = null, int maxLines = 0,
+    public static TextBlock Text(string text, Ty style = Ty.BodyM, Color? color = null, int maxLines = 0,
         TextAlignment? align = null, int? weight = null, double? size = null)
     {
         var (sz, w, line, tracking) = Spec(style);
@@ -143,7 +143,7 @@ public static class Kit
     /// page's flow. maxLines 1 keeps it on one trimmed line. Any other value only switches on
     /// wrapping; no line cap is applied here.
     /// </summary>
-    public static TextBlock Arabic(string text, double size, V.Color? color = null, bool bold = false, int maxLines = 1)
+    public static TextBlock Arabic(string text, double size, Color? color = null, bool bold = false, int maxLines = 1)
     {
         return new TextBlock
         {
@@ -162,7 +162,7 @@ public static class Kit
     /// Verse text in the Quran font with a line pitch of 1.9 times the size, e.g. 28 px type gives
     /// 53.2 px lines. BlockLineHeight makes every line exactly that tall, whatever glyphs it holds.
     /// </summary>
-    public static TextBlock QuranText(string text, double size, V.Color? color = null, TextAlignment align = TextAlignment.Center)
+    public static TextBlock QuranText(string text, double size, Color? color = null, TextAlignment align = TextAlignment.Center)
     {
         return new TextBlock
         {
@@ -183,7 +183,7 @@ public static class Kit
     /// Upper-cases with the invariant culture; scripts without case, such as Arabic, come through
     /// unchanged. It always renders as one trimmed LabelS line.
     /// </summary>
-    public static TextBlock Eyebrow(string text, V.Color? color = null) =>
+    public static TextBlock Eyebrow(string text, Color? color = null) =>
         Text(text.ToUpperInvariant(), Ty.LabelS, color ?? Theme.P.Ink500, maxLines: 1);
 
     /// <summary>
@@ -191,7 +191,7 @@ public static class Kit
     /// their box size when the user enlarges text. Only the glyphs in the list are mirrored under
     /// right-to-left flow; every other glyph is drawn as is.
     /// </summary>
-    public static FontIcon Icon(string ic, double size = 24, V.Color? color = null, bool outlined = false)
+    public static FontIcon Icon(string ic, double size = 24, Color? color = null, bool outlined = false)
     {
         return new FontIcon
         {
@@ -536,7 +536,7 @@ public static class Kit
     /// the shelf or on the sheet. The pressed and hovered colours arrive as
     /// the theme resolves, which builds the set exact instead of guessed.
     /// </summary>
-    public static void Paint(Microsoft.UI.Xaml.Controls.Control b, V.Color background, V.Color border, V.Color? hover = null, V.Color? pressed = null, V.Color? hoverBorder = null)
+    public static void Paint(Microsoft.UI.Xaml.Controls.Control b, Color background, Color border, Color? hover = null, Color? pressed = null, Color? hoverBorder = null)
     {
         // Sets the resting brushes directly, then writes the theme resources that the Button,
         // ToggleButton and RepeatButton templates read per state into this element's own
@@ -609,8 +609,8 @@ public static class Kit
     /// the same fill, edge, padding and radius either way. The return type is therefore
     /// FrameworkElement, and callers cannot count on a Button.
     /// </summary>
-    public static FrameworkElement Card(UIElement content, Action? onClick = null, V.Color? color = null,
-        V.Color? border = null, Thickness? padding = null, string? name = null, double radius = 20)
+    public static FrameworkElement Card(UIElement content, Action? onClick = null, Color? color = null,
+        Color? border = null, Thickness? padding = null, string? name = null, double radius = 20)
     {
         var fill = color ?? Theme.P.Card;
         var edge = border ?? Theme.P.Line;
@@ -641,7 +641,7 @@ public static class Kit
     }
 
     /// <summary>A full-height hit layer for whole rows, answering like the pages.</summary>
-    public static Button Tap(UIElement content, Action onClick, string? name = null, V.Color? color = null, double radius = 12, Thickness? padding = null)
+    public static Button Tap(UIElement content, Action onClick, string? name = null, Color? color = null, double radius = 12, Thickness? padding = null)
     {
         // Borderless, full-width hit area. With no color it is transparent at rest, with Ink500 at
         // 8% alpha on hover and 14% when pressed. With a color, that colour holds in every state.
@@ -660,7 +660,7 @@ public static class Kit
     /// <summary>
     /// Icon-and-text row; a null icon is dropped by Row, so the text then sits in column 0.
     /// </summary>
-    private static Grid Label(string text, string? icon, V.Color color, Ty style = Ty.LabelL, double iconSize = 18)
+    private static Grid Label(string text, string? icon, Color color, Ty style = Ty.LabelL, double iconSize = 18)
     {
         var t = Text(text, style, color, maxLines: 1);
         return Row(8, icon is null ? null : Icon(icon, iconSize, color), t);
@@ -741,7 +741,7 @@ public static class Kit
     /// doubles as the accessible name.
     /// </summary>
     private static Button Filled(string label, Action onClick, string? icon, bool enabled, bool stretch,
-        V.Color bg, V.Color fg, V.Color hover, V.Color pressed, V.Color border, double height = 44)
+        Color bg, Color fg, Color hover, Color pressed, Color border, double height = 44)
     {
         var content = Label(label, icon, fg, Ty.LabelL);
         var b = Clickable(content, onClick, null);
@@ -796,7 +796,7 @@ public static class Kit
     }
 
     /// <summary>One line of type. No pill, no frame, no fill.</summary>
-    public static Button TextButton(string label, Action onClick, V.Color? color = null, bool enabled = true)
+    public static Button TextButton(string label, Action onClick, Color? color = null, bool enabled = true)
     {
         // A Tap with a transparent background around one LabelL line, left-aligned instead of
         // Tap's stretch.
@@ -819,7 +819,7 @@ public static class Kit
         return b;
     }
 
-    public static Button RoundIcon(string ic, string description, Action onClick, double size = 40, bool filled = false, bool enabled = true, V.Color? tint = null)
+    public static Button RoundIcon(string ic, string description, Action onClick, double size = 40, bool filled = false, bool enabled = true, Color? tint = null)
     {
         // Icon colour precedence: tint, then white on a filled circle, then Strong. The icon is
         // 48% of the circle, e.g. about 19.2 px in a 40 px button.
@@ -844,7 +844,7 @@ public static class Kit
         return b;
     }
 
-    public static Button IconButton(string ic, string description, Action onClick, V.Color? tint = null,
+    public static Button IconButton(string ic, string description, Action onClick, Color? tint = null,
         double size = 24, bool enabled = true, bool outlined = false, double box = 44)
     {
         // The glyph size and the hit box are separate: by default a 24 px icon sits in a 44 px
@@ -1152,7 +1152,7 @@ public static class Kit
     }
 
     /// <summary>An ayah-end ornament: a scalloped rosette and a ring around the verse number.</summary>
-    public static Grid VerseMarker(int n, double size = 30, V.Color? color = null)
+    public static Grid VerseMarker(int n, double size = 30, Color? color = null)
     {
         var ink = color ?? Theme.P.Gold600;
         // The outline coordinates below use a 48-unit design grid, and k scales them to pixels,
@@ -1219,14 +1219,14 @@ public static class Kit
         private readonly Microsoft.UI.Xaml.Shapes.Path arc;
         private readonly double size;
         private readonly double stroke;
-        private readonly V.Color? fill;
+        private readonly Color? fill;
 
         /// <summary>
         /// Children are added in drawing order: the track ellipse, then the arc on top of it, then
         /// the optional centred content above both.
         /// </summary>
         public Ring(double value, double size = 44, double stroke = 4, UIElement? content = null, string? description = null,
-            V.Color? track = null, V.Color? fill = null)
+            Color? track = null, Color? fill = null)
         {
             this.size = size;
             this.stroke = stroke;
@@ -1280,7 +1280,7 @@ public static class Kit
         /// </summary>
         private double value;
 
-        public Bar(double value, double height = 8, bool gradient = false, V.Color? track = null, Brush? fill = null)
+        public Bar(double value, double height = 8, bool gradient = false, Color? track = null, Brush? fill = null)
         {
             Height = height;
             HorizontalAlignment = HorizontalAlignment.Stretch;
@@ -1493,7 +1493,7 @@ public static class Kit
     // --- Mark -----------------------------------------------------------------
 
     /// <summary>Two macles (stroked squares) interlocking at 45°, ringed at the centre.</summary>
-    public static Grid LogoMark(double size, V.Color color)
+    public static Grid LogoMark(double size, Color color)
     {
         // Coordinates use a 24-unit design grid; e.g. size 150 gives k = 6.25, 80 px squares and
         // 10 px strokes.

@@ -36,7 +36,6 @@ using QuameRex.App.Services;
 using QuameRex.App.Screens;
 using QuameRex.Core;
 using WinRT.Interop;
-using CoreColor = Windows.UI.Color;
 using VirtualKey = Windows.System.VirtualKey;
 
 namespace QuameRex.App.Ui;
