@@ -98,9 +98,9 @@ public sealed class LibraryScreen : Screen
         var streak = ProgressRules.Streak(progress);
 
         var top = Row(14,
-            Ui.Motion.LevelBadge(level, 64, 20, Ui.Ty.HeadlineM),
-            W(Col(0, Text(T("ui.account"), Ui.Ty.HeadlineS, White),
-                Text(T("play.level", ("level", level)) + " · " + T("play.xpTotal", ("xp", progress.Xp)), Ui.Ty.BodyS, Alpha(White, 0.75))), 1));
+            Motion.LevelBadge(level, 64, 20, Ty.HeadlineM),
+            W(Col(0, Text(T("ui.account"), Ty.HeadlineS, White),
+                Text(T("play.level", ("level", level)) + " · " + T("play.xpTotal", ("xp", progress.Xp)), Ty.BodyS, Alpha(White, 0.75))), 1));
 
         // The bar fill comes from ProgressRules.Ratio of the total XP, drawn in a gold gradient
         // over a faint white track.
@@ -127,7 +127,7 @@ public sealed class LibraryScreen : Screen
                 Background = B(Alpha(White, 0.12)),
                 Padding = new Thickness(10, 8, 10, 8),
                 Child = Row(6, Icon(tiles[i].icon, 18, accent, true),
-                    W(Text(tiles[i].label, Ui.Ty.LabelM, White, 1), 1))
+                    W(Text(tiles[i].label, Ty.LabelM, White, 1), 1))
             };
             Grid.SetColumn(tile, i);
             metrics.Children.Add(tile);
@@ -138,11 +138,11 @@ public sealed class LibraryScreen : Screen
         var body = Col(14,
             top,
             Col(6, meter, Text(T("play.toNext", ("xp", ceiling - progress.Xp), ("level", level + 1)),
-                Ui.Ty.BodyS, Alpha(White, 0.75))),
+                Ty.BodyS, Alpha(White, 0.75))),
             metrics,
             // Every number above lives on this device, and the note says so plainly.
-            Text(T("ui.localNote"), Ui.Ty.BodyS, Alpha(White, 0.6)));
-        return Ui.Motion.Rise(new Border
+            Text(T("ui.localNote"), Ty.BodyS, Alpha(White, 0.6)));
+        return Motion.Rise(new Border
         {
             Child = body,
             CornerRadius = new CornerRadius(28),
@@ -171,11 +171,11 @@ public sealed class LibraryScreen : Screen
 
         var streakCard = Card(Col(0,
             // The flame only burns when there is a streak to keep.
-            Ui.Motion.Flame(IconTile(Ic.Flame, streak > 0 ? Tone.Orange : Tone.Neutral, 48), streak > 0),
+            Motion.Flame(IconTile(Ic.Flame, streak > 0 ? Tone.Orange : Tone.Neutral, 48), streak > 0),
             new Border { Height = 8 },
-            Text(T("play.streak", ("count", streak)), Ui.Ty.TitleL),
-            Muted(T("play.bestStreak") + " · " + T("play.streak", ("count", progress.BestStreak)), Ui.Ty.BodyS),
-            Muted(streak > 0 ? T("play.keepGoing") : T("play.startStreak"), Ui.Ty.BodyS)));
+            Text(T("play.streak", ("count", streak)), Ty.TitleL),
+            Muted(T("play.bestStreak") + " · " + T("play.streak", ("count", progress.BestStreak)), Ty.BodyS),
+            Muted(streak > 0 ? T("play.keepGoing") : T("play.startStreak"), Ty.BodyS)));
         // Stretching lets the streak card match the goal card's height in the shared grid row.
         streakCard.VerticalAlignment = VerticalAlignment.Stretch;
 
@@ -202,7 +202,7 @@ public sealed class LibraryScreen : Screen
             var value = ProgressRules.Goals[i];
             var on = progress.Goal == value;
             picker.ColumnDefinitions.Add(new ColumnDefinition());
-            var pill = Text($"{value}", Ui.Ty.LabelS, on ? White : P.Text, 1, TextAlignment.Center);
+            var pill = Text($"{value}", Ty.LabelS, on ? White : P.Text, 1, TextAlignment.Center);
             pill.HorizontalAlignment = HorizontalAlignment.Center;
             var cell = Tap(pill, () => Store.SetGoal(value), $"{value}", on ? P.Ink700 : null, 16);
             cell.Height = 32;
@@ -218,10 +218,10 @@ public sealed class LibraryScreen : Screen
         // while the ring ratio and the spoken description use the real count.
         var goalCard = Card(Col(0,
             new Ring((double)todayDone / progress.Goal, 64, 6,
-                Text($"{Math.Min(todayDone, progress.Goal)}/{progress.Goal}", Ui.Ty.LabelS),
+                Text($"{Math.Min(todayDone, progress.Goal)}/{progress.Goal}", Ty.LabelS),
                 T("play.goalProgress", ("done", todayDone), ("goal", progress.Goal))) { HorizontalAlignment = HorizontalAlignment.Left },
-            Text(T("play.dailyGoal"), Ui.Ty.LabelL),
-            Muted(T("play.goalPick"), Ui.Ty.BodyS),
+            Text(T("play.dailyGoal"), Ty.LabelL),
+            Muted(T("play.goalPick"), Ty.BodyS),
             segment));
 
         // Two equal columns: the streak card in column 0 by default and the goal card placed in
@@ -234,7 +234,7 @@ public sealed class LibraryScreen : Screen
         goalCard.VerticalAlignment = VerticalAlignment.Stretch;
         tiles.Children.Add(goalCard);
 
-        var week = Col(0, Text(T("play.week"), Ui.Ty.LabelL));
+        var week = Col(0, Text(T("play.week"), Ty.LabelL));
         // A quiet week says so out loud instead of showing an empty block where the
         // habit chart belongs.
         if (last.All(d => d.Item2.Listened + d.Item2.Learned == 0))
@@ -243,7 +243,7 @@ public sealed class LibraryScreen : Screen
             {
                 Margin = new Thickness(0, 10, 0, 0), CornerRadius = new CornerRadius(16),
                 Background = B(Tones.Bg(Tone.Sky)), Padding = new Thickness(12),
-                Child = Row(10, IconTile(Ic.Headphones, Tone.Sky, 36), W(Text(T("play.startStreak"), Ui.Ty.LabelM), 1))
+                Child = Row(10, IconTile(Ic.Headphones, Tone.Sky, 36), W(Text(T("play.startStreak"), Ty.LabelM), 1))
             });
         }
         else
@@ -282,7 +282,7 @@ public sealed class LibraryScreen : Screen
                 column.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
                 column.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
                 // Zero-activity days leave the number blank rather than printing 0.
-                var number = Text(amount > 0 ? $"{amount}" : "", Ui.Ty.LabelS, P.Muted, 1, TextAlignment.Center);
+                var number = Text(amount > 0 ? $"{amount}" : "", Ty.LabelS, P.Muted, 1, TextAlignment.Center);
                 number.HorizontalAlignment = HorizontalAlignment.Center;
                 // One proportional bar per day; an empty day keeps a sliver so the row
                 // still reads as seven days.
@@ -293,7 +293,7 @@ public sealed class LibraryScreen : Screen
                 };
                 // Shortest day names in the chosen culture keep seven labels narrow, e.g. "Mo" in
                 // English.
-                var label = Text(culture.DateTimeFormat.GetShortestDayName(day.DayOfWeek), Ui.Ty.MetaS,
+                var label = Text(culture.DateTimeFormat.GetShortestDayName(day.DayOfWeek), Ty.MetaS,
                     isToday ? P.Text : P.Muted, 1, TextAlignment.Center);
                 label.HorizontalAlignment = HorizontalAlignment.Center;
                 column.Children.Add(number);
@@ -314,7 +314,7 @@ public sealed class LibraryScreen : Screen
             (Ic.Headphones, Tone.Sky, totals.Listened),
             (Ic.Spa, Tone.Emerald, library.LearnedTotal),
             (Ic.AutoStories, Tone.Amber, totals.Pages)
-        }.Select(x => Row(6, IconTile(x.icon, x.tone, 28), Text($"{x.count}", Ui.Ty.LabelL))).ToArray());
+        }.Select(x => Row(6, IconTile(x.icon, x.tone, 28), Text($"{x.count}", Ty.LabelL))).ToArray());
         totalChips.HorizontalAlignment = HorizontalAlignment.Left;
         week.Children.Add(Margin(totalChips, 0, 12, 0, 0));
 
@@ -325,11 +325,11 @@ public sealed class LibraryScreen : Screen
         {
             var earned = progress.Badges.Contains(id);
             var (icon, tone) = Ic.Badge(id);
-            var caption = Text(T("badges." + id + ".desc"), Ui.Ty.LabelM, P.Muted, 3, TextAlignment.Center, null, 9);
+            var caption = Text(T("badges." + id + ".desc"), Ty.LabelM, P.Muted, 3, TextAlignment.Center, null, 9);
             var content = Col(0,
                 Centered(IconTile(icon, earned ? tone : Tone.Neutral, 40)),
                 new Border { Height = 4 },
-                Text(T("badges." + id + ".name"), Ui.Ty.LabelS, P.Text, 2, TextAlignment.Center),
+                Text(T("badges." + id + ".name"), Ty.LabelS, P.Text, 2, TextAlignment.Center),
                 caption);
             // Only unearned badges show how far along they are, as a bar and a "have/need" count.
             if (!earned)
@@ -338,7 +338,7 @@ public sealed class LibraryScreen : Screen
                 // The floor of 1 on need avoids a zero divisor; a badge needing 10 with 3 done
                 // fills 0.3 of the bar.
                 content.Children.Add(Margin(new Bar((double)have / Math.Max(need, 1), 4), 4, 5, 4, 0));
-                content.Children.Add(Text($"{have}/{need}", Ui.Ty.LabelM, P.Muted, 1, TextAlignment.Center, null, 9));
+                content.Children.Add(Text($"{have}/{need}", Ty.LabelM, P.Muted, 1, TextAlignment.Center, null, 9));
             }
             // Earned badges sit on a gold tint at full opacity; unearned ones are transparent and
             // dimmed to 0.75.
@@ -352,8 +352,8 @@ public sealed class LibraryScreen : Screen
             });
         }
 
-        var trophies = Col(10, Row(8, W(Text(T("play.badges"), Ui.Ty.LabelL), 1),
-            Muted(T("play.badgesCount", ("done", progress.Badges.Count), ("total", ProgressRules.BadgeIds.Count)), Ui.Ty.BodyS)),
+        var trophies = Col(10, Row(8, W(Text(T("play.badges"), Ty.LabelL), 1),
+            Muted(T("play.badgesCount", ("done", progress.Badges.Count), ("total", ProgressRules.BadgeIds.Count)), Ty.BodyS)),
             badges);
         var weekCard = Card(week);
         weekCard.VerticalAlignment = VerticalAlignment.Stretch;
@@ -389,7 +389,7 @@ public sealed class LibraryScreen : Screen
         // Reciter ids that Content.Reciter cannot resolve yield null, and OfType drops them, so
         // stale ids are skipped without error.
         column.Children.Add(Cards(library.FavoriteReciters.Select(Content.Reciter).OfType<ReciterInfo>().Select(r =>
-            Card(Row(0, Initials(r.Name(L)), W(Margin(Text(r.Name(L), Ui.Ty.TitleS), 12, 0, 12, 0), 1)),
+            Card(Row(0, Initials(r.Name(L)), W(Margin(Text(r.Name(L), Ty.TitleS), 12, 0, 12, 0), 1)),
                 () => Nav.Open($"reciter/{r.Id}"), null, null, new Thickness(12))),
             300, 4));
 
@@ -401,7 +401,7 @@ public sealed class LibraryScreen : Screen
         {
             var header = Row(0,
                 Icon(Ic.Bookmark, 18, P.Ink500, false),
-                W(Margin(Text($"{Content.SurahName(L, saved.S)} · {saved.S}:{saved.A}", Ui.Ty.TitleS), 8, 0, 8, 0), 1),
+                W(Margin(Text($"{Content.SurahName(L, saved.S)} · {saved.S}:{saved.A}", Ty.TitleS), 8, 0, 8, 0), 1),
                 IconButton(Ic.Play, T("ui.listen"), () => App.PlayVerse(saved.S, saved.A), P.Ink500),
                 IconButton(Ic.Delete, T("app.delete"), () => App.ToggleSaved(saved.S, saved.A), P.Ink300));
             // Verse numbers start at 1, so verse A is read from index A - 1 of the surah's verse
@@ -449,7 +449,7 @@ public sealed class LibraryScreen : Screen
             // Clears the stored name after the playlist is requested.
             newName = "";
         }, Ic.Add, newName.Trim().Length > 0);
-        column.Children.Add(Card(Col(10, Text(T("app.newPlaylist"), Ui.Ty.TitleS),
+        column.Children.Add(Card(Col(10, Text(T("app.newPlaylist"), Ty.TitleS),
             Row(8, W(name, 1), create))));
 
         if (lists.Count == 0)
@@ -462,8 +462,8 @@ public sealed class LibraryScreen : Screen
                     Width = 44, Height = 44, CornerRadius = new CornerRadius(14), Background = B(P.Ink100),
                     Child = Icon(Ic.PlaylistPlay, 24, P.Ink500, false)
                 },
-                W(Margin(Col(0, Text(list.Name, Ui.Ty.TitleS, P.Text, 1),
-                    Muted(T("app.tracks", ("count", list.Tracks.Count)), Ui.Ty.BodyS)), 12, 0, 12, 0), 1),
+                W(Margin(Col(0, Text(list.Name, Ty.TitleS, P.Text, 1),
+                    Muted(T("app.tracks", ("count", list.Tracks.Count)), Ty.BodyS)), 12, 0, 12, 0), 1),
                 IconButton(Ic.Play, T("ui.play"), () => App.PlayTracks(list.Tracks), P.Ink500, 24, list.Tracks.Count > 0));
             column.Children.Add(Card(row, () => Nav.Go("playlist/" + list.Id), null, null, new Thickness(14), list.Name));
         }
@@ -479,9 +479,9 @@ public sealed class LibraryScreen : Screen
         var column = new StackPanel { Spacing = 8 };
 
         column.Children.Add(Card(Col(0,
-            Text(T("app.storageUsed", ("mb", entries.Sum(e => Math.Max(e.Bytes, 0L)) / 1_048_576L)), Ui.Ty.TitleS),
-            Muted(settings.WifiOnly ? T("app.wifiOnlyOn") : T("app.wifiOnlyOff"), Ui.Ty.BodyS),
-            Muted(T("app.textOffline"), Ui.Ty.BodyS),
+            Text(T("app.storageUsed", ("mb", entries.Sum(e => Math.Max(e.Bytes, 0L)) / 1_048_576L)), Ty.TitleS),
+            Muted(settings.WifiOnly ? T("app.wifiOnlyOn") : T("app.wifiOnlyOff"), Ty.BodyS),
+            Muted(T("app.textOffline"), Ty.BodyS),
             // The audio lives in a real folder on this machine, so it can be moved or
             // cleared without the app in the way.
             Margin(TextButton(T("win.openFolder"),
@@ -498,9 +498,9 @@ public sealed class LibraryScreen : Screen
                 : entry.IsFailed ? T("app.downloadFailedRetry")
                 : entry.IsWaiting ? T("app.waitingNetwork")
                 : T("app.downloading");
-            var line = Col(0, Text(Content.SurahName(L, entry.Track.SurahNumber), Ui.Ty.TitleS),
-                Muted(Content.Reciter(entry.Track.ReciterId)?.Name(L) ?? entry.Track.ReciterName, Ui.Ty.BodyS),
-                Text(status, Ui.Ty.LabelM, entry.IsFailed ? ErrorColor : P.Ink500));
+            var line = Col(0, Text(Content.SurahName(L, entry.Track.SurahNumber), Ty.TitleS),
+                Muted(Content.Reciter(entry.Track.ReciterId)?.Name(L) ?? entry.Track.ReciterName, Ty.BodyS),
+                Text(status, Ty.LabelM, entry.IsFailed ? ErrorColor : P.Ink500));
             var track = entry.Track;
             // Play appears only for finished downloads and retry only for failed ones; delete is
             // always offered.
@@ -528,17 +528,17 @@ public sealed class LibraryScreen : Screen
         var today = ProgressRules.Key();
         var column = new StackPanel { Spacing = 8 };
 
-        var dailyLabel = Text(T("app.dailyPages", ("count", settings.DailyPages)), Ui.Ty.LabelL);
+        var dailyLabel = Text(T("app.dailyPages", ("count", settings.DailyPages)), Ty.LabelL);
         // Slider runs from 1 to 30 pages; each move rounds the value and stores a copy of the
         // settings with only DailyPages changed.
         var dailySlider = Slider(settings.DailyPages, 1, 30,
             v => Store.UpdateStudy(s => s with { DailyPages = (int)Math.Round(v) }), 1,
             T("app.dailyPages", ("count", settings.DailyPages)));
-        column.Children.Add(Card(Col(0, Text(T("app.readingPlan"), Ui.Ty.TitleM),
-            Muted(T("app.pagesRead", ("done", settings.CompletedPages.Count)), Ui.Ty.BodyS),
+        column.Children.Add(Card(Col(0, Text(T("app.readingPlan"), Ty.TitleM),
+            Muted(T("app.pagesRead", ("done", settings.CompletedPages.Count)), Ty.BodyS),
             Margin(new Bar(settings.CompletedPages.Count / 604d, 8, true), 0, 8, 0, 8),
             dailyLabel, dailySlider,
-            Muted(T("app.planStarted", ("date", LongDate(settings.StartDate, L))), Ui.Ty.BodyS))));
+            Muted(T("app.planStarted", ("date", LongDate(settings.StartDate, L))), Ty.BodyS))));
 
         column.Children.Add(SectionTop(T("app.plan"), T("app.toRead", ("count", pending.Count))));
         if (pending.Count == 0) column.Children.Add(EmptyState(T("app.planDone"), Ic.TaskAlt));
@@ -548,13 +548,13 @@ public sealed class LibraryScreen : Screen
             // PageStarts gives the surah and verse each page opens with, shown under the page
             // number.
             var (surah, ayah) = Content.PageStarts[page];
-            var row = Row(0, W(Col(0, Text(T("ui.page") + " " + page, Ui.Ty.TitleS),
-                Muted(Content.SurahName(L, surah) + " · " + surah + ":" + ayah, Ui.Ty.BodyS)), 1),
+            var row = Row(0, W(Col(0, Text(T("ui.page") + " " + page, Ty.TitleS),
+                Muted(Content.SurahName(L, surah) + " · " + surah + ":" + ayah, Ty.BodyS)), 1),
                 TextButton(T("ui.read"), () => Nav.Open($"mushaf/{page}"), null, true),
                 IconButton(Ic.Check, T("app.markRead"), () => App.MarkPage(page, true), P.Ink500));
             column.Children.Add(Card(row, null, null, null, new Thickness(12)));
         }
-        if (pending.Count > 20) column.Children.Add(Muted(T("app.morePages"), Ui.Ty.BodyS));
+        if (pending.Count > 20) column.Children.Add(Muted(T("app.morePages"), Ty.BodyS));
 
         // Due dates are compared as strings in ordinal order, so a revision counts as due when its
         // date sorts at or before today's key; this matches calendar order only for fixed-width,
@@ -568,8 +568,8 @@ public sealed class LibraryScreen : Screen
         {
             var isDue = string.CompareOrdinal(revision.Due, today) <= 0;
             var header = Row(0,
-                W(Col(0, Text($"{Content.SurahName(L, revision.Surah)} · {revision.Surah}:{revision.From}–{revision.To}", Ui.Ty.TitleS),
-                    Muted(T("app.nextReview", ("date", revision.Due)), Ui.Ty.BodyS)), 1),
+                W(Col(0, Text($"{Content.SurahName(L, revision.Surah)} · {revision.Surah}:{revision.From}–{revision.To}", Ty.TitleS),
+                    Muted(T("app.nextReview", ("date", revision.Due)), Ty.BodyS)), 1),
                 IconButton(Ic.Delete, T("app.delete"), () => App.RemoveRevision(revision.Id), P.Ink300));
             // Practising records the revision with App first, then opens the surah at the
             // revision's first verse.
@@ -582,7 +582,7 @@ public sealed class LibraryScreen : Screen
             // Due revisions get a gold background and border so they stand out from ones not yet
             // due.
             column.Children.Add(Card(Col(0, header, Margin(practice, 0, 6, 0, 0),
-                Margin(Text(T("app.rateRecitation"), Ui.Ty.LabelM, P.Muted), 0, 8, 0, 4), grades),
+                Margin(Text(T("app.rateRecitation"), Ty.LabelM, P.Muted), 0, 8, 0, 4), grades),
                 null, isDue ? P.Gold100 : P.Card, isDue ? P.Gold200 : P.Line));
         }
         return column;

@@ -569,7 +569,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
                 Child = Kit.Row(0, new Border { Width = 32, Height = 32, CornerRadius = new(10), Background = B(soft),
                         Child = Icon(Ic.Mic, 17, P.Gold200) },
                     W(chooser, 1), // the chip fills what is left
-                    track != null ? IconButton(Ic.PlaylistAdd, T("app.addToPlaylist"), () => QuameRex.App.Ui.Overlays.PlaylistPicker(Shell, [track]), White) : null,
+                    track != null ? IconButton(Ic.PlaylistAdd, T("app.addToPlaylist"), () => Overlays.PlaylistPicker(Shell, [track]), White) : null,
                     track == null ? null : offline
                         ? Margin(Icon(Ic.DownloadDone, 24, P.Gold400, false), 12, 0, 12, 0)
                         : IconButton(Ic.Download, T("nav.download"), () => App.Download([track]), White),
@@ -891,7 +891,7 @@ public sealed class SurahScreen(Shell shell, int n, int? initialAyah) : Screen(s
             Kit.Chip(saved ? T("ui.saved") : T("ui.save"), saved, () => App.ToggleFavoriteSurah(surahNumber), saved ? Ic.Favorite : Ic.FavoriteBorder),
             Kit.Chip(T("app.addRevision"), false, () => App.AddRevision(surahNumber, c.Start, c.End), Ic.EventRepeat),
             Kit.Chip(T("app.addRangeToPlaylist"), false, () =>
-                QuameRex.App.Ui.Overlays.PlaylistPicker(Shell, Enumerable.Range(c.Start, c.End - c.Start + 1)
+                Overlays.PlaylistPicker(Shell, Enumerable.Range(c.Start, c.End - c.Start + 1)
                     .Select(a => MediaCatalog.Track(new Ayah(c.Reciter, surahNumber, a), L)).OfType<AudioTrack>().ToList()), Ic.PlaylistAdd));
 
         return Margin(Kit.Card(Col(0,
