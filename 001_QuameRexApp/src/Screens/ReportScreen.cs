@@ -9,7 +9,6 @@ using Microsoft.UI.Xaml.Controls;
 using QuameRex.App.Ui;
 using QuameRex.Core;
 using static QuameRex.Core.Media;
-using C = QuameRex.Core.Content;
 
 namespace QuameRex.App.Screens;
 
@@ -33,8 +32,8 @@ public sealed class ReportScreen : Screen
             // including null when nothing is loaded, leaves the URL empty.
             url = Player.State.Media switch
             {
-                Recitation r => C.SurahUrl(L, r.Number),
-                Media.Ayah a => C.SurahUrl(L, a.Surah, a.Verse),
+                Recitation r => Content.SurahUrl(L, r.Number),
+                Media.Ayah a => Content.SurahUrl(L, a.Surah, a.Verse),
                 _ => "",
             };
         }

@@ -9,7 +9,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using QuameRex.App.Ui;
 using QuameRex.Core;
-using C = QuameRex.Core.Content;
 
 namespace QuameRex.App.Screens;
 
@@ -33,13 +32,13 @@ public sealed class StaticScreen : Screen
                 // seventh paragraph needs a higher bound.
                 for (var i = 1; i <= 6; i++) body.Children.Add(Kit.Text(T($"app.privacy{i}"), Ty.BodyL));
                 body.Children.Add(Kit.LinkRow(T("ui.privacy") + " — recitations.example",
-                    () => Shell.OpenUrl(C.Url(L, "/privacy"))));
+                    () => Shell.OpenUrl(Content.Url(L, "/privacy"))));
                 break;
             case "licenses":
                 body.Children.Add(Kit.PageHero("QuameRex", T("app.licenses")));
                 body.Children.Add(Kit.Text(T("app.licensesText"), Ty.BodyM));
                 // Each entry pairs a label with an absolute address that is opened as it stands,
-                // without passing through C.Url.
+                // without passing through Content.Url.
                 var rows = new[]
                 {
                     ("KFGQPC Uthmanic Script Hafs — King Fahd Glorious Quran Printing Complex",
@@ -59,7 +58,7 @@ public sealed class StaticScreen : Screen
                     body.Children.Add(Kit.LinkRow(label, () => Shell.OpenUrl(url)));
                 break;
             default:
-                var page = C.StaticPage(L, kind);
+                var page = Content.StaticPage(L, kind);
                 // Null means no page exists for this kind in language L.
                 if (page is null)
                 {
@@ -71,11 +70,11 @@ public sealed class StaticScreen : Screen
                 // Blocks of kind "h2" become titles; every other kind is shown as body text.
                 foreach (var block in page.Blocks)
                     body.Children.Add(Kit.Text(block.Text, block.Kind == "h2" ? Ty.TitleL : Ty.BodyL));
-                // Null Links counts as no links. A leading '/' marks a site path that C.Url
+                // Null Links counts as no links. A leading '/' marks a site path that Content.Url
                 // resolves for language L, such as "/about"; any other address opens unchanged.
                 foreach (var link in page.Links ?? new List<Link>())
                     body.Children.Add(Kit.LinkRow(link.Text, () => Shell.OpenUrl(
-                        link.Url.StartsWith('/') ? C.Url(L, link.Url) : link.Url)));
+                        link.Url.StartsWith('/') ? Content.Url(L, link.Url) : link.Url)));
                 // Only the contact page gets the mail button, after its links.
                 if (kind == "contact")
                     body.Children.Add(Kit.DarkButton("contact@recitations.example",
